@@ -52,7 +52,7 @@ public class KnxMessage
 		return buffer[0] switch
 		{
 			// Busmonitor frame KNX TP or KNX RF
-			(byte)MessageCode.Busmon => busmonFrameFormat switch
+			(byte)MessageCode.LBusmonInd => busmonFrameFormat switch
 			{
 				BusmonFrameFormat.Unknown => GuessBusmonFrameFormat(buffer) switch
 				{
@@ -74,7 +74,7 @@ public class KnxMessage
     /// </summary>
     public static BusmonFrameFormat GuessBusmonFrameFormat(byte[] buffer)
     {
-        if (buffer[0] != (byte)MessageCode.Busmon)
+        if (buffer[0] != (byte)MessageCode.LBusmonInd)
             return BusmonFrameFormat.Unknown;
 
         var ctrl2Offs = 2 + buffer[1];

@@ -72,10 +72,10 @@ public class KnxMessageBusmonRf : KnxMessage
                 yield return additionalInfo;
             }
 
-            if (!addInfoTypes.Contains(AdditionalInfoType.RfMedium))
+            if (!addInfoTypes.Contains(AdditionalInfoType.RfMediumInfo))
             {
                 var buffer = new byte[2 + 8];
-                buffer[0] = (byte)AdditionalInfoType.RfMedium;
+                buffer[0] = (byte)AdditionalInfoType.RfMediumInfo;
                 buffer[1] = 8;
                 buffer[2] = RawData[2 + AdditionalInfoLength + 3];
                 Array.Copy(RawData, 2 + AdditionalInfoLength + 4, buffer, 3, 6);

@@ -11,4 +11,6 @@ public enum DatabaseProvider
     ODBC,
     InfluxDB,
     SQLite,
+    SqlServerCe,
+    Memory,
 }

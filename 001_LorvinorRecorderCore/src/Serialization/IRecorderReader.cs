@@ -6,7 +6,7 @@ namespace Lorvinor.Recorder.Core.Serialization;
 /// <summary>
 /// Reader for RecorderDB files.
 /// </summary>
-public interface IRecorderReader
+public interface IRecorderReader : IDisposable
 {
     /// <summary>
     /// Tries to read the stream until <see cref="Stream.ReadByte" /> returns -1, returning all events it could find.

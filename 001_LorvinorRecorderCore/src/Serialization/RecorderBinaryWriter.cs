@@ -93,7 +93,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                         this.WriteTags(loggerEvent.TagList);
                     }
 
-                    _lastSegmentTime = loggerEvent.Timestamp;
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
                     break;
                 // META
                 case MetaEvent metaEvent:
@@ -106,7 +106,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                         this.WriteTags(loggerEvent.TagList);
                     }
 
-                    _lastSegmentTime = loggerEvent.Timestamp;
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
                     break;
                 // LOAD
                 case BusloadEvent busloadEvent:
@@ -120,7 +120,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                     {
                         this.WriteTags(loggerEvent.TagList);
                     }
-                    _lastSegmentTime = loggerEvent.Timestamp;
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
                     break;
             }
         }
@@ -133,7 +133,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
             return; // abort if not initialized
         }
 
-        _lastSegmentTime = baseTime;
+        _lastSegmentTime = new DateTime(baseTime.Ticks / 10000L * 10000L);
 
         // clear pools
         _segmentStrings.Clear();

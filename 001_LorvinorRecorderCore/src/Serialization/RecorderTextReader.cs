@@ -255,7 +255,7 @@ public class RecorderTextReader : RecorderStreamReader
 
     private static string Unquote(string s)
     {
-        if (s.Length >= 2 && s.StartsWith("'\"") && s.EndsWith("'\""))
+        if (s.Length >= 2 && s.StartsWith("\"") && s.EndsWith("\""))
         {
             return s.Substring(1, s.Length - 2).Replace("\"\"", "\"");
         }

@@ -11,8 +11,8 @@ public class RecorderTextWriter : RecorderStreamWriter
     public RecorderTextWriterConfig Config { get; set; } = new()
     {
         FrameEventFormat = @"T\t{L:yyyy\-MM\-dd\THH\:mm\:ss\.fffK}\t{D}\t{I}\t{G}",
-        MetaEventFormat = @"M\t{L:yyyy\-MM\-dd\THH\:mm\:ss\.fffK}\t{D}\t{I}\t{G}",
-        BusloadEventFormat = @"L\t{L:yyyy\-MM\-dd\THH\:mm\:ss\.fffK}\t{D}\t{I}\t{G}"
+        MetaEventFormat = "M\t{L:yyyy\\-MM\\-dd\\THH\\:mm\\:ss\\.fffK}\t{D}\t{I}\t{G}",
+        BusloadEventFormat = "L\t{L:yyyy\\-MM\\-dd\\THH\\:mm\\:ss\\.fffK}\t{D}\t{I}\t{G}"
     };
 
     public RecorderTextWriter(Stream stream, IServiceProvider serviceProvider)

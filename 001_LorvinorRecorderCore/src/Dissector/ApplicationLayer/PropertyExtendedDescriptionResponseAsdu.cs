@@ -1,3 +1,4 @@
+using Knx.Falcon;
 using System.Text;
 using Lorvinor.Recorder.Core.MetaData;
 using Lorvinor.Recorder.Core.Utilities;

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
+using Lorvinor.Recorder.Core.Dissector;
 
-namespace Lorvinor.Recorder.Engine
+namespace Lorvinor.Recorder.Core.Utilities
 {
 	/// <summary>
     /// Provides methods for formatting and parsing KNX addresses.
@@ -11,6 +13,7 @@ namespace Lorvinor.Recorder.Engine
 	    private static readonly Regex IndividualAddressRegex = new Regex(@"^(?<a>\d+)\.(?<l>\d+)\.(?<d>\d+)$");
 	    private static readonly Regex GroupAddressRegex = new Regex(@"^(?<m>\d+)(/(?<i>\d+))?/(?<s>\d+)$");
 	    private static readonly Regex IndividualAddressWithWildcardsRegex = new Regex(@"^(?<a>(\d+|\*))\.(?<l>(\d+|\*))\.(?<d>(\d+|\*))$");
+	    private static readonly Regex SerialNumberRegex = new Regex(@"^(?<m>[0-9A-Fa-f]{4}):?(?<n>[0-9A-Fa-f]{8})$");
 	    private static readonly Regex GroupAddressWithWildcardsRegex = new Regex(@"^(?<m>(\d+|\*))(/(?<i>(\d+|\*)))?/(?<s>(\d+|\*))$");
 
         /// <summary>
@@ -199,6 +202,29 @@ namespace Lorvinor.Recorder.Engine
             {
                 return UInt16.TryParse(str, out addr);
             }
+        }
+
+        /// <summary>
+        /// Formats a KNX serial number (manufacturer code and device number) in textual format.
+        /// </summary>
+        /// <param name="serialNumber">the 48-bit serial number</param>
+        /// <returns>textual form of the serial number, e.g. 00FA:12345678</returns>
+        public static string FormatSerialNumber(UInt64 serialNumber)
+        {
+            return string.Format("{0:X4}:{1:X8}", (serialNumber >> 32) & 0xFFFF, serialNumber & 0xFFFFFFFF);
+        }
+
+        /// <summary>
+        /// Tries to parse a KNX serial number in the form written by <see cref="FormatSerialNumber"/>.
+        /// </summary>
+        /// <param name="str">the serial number string</param>
+        /// <param name="serialNumber">returns the serial number</param>
+        /// <returns>whether the parse succeeded</returns>
+        public static bool TryParseAsSerialNumber(string str, out SerialNumber serialNumber)
+        {
+            Match m = SerialNumberRegex.Match(str);
+            serialNumber = m.Success ? UInt64.Parse(m.Groups["m"].Value + m.Groups["n"].Value, NumberStyles.AllowHexSpecifier) : null;
+            return m.Success;
         }
     }
 }
