@@ -43,7 +43,7 @@ public class RecorderConfiguration
             {
                 Func<SecureString?>? _password = null;
                 string fileName;
-                var pos = file.IndexOf(':');
+                var pos = file.IndexOf(':', Math.Min(2, file.Length));
                 // The colon must be at index 2 or later. This keeps a drive letter such as
                 // "C:\p.knxproj" (colon at 1) as part of the path, while "C:\p.knxproj:pw" splits
                 // at the second colon.
@@ -163,6 +163,7 @@ public class RecorderConfiguration
                  {
                      typeof(ConsoleSinkConfiguration),
                      typeof(DatabaseSinkConfiguration),
+                     typeof(PipeSinkConfiguration),
                      typeof(RollingFileSinkConfiguration),
                      typeof(SyslogSinkConfiguration)
                  })

@@ -59,7 +59,7 @@ public class RecorderDatabaseReader : IRecorderReader, IDisposable
         }
         if (dbProviderFactoryType == null)
         {
-            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypename));
+            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypename, assemblyName));
         }
 
         object instance = null;
@@ -72,7 +72,7 @@ public class RecorderDatabaseReader : IRecorderReader, IDisposable
         }
         if (instance == null)
         {
-            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypename));
+            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypename, assemblyName));
         }
 
         return Create((DbProviderFactory)instance, connectionString, tableName);

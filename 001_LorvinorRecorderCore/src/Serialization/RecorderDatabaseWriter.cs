@@ -89,7 +89,7 @@ public class RecorderDatabaseWriter : IDisposable
 
         if (dbProviderFactoryType == null)
         {
-            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypeName));
+            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypeName, assemblyName));
         }
 
         return dbProviderFactoryType;
@@ -121,7 +121,7 @@ public class RecorderDatabaseWriter : IDisposable
         }
         if (instance == null)
         {
-            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypeName));
+            throw new InvalidOperationException(string.Format(Resources.UnableToRetrieveDbProviderFactoryFrom, dbProviderFactoryTypeName, assemblyName));
         }
 
         return (DbProviderFactory)instance;

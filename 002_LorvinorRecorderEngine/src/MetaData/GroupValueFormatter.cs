@@ -321,7 +321,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
         // to the library decoder.
         if (fields.Count == 1)
         {
-            return (d, c) => fields[0].Item1(d, c, startOffset);
+            return (d, c) => fields[0].Item1(d, c, fields[0].Item2);
         }
 
         return null;
@@ -354,7 +354,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
         else
         {
             // Bits are read most significant first.
-            for (uint i = 0, extra = 8 % size; i < size + extra; i++)
+            for (uint i = 0; i < size; i++)
                 result = (result << 1) | (uint)(ExtractBit(data, offset + i) ? 1 : 0);
         }
 

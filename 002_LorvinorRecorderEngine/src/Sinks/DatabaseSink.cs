@@ -55,6 +55,7 @@ public class DatabaseSink : Sink<DatabaseSinkConfiguration>
 
     public override void Open()
     {
+        OpenConnection();
         if (Configuration.FlushPeriod != TimeSpan.Zero)
         {
             // A zero period makes the timer fire once after FlushPeriod. Flush re-arms it, so the

@@ -40,7 +40,7 @@ public class RollByEventData : RollingFileStrategy<RollByEventDataConfiguration>
 	{
 		// The same event always yields the same name; the current file name is not consulted, so
 		// rolling depends only on the pattern output.
-		return loggerEvent.Format(Configuration.FilePattern);
+		return loggerEvent.Format(Configuration.FilePattern, null, ServiceProvider);
 	}
 
 	public override async Task DeleteOutdatedFilesAsync(string baseDir, int deleteAfterDays)

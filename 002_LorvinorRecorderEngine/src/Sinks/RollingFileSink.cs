@@ -304,7 +304,7 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 				// drop it!
 			}
 			// Placed before the new event so readers see where data was lost.
-			_buffer.Enqueue(new MetaEvent(PreciseTime.UtcNow, "", MetaEventType.BlockOverflow));
+			_buffer.Enqueue(new MetaEvent(PreciseTime.UtcNow, "", MetaEventType.SerializationFrameLoss));
 		}
 		_buffer.Enqueue(value);
 
@@ -407,7 +407,7 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 		}
 
 		// With Unknown format the format is taken from the file name.
-		_currentWriter = RecorderStreamWriter.Create(_currentStream, ServiceProvider, Configuration.FileFormat == FileFormat.Unknown ? RecorderStreamWriter.FileFormatFromFileName(fullFileName) : Configuration.FileFormat);
+		_currentWriter = RecorderStreamWriter.Create(_currentStream, ServiceProvider, Configuration.FileFormat == FileFormat.Auto ? RecorderStreamWriter.FileFormatFromFileName(fullFileName) : Configuration.FileFormat);
 		if (_currentWriter is RecorderTextWriter recorderTextWriter)
 		{
 			recorderTextWriter.Config = Configuration.EvaluatedConfig;

@@ -15,7 +15,7 @@ public abstract class RollingFileStrategyConfiguration
 /// <summary>
 /// Decides file names, and which files are synced or deleted, for a rolling file sink.
 /// </summary>
-public abstract class RollingFileStrategy
+public abstract class RollingFileStrategy : IRollingFileStrategy
 {
 	private readonly RollingFileStrategyConfiguration _configuration;
 	private readonly IServiceProvider _serviceProvider;
@@ -26,6 +26,9 @@ public abstract class RollingFileStrategy
 	public abstract string GetFileName(string? currentFileName, LoggerEvent loggerEvent);
 	public abstract Task DeleteOutdatedFilesAsync(string baseDir, int deleteAfterDays);
 	public abstract Task SynchronizeFilesAsync(string baseDir, string? lastFileName, Uri target);
+
+	void IRollingFileStrategy.DeleteOutdatedFiles(string baseDir, int deleteAfterDays) => DeleteOutdatedFilesAsync(baseDir, deleteAfterDays).GetAwaiter().GetResult();
+	void IRollingFileStrategy.SynchronizeFiles(string baseDir, string lastFileName, Uri target) => SynchronizeFilesAsync(baseDir, lastFileName, target).GetAwaiter().GetResult();
 
 	protected RollingFileStrategy(RollingFileStrategyConfiguration configuration, IServiceProvider serviceProvider)
 	{

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Lorvinor.Recorder.Core.Events;
+using Lorvinor.Recorder.Evaluation.Expressions;
 
 namespace Lorvinor.Recorder.Engine.Sinks;
 
@@ -34,7 +35,7 @@ public abstract class SinkConfiguration
     }
 
     [JsonIgnore]
-    public Func<LoggerEvent, bool> FilterPredicate => _filterPredicate ?? (_filterPredicate = (e) => true);
+    public Func<LoggerEvent, bool> FilterPredicate => _filterPredicate ??= string.IsNullOrWhiteSpace(_filter) ? e => true : FilterExpression.Parse(_filter);
 
     [DefaultValue("*")]
     public string Sources

@@ -238,7 +238,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
             }
             catch (Exception)
             {
-                onNext(new MetaEvent(PreciseTime.UtcNow, id, MetaEventType.Unavailable));
+                onNext(new MetaEvent(PreciseTime.UtcNow, id, MetaEventType.ConnectionLost));
                 // We cannot connect to the falcon, this is fine when we have setup retrying
             }
 
@@ -269,7 +269,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
         {
             // Every scheduled retry publishes Unavailable. Reusing the one timer keeps at most a
             // single pending retry, re-armed as a one-shot.
-            _onNext(new MetaEvent(PreciseTime.UtcNow, _id, MetaEventType.Unavailable));
+            _onNext(new MetaEvent(PreciseTime.UtcNow, _id, MetaEventType.ConnectionLost));
             if (_retryConnectTimer is null)
             {
                 _retryConnectTimer = new Timer(RetryConnect, null, after, Timeout.InfiniteTimeSpan);
@@ -347,7 +347,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
                 // Available is published and the retry timer is disposed only after a successful
                 // connect, so a retry cannot fire once connected.
                 _bus = bus;
-                _onNext(new MetaEvent(PreciseTime.UtcNow, _id, MetaEventType.Available));
+                _onNext(new MetaEvent(PreciseTime.UtcNow, _id, MetaEventType.ConnectionEstablished));
                 if (_retryConnectTimer is not null)
                 {
                     await _retryConnectTimer.DisposeAsync();
@@ -462,7 +462,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
                     _logger.LogWarning("BusStateChanged {ConnectionState}", state);
                 }
 
-                var meta = new MetaEvent(PreciseTime.UtcNow, _id, state == BusConnectionState.Connected ? MetaEventType.Available : MetaEventType.Unavailable);
+                var meta = new MetaEvent(PreciseTime.UtcNow, _id, state == BusConnectionState.Connected ? MetaEventType.ConnectionEstablished : MetaEventType.ConnectionLost);
                 _onNext(meta);
             }
         }
@@ -481,16 +481,16 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
 
             // Only busmonitor indications carry the status and timestamp additional info parsed
             // below. Every message is still forwarded as a raw frame at the end.
-            if (args.RawMessage.Span[0] == (byte)MessageCode.BusmonInd)
+            if (args.RawMessage.Span[0] == (byte)MessageCode.LBusmonInd)
             {
-                var message = KnxMessage.Create(args.RawMessage.ToArray(), BusmonFrameFormat.Tpdu);
+                var message = KnxMessage.Create(args.RawMessage.ToArray(), BusmonFrameFormat.Tp);
                 var additionalInfo = message.AdditionalInfo.ToArray();
                 var busmonitorInfo = additionalInfo.OfType<BusmonitorStatusInfo>().FirstOrDefault();
                 if (busmonitorInfo is not null)
                 {
                     if (busmonitorInfo.FrameLost)
                     {
-                        _onNext(new MetaEvent(utcNow, _id, MetaEventType.FrameLost));
+                        _onNext(new MetaEvent(utcNow, _id, MetaEventType.InterfaceFrameLoss));
                     }
                 }
 
@@ -550,7 +550,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
                 octetCount -= 1 + additionalInfo;
                 // The bounds check keeps the look-ahead index inside the span when the additional
                 // info fills the whole message.
-                if (messageCode != MessageCode.BusmonInd && telegram.Length > 2 + additionalInfo)
+                if (messageCode != MessageCode.LBusmonInd && telegram.Length > 2 + additionalInfo)
                 {
                     // Possibly an extended frame, which has an LData.length octet in addition
                     // However, there is no easy way to tell, because LSDU can itself end in an octet with bit 7 set.
@@ -566,7 +566,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
             // This assumes octetCount is the number of frame octets. A malformed additional-info
             // length can make it zero or negative, and the result then shrinks with it.
             var dataBits = 53 + octetCount * 13 - 2;
-            if (messageCode != MessageCode.BusmonInd)
+            if (messageCode != MessageCode.LBusmonInd)
             {
                 // The L2 busmonitoring messages have an extra octet
                 dataBits += 26;

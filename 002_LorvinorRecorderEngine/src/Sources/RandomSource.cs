@@ -57,7 +57,7 @@ public class RandomSource : Source<RandomSourceConfiguration>
             // Only bytes 4–7 and 11–14 vary between frames; every other byte has the same value in
             // each frame.
             _random.NextBytes(bytes.AsSpan(4, 4));
-            bytes[8] = 4;
+            bytes[8] = 5;
             bytes[10] = 0x80;
             _random.NextBytes(bytes.AsSpan(11, 4));
             OnFrameReceived(bytes);

@@ -87,13 +87,13 @@ public abstract class Source : IObservable<LoggerEvent>
 
     public virtual Task OpenAsync()
     {
-        OnNext(new MetaEvent(PreciseTime.UtcNow, Configuration.Id, MetaEventType.Open));
+        OnNext(new MetaEvent(PreciseTime.UtcNow, Configuration.Id, MetaEventType.RecordingStarted));
         return Task.CompletedTask;
     }
 
     public virtual Task CloseAsync()
     {
-        OnNext(new MetaEvent(PreciseTime.UtcNow, Configuration.Id, MetaEventType.Close));
+        OnNext(new MetaEvent(PreciseTime.UtcNow, Configuration.Id, MetaEventType.RecordingStopped));
         return Task.CompletedTask;
     }
 
@@ -108,6 +108,7 @@ public abstract class Source : IObservable<LoggerEvent>
     /// </summary>
     protected void OnNext(LoggerEvent value)
     {
+        value.ServiceProvider ??= _serviceProvider;
         foreach (var observer in _observers)
         {
             observer.OnNext(value);

@@ -108,36 +108,11 @@ public class FilterExpression
           return func;
         }
 
-        /// <summary>
-        /// A leading '(' starts a group. Any NOT directly after it applies to the whole group, and
-        /// only the parity of the count matters: "(!!x)" is the same as "(x)".
-        /// </summary>
         private static Expression Expr(IEnumerator<Token> tokenize, ParameterExpression parameter)
         {
-          switch (tokenize.Current.Type)
-          {
-            case TokenType.LParen:
-              tokenize.MoveNext();
-              bool flag = false;
-              while (tokenize.Current.Type == TokenType.Not)
-              {
-                tokenize.MoveNext();
-                flag = !flag;
-              }
-              // A group only covers the first OR chain. Operators after ')' are not picked up
-              // here.
-              Expression expression = Expr(tokenize, parameter);
-              if (tokenize.Current.Type != TokenType.RParen)
-                throw new Exception(string.Format("Missing ')' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
-              tokenize.MoveNext();
-              if (flag)
-                return Expression.IsFalse(expression);
-              return expression;
-            case TokenType.End:
-              throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokenize.Current.Type, tokenize.Current.Line, tokenize.Current.Column));
-            default:
-              return OrExpr(tokenize, parameter);
-          }
+          if (tokenize.Current.Type == TokenType.End)
+            throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokenize.Current.Type, tokenize.Current.Line, tokenize.Current.Column));
+          return OrExpr(tokenize, parameter);
         }
 
         private static Expression OrExpr(IEnumerator<Token> tokenize, ParameterExpression parameter)
@@ -163,9 +138,10 @@ public class FilterExpression
         }
 
         /// <summary>
-        /// Handles one operand. It may have NOT prefixes, in which case the symbol is treated as a
-        /// bool. Otherwise it is a symbol with an optional operator and value. A bare symbol is a
-        /// truth test.
+        /// Handles one operand with optional NOT prefixes: a '(' group, or a symbol. With NOT
+        /// prefixes the symbol is a truth test, otherwise it takes an optional operator and value;
+        /// a bare symbol is a truth test. Any NOT directly after '(' applies to the whole group, and
+        /// only the parity of the count matters: "(!!x)" is the same as "(x)".
         /// </summary>
         private static Expression ComparisonExpr(
           IEnumerator<Token> tokenize,
@@ -177,6 +153,20 @@ public class FilterExpression
             tokenize.MoveNext();
             ++num1;
           }
+          if (tokenize.Current.Type == TokenType.LParen)
+          {
+            tokenize.MoveNext();
+            while (tokenize.Current.Type == TokenType.Not)
+            {
+              tokenize.MoveNext();
+              ++num1;
+            }
+            Expression group = Expr(tokenize, parameter);
+            if (tokenize.Current.Type != TokenType.RParen)
+              throw new Exception(string.Format("Missing ')' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
+            tokenize.MoveNext();
+            return num1 % 2 == 1 ? Expression.IsFalse(group) : group;
+          }
           if (tokenize.Current.Type != TokenType.Symbol)
             throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokenize.Current.Type, tokenize.Current.Line, tokenize.Current.Column));
           string symbol = tokenize.Current.Value;
@@ -186,16 +176,8 @@ public class FilterExpression
             throw new Exception(string.Format("Unknown symbol {0} in line {1}, column {2}", symbol, tokenize.Current.Line, tokenize.Current.Column));
           Expression left = tuple.Item1;
           Type type = tuple.Item2;
-          // With NOT prefixes no operator is read. The symbol's value is unboxed as bool, and null
-          // counts as false. An odd count inverts it, so "!!x" means x is true.
-          if (num1 > 0)
-          {
-            Expression expression = Expression.Condition(Expression.ReferenceNotEqual(left, Expression.Constant(null)), Expression.Unbox(left, typeof (bool)), Expression.Constant(false), typeof (bool));
-            if (num1 % 2 == 1)
-              expression = Expression.IsFalse(expression);
-            return expression;
-          }
-          if (tokenize.Current.Type == TokenType.CompareOp)
+          // With NOT prefixes no operator is read.
+          if (num1 == 0 && tokenize.Current.Type == TokenType.CompareOp)
           {
             string value = tokenize.Current.Value;
             tokenize.MoveNext();
@@ -217,6 +199,8 @@ public class FilterExpression
               BitArray bitArray = new BitArray(65536);
               while (tokenize.Current.Type != TokenType.RBracket)
               {
+                if (tokenize.Current.Type == TokenType.End)
+                  throw new Exception(string.Format("Missing ']' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
                 string fromString = tokenize.Current.Value;
                 tokenize.MoveNext();
                 string toString = (string) null;
@@ -313,6 +297,10 @@ public class FilterExpression
               default:
                 throw new ArgumentOutOfRangeException();
             }
+            // A class-typed left side is null on events of another kind (e.g. Frame.* on a meta
+            // event): relational operators and ':' then give false and '!:' true, as '=' and '!=' do.
+            if (type.IsClass && value is ">" or ">=" or "<" or "<=" or ":" or "!:")
+              expression = Expression.Condition(Expression.ReferenceNotEqual(left, Expression.Constant(null)), expression, Expression.Constant(value == "!:"));
             // Relational operators on nullable or class-typed values may not yield a plain bool. A
             // class result counts as false when it is null, and any other result is converted to
             // bool.
@@ -323,11 +311,10 @@ public class FilterExpression
             return Expression.Convert(expression, typeof (bool));
           }
 
-          // With no operator, a value type tests for "not its default", for example non-zero, and
-          // a reference type tests for "not null".
-          if (left.Type.IsValueType)
-            return Expression.NotEqual(left, Expression.Constant(Activator.CreateInstance(left.Type)));
-          return Expression.ReferenceNotEqual(left, Expression.Constant(null));
+          // With no operator, a value type tests for "not its default", for example non-zero or
+          // true, and a reference type tests for "not null". An odd count of NOTs inverts it.
+          Expression test = left.Type.IsValueType ? Expression.NotEqual(left, Expression.Constant(Activator.CreateInstance(left.Type))) : Expression.ReferenceNotEqual(left, Expression.Constant(null));
+          return num1 % 2 == 1 ? Expression.IsFalse(test) : test;
         }
 
         /// <summary>
@@ -659,7 +646,7 @@ public class FilterExpression
                 if (char.IsDigit(c) || c == '*')
                 {
                   int length;
-                  for (length = 1; offset + length < expression.Length && (char.IsDigit(expression[offset + length]) || expression[offset + length] == 'x' || expression[offset + length] == 'X' || expression[offset + length] == '.' || expression[offset + length] == '/' || expression[offset + length] == '*'); ++length) { }
+                  for (length = 1; offset + length < expression.Length && (char.IsAsciiHexDigit(expression[offset + length]) || expression[offset + length] == 'x' || expression[offset + length] == 'X' || expression[offset + length] == '.' || expression[offset + length] == '/' || expression[offset + length] == '*'); ++length) { }
                   yield return new Token(TokenType.Number, expression.Substring(offset, length), line, column);
                   offset += length;
                   column += length;

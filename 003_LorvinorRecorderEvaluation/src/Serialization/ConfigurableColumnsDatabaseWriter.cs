@@ -41,7 +41,7 @@ public class ConfigurableColumnsDatabaseWriter : IDisposable
         _filter = filter;
         _serviceProvider = serviceProvider;
 
-        _licensed = Licensing.IsComponentLicensed("RECORDER");
+        _licensed = Licensing.IsComponentLicenced("RECORDER");
         _formatProvider = _serviceProvider?.GetService<IFormatProvider>() ?? System.Globalization.CultureInfo.CurrentCulture;
         _logger = _serviceProvider?.GetService<ILogger<ConfigurableColumnsDatabaseWriter>>() ?? NullLogger<ConfigurableColumnsDatabaseWriter>.Instance;
     }

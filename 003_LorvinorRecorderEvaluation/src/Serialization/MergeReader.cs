@@ -181,7 +181,7 @@ public sealed class MergeReader : IRecorderReader, IDisposable
                         {
                             // A frame matches only if it came from another interface or is marked
                             // repeated, and all addressing and transport fields agree. Payload
-                            // bytes are compared unless the APCI is Undefined.
+                            // bytes are compared unless the APCI is None.
                             if ((frameReceivedEvent.IsRepeated || c.Interface != frameReceivedEvent.Interface) &&
                                 c.SourceAddress.Equals(frameReceivedEvent.SourceAddress) &&
                                 c.DestinationAddress.Equals(frameReceivedEvent.DestinationAddress) &&
@@ -189,7 +189,7 @@ public sealed class MergeReader : IRecorderReader, IDisposable
                                 c.Tpci == frameReceivedEvent.Tpci &&
                                 c.TlSequenceNumber == frameReceivedEvent.TlSequenceNumber &&
                                 c.Apci == frameReceivedEvent.Apci &&
-                                (c.Apci == ApciType.Undefined || c.RawAsdu != null && frameReceivedEvent.RawAsdu != null && c.RawAsdu.SequenceEqual(frameReceivedEvent.RawAsdu)))
+                                (c.Apci == Core.Dissector.ApplicationLayer.Apci.None || c.RawAsdu != null && frameReceivedEvent.RawAsdu != null && c.RawAsdu.SequenceEqual(frameReceivedEvent.RawAsdu)))
                             {
                                 return true;
                             }
