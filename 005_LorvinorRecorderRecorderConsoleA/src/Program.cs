@@ -1,10 +1,11 @@
-using Autofac;
 using Lorvinor.Recorder.Core.MetaData;
 using Lorvinor.Recorder.Core.Utilities;
 using Lorvinor.Recorder.Engine;
 using Lorvinor.Recorder.Engine.MetaData;
 using log4net;
 using log4net.Config;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,6 +15,7 @@ using System.Reflection;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Lorvinor.Recorder.RecorderConsoleApp
 {
@@ -23,7 +25,6 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
         static string DefaultServiceName = "Recorder";
         static ILog _log;
         static ServiceProviderImpl _serviceProvider;
-        static IContainer _container;
 
         static int Main(string[] args)
         {
@@ -41,7 +42,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
                     // Default to ProgramData for builtin service accounts, otherwise to the local AppData of the user
                     string logBase = Path.Combine(
                         Environment.GetFolderPath(
-                            IsRunningAsBuiltinServiceAccount() ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData),
+                            OperatingSystem.IsWindows() && IsRunningAsBuiltinServiceAccount() ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData),
                         "Example Vendor", "Recorder", "Log");
                     string check = Path.Combine(logBase, Guid.NewGuid().ToString("N"));
                     try
@@ -73,14 +74,14 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
             {
                 ReportError("InitLog", e);
             }
-            _serviceProvider = new ServiceProviderImpl(null);
-            _serviceProvider.RegisterService<ILoggerFactory>(new LoggerFactory(Assembly.GetExecutingAssembly()));
-            _serviceProvider.RegisterService<IGroupValueFormatter>(new GroupValueFormatter());
+            _serviceProvider = new ServiceProviderImpl(new ServiceCollection().AddLogging(b => b.AddLog4Net(new Log4NetProviderOptions { ExternalConfigurationSetup = true })).BuildServiceProvider());
+            _serviceProvider.RegisterService<IGroupValueFormatter>(GroupValueFormatter.GetAsync().GetAwaiter().GetResult());
+            _serviceProvider.RegisterService<IPropertyInformation>(PropertyInformation.GetAsync().GetAwaiter().GetResult());
 
             // Go
             try
             {
-                return Run(args);
+                return Run(args).GetAwaiter().GetResult();
             }
             catch(Exception e)
             {
@@ -110,7 +111,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
             }
         }
 
-        static int Run(string[] args)
+        static async Task<int> Run(string[] args)
         {
             // Parse Arguments
             Boolean install = false;
@@ -216,18 +217,14 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
                     }, null, TimeSpan.FromMinutes(30), Timeout.InfiniteTimeSpan);
                 }
 
-                // Custom Meta Data formatter
-                ContainerBuilder builder = new Autofac.ContainerBuilder();
-                builder.RegisterType<GroupValueFormatter>().As<IGroupValueFormatter>();
-                _container = builder.Build();
-
-                RecorderConfiguration config = RecorderConfiguration.Load(configFile);
+                RecorderConfiguration config = await RecorderConfiguration.LoadAsync(configFile);
+                _serviceProvider.RegisterService<IProjectInformation>(config.GetMetaData(Path.GetDirectoryName(configFile)));
                 if(Environment.UserInteractive)
                 {
                     // Console Application
-                    using(_recorder = new Engine.Recorder(config.Sources, config.Sinks, config.GetMetaData(Path.GetDirectoryName(configFile)), _container))
+                    await using(_recorder = new Engine.Recorder(config.Sources, config.Sinks, _serviceProvider.GetService<IProjectInformation>(), _serviceProvider, _serviceProvider.GetService<ILogger<Engine.Recorder>>()))
                     {
-                        _recorder.Open();
+                        await _recorder.OpenAsync();
                         Console.CancelKeyPress += new ConsoleCancelEventHandler(ConsoleCancelKeyPress);
                         while(Console.ReadKey().KeyChar == 0)
                             continue;
@@ -238,7 +235,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
                     if(Licensing.IsComponentLicenced("RECORDER-RUN"))
                     {
                         // Run as Service
-                        ServiceBase.Run(new RecorderService(config, Path.GetDirectoryName(configFile), DefaultServiceName, _container));
+                        ServiceBase.Run(new RecorderService(config, DefaultServiceName, _serviceProvider));
                     }
                     else
                     {
@@ -257,7 +254,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
             _log.InfoFormat("{0} stopping...", DefaultServiceName);
             try
             {
-                _recorder?.Dispose();
+                _recorder?.DisposeAsync().AsTask().Wait();
             }
             catch(Exception e)
             {

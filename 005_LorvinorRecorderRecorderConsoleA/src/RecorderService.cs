@@ -1,6 +1,8 @@
-using Autofac;
 using Lorvinor.Recorder.Engine;
 using log4net;
+using Lorvinor.Recorder.Core.MetaData;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;
 using System.ServiceProcess;
@@ -12,15 +14,13 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
         private static readonly ILog _log = LogManager.GetLogger(typeof(RecorderService));
 
         private readonly RecorderConfiguration _config;
-        private readonly IContainer _container;
+        private readonly IServiceProvider _container;
         private Engine.Recorder _recorder;
-        private readonly string _defaultDirectory;
 
-        public RecorderService(RecorderConfiguration config, string defaultDirectory, string serviceName, IContainer container)
+        public RecorderService(RecorderConfiguration config, string serviceName, IServiceProvider container)
         {
             ServiceName = serviceName;
             _config = config;
-            _defaultDirectory = defaultDirectory;
             _container = container;
         }
 
@@ -28,8 +28,8 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
         {
             try
             {
-                _recorder = new Engine.Recorder(_config.Sources, _config.Sinks, _config.GetMetaData(_defaultDirectory), _container);
-                _recorder.Open();
+                _recorder = new Engine.Recorder(_config.Sources, _config.Sinks, _container.GetService<IProjectInformation>(), _container, _container.GetService<ILogger<Engine.Recorder>>());
+                _recorder.OpenAsync().GetAwaiter().GetResult();
             }
             catch(Exception e)
             {
@@ -41,7 +41,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
         {
             try
             {
-                _recorder.Dispose();
+                _recorder.DisposeAsync().AsTask().GetAwaiter().GetResult();
             }
             catch(Exception e)
             {

@@ -107,7 +107,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
                     .ToDictionary(e => e.Key, e => e.Value, StringComparer.OrdinalIgnoreCase);
 
                 EnsureDirectorySecurity(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), identity, identityString, FileSystemRights.ReadAndExecute);
-                foreach(RollingFileSink fileSink in RecorderConfiguration.Load(configFile).Sinks.OfType<RollingFileSink>())
+                foreach(RollingFileSinkConfiguration fileSink in RecorderConfiguration.LoadAsync(configFile).GetAwaiter().GetResult().Sinks.OfType<RollingFileSinkConfiguration>())
                 {
                     if(fileSink.BaseDir != null)
                     {
