@@ -50,14 +50,14 @@ namespace Lorvinor.Recorder.Powershell
                 // failure.
                 if (Licensing.InitFromWibuKey() || Licensing.InitFromDirectory(AppContext.BaseDirectory))
                 {
-                    _licensed = Licensing.IsComponentLicensed("RECORDER");
+                    _licensed = Licensing.IsComponentLicenced("RECORDER");
                 }
             }
 
             var services = new ServiceCollection();
             // The async factories are waited on synchronously because BeginProcessing cannot be
             // async.
-            var groupValueFormatter = GroupValueFormatter.GetAsync().GetAwaiter().GetResult();
+            var groupValueFormatter = GroupValueFormatter.GetAsync(Culture ?? CultureInfo.CurrentCulture).GetAwaiter().GetResult();
             _ = services.AddSingleton<IGroupValueFormatter>(groupValueFormatter);
             var propertyInformation = PropertyInformation.GetAsync().GetAwaiter().GetResult();
             _ = services.AddSingleton<IPropertyInformation>(propertyInformation);
@@ -70,7 +70,7 @@ namespace Lorvinor.Recorder.Powershell
 
             _serviceProvider = services.BuildServiceProvider();
             // FileMode.Create replaces any existing file at Path.
-            _writer = RecorderStreamWriter.Create(Path, _serviceProvider, FileFormat, FileMode.Create);
+            _writer = RecorderStreamWriter.Create(SessionState.Path.GetUnresolvedProviderPathFromPSPath(Path), _serviceProvider, FileFormat, FileMode.Create);
             _writer.OnOpen();
         }
 

@@ -16,7 +16,7 @@ namespace Lorvinor.Recorder.Powershell
     /// Reads recorder files and emits their events, merging several files into one stream when
     /// needed.
     /// </summary>
-    [Cmdlet(VerbsCommon.Get, "RecorderFrame")]
+    [Cmdlet(VerbsCommon.Get, "RecorderFrame", DefaultParameterSetName = ParamSetPath)]
     [OutputType(typeof(LoggerEvent))]
     public sealed class GetRecorderFrameCmdlet : PSCmdlet
     {
@@ -65,12 +65,12 @@ namespace Lorvinor.Recorder.Powershell
             {
                 if (Licensing.InitFromWibuKey() || Licensing.InitFromDirectory(AppContext.BaseDirectory))
                 {
-                    _licensed = Licensing.IsComponentLicensed("RECORDER");
+                    _licensed = Licensing.IsComponentLicenced("RECORDER");
                 }
             }
 
             var services = new ServiceCollection();
-            var groupValueFormatter = GroupValueFormatter.GetAsync().GetAwaiter().GetResult();
+            var groupValueFormatter = GroupValueFormatter.GetAsync(Culture ?? CultureInfo.CurrentCulture).GetAwaiter().GetResult();
             _ = services.AddSingleton<IGroupValueFormatter>(groupValueFormatter);
             var propertyInformation = PropertyInformation.GetAsync().GetAwaiter().GetResult();
             _ = services.AddSingleton<IPropertyInformation>(propertyInformation);
@@ -181,7 +181,7 @@ namespace Lorvinor.Recorder.Powershell
                         // Set again because PLINQ may yield events produced from a different
                         // enumeration than the Select above.
                         item.ServiceProvider = _serviceProvider;
-                        if (BusmonFrameFormat != BusmonFrameFormat.None)
+                        if (BusmonFrameFormat != BusmonFrameFormat.Unknown)
                         {
                             if (item is FrameEvent frame)
                             {
@@ -195,7 +195,7 @@ namespace Lorvinor.Recorder.Powershell
                 {
                     // The merge reader now owns the readers; clearing the list stops the finally
                     // block from disposing them twice.
-                    using var reader = new Evaluation.Serialization.MergeReader(readers, removeDuplicates: RemoveDuplicates ? 1000 : 0);
+                    using var reader = new Evaluation.Serialization.MergeReader(readers, maxDuplicateDistance: RemoveDuplicates ? 1000 : 0);
                     readers.Clear();
                     var cnt = 0;
                     foreach (var item in reader.Read())
@@ -211,7 +211,7 @@ namespace Lorvinor.Recorder.Powershell
                             }
                         }
                         item.ServiceProvider = _serviceProvider;
-                        if (BusmonFrameFormat != BusmonFrameFormat.None)
+                        if (BusmonFrameFormat != BusmonFrameFormat.Unknown)
                         {
                             if (item is FrameEvent frame)
                             {

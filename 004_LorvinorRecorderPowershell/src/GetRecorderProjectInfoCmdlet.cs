@@ -13,7 +13,7 @@ namespace Lorvinor.Recorder.Powershell
     /// Builds project metadata from project, keyring, CSV and XML files and emits it as
     /// RecorderProjectInfo.
     /// </summary>
-    [Cmdlet(VerbsCommon.Get, "RecorderProjectInfo")]
+    [Cmdlet(VerbsCommon.Get, "RecorderProjectInfo", DefaultParameterSetName = ParamSetPath)]
     [OutputType(typeof(RecorderProjectInfo))]
     public sealed class GetRecorderProjectInfoCmdlet : PSCmdlet
     {

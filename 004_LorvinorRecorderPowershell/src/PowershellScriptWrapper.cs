@@ -22,6 +22,7 @@ namespace Lorvinor.Recorder.Powershell
             // reuse.
             using var ps = PowerShell.Create();
             ps.Runspace = _runspace;
+            _ = ps.AddCommand(_scriptFile);
             _ = ps.Invoke();
         }
     }

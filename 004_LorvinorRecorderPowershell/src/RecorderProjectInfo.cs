@@ -85,7 +85,7 @@ namespace Lorvinor.Recorder.Powershell
                 var value = entry.Value != null ? Convert.ToString(entry.Value) : null;
                 if (value != null)
                 {
-                    _projectInformation.AddDeviceName(address, value);
+                    _projectInformation.AddGroupName(address, value);
                 }
             }
         }
