@@ -89,7 +89,7 @@ public class DatabaseSink : Sink<DatabaseSinkConfiguration>
         // The timer is disposed before the final flush, so no later timer callback re-arms it.
         if (_timer is not null)
         {
-            _timer.Dispose();
+            _timer.DisposeAsync().AsTask().Wait(); // also waits for a flush already running on the timer
             _timer = null;
         }
         Flush();

@@ -95,6 +95,7 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 	/// </summary>
 	private LoggerEvent? _pendingFromLastFlush;
 	private Timer? _timer;
+	private Task _synchronization = Task.CompletedTask;
 
 	public RollingFileSink(RollingFileSinkConfiguration configuration, IServiceProvider serviceProvider)
 		: base(configuration, serviceProvider)
@@ -270,7 +271,7 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 		// stop timer here first, to avoid race with Flush()
 		if (_timer != null)
 		{
-			_timer.Dispose();
+			_timer.DisposeAsync().AsTask().Wait(); // also waits for a flush already running on the timer
 			_timer = null;
 		}
 		// Writes what is left, then closes the file and starts sync and cleanup.
@@ -348,8 +349,8 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 					synchronizeTo += "/";
 				}
 
-				// fire and forget, don't await
-				Task.Run(() => rollingFileSyncStrategy?.SynchronizeFilesAsync(baseDir, lastFileName, new Uri(synchronizeTo, UriKind.Absolute)));
+				// fire and forget, don't await; each sync starts after the previous one, so an older copy cannot overwrite a newer one
+				_synchronization = _synchronization.ContinueWith(_ => rollingFileSyncStrategy.SynchronizeFilesAsync(baseDir, lastFileName, new Uri(synchronizeTo, UriKind.Absolute))).Unwrap();
 			}
 
 			// if files to delete in background
