@@ -1,0 +1,132 @@
+using System.Net;
+using System.Net.Sockets;
+using Lorvinor.Recorder.Core.Dissector;
+using Lorvinor.Recorder.Core.Events;
+using Lorvinor.Recorder.Engine.Sources;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Lorvinor.Recorder.Tests.Engine;
+
+/// <summary>
+/// KnxSource against the Knx.Falcon stand-in, whose bus receives cEMI frames as UDP datagrams on 127.0.0.1.
+/// The tests start behind the SDK unlock, which only the test assembly can pass.
+/// </summary>
+public class KnxSourceTests : IObserver<LoggerEvent>
+{
+    private readonly List<LoggerEvent> _events = [];
+    private readonly int _port;
+
+    public KnxSourceTests()
+    {
+        Knx.Falcon.ManufacturerSdk.SdkLock.Unlocked = true;
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    public void OnNext(LoggerEvent value) { lock (_events) _events.Add(value); }
+    public void OnError(Exception error) { }
+    public void OnCompleted() { }
+
+    private async Task<KnxSource> Open(string settings = "")
+    {
+        var config = await global::Lorvinor.Recorder.Engine.RecorderConfiguration.LoadAsync(new MemoryStream(System.Text.Encoding.UTF8.GetBytes($$"""
+            { "sources": [ { "$type": "KnxSource", "id": "ip", "connectionString": "Type=KnxIpTunneling;HostAddress=127.0.0.1;IpPort={{_port}}" {{settings}} } ] }
+            """)));
+        var source = (KnxSource)Source.Create(config.Sources[0], new ServiceCollection().BuildServiceProvider());
+        source.Subscribe(this);
+        await source.OpenAsync();
+        return source;
+    }
+
+    private void Send(string hex)
+    {
+        using var client = new UdpClient();
+        var data = Convert.FromHexString(hex);
+        client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, _port));
+    }
+
+    private async Task<T[]> WaitFor<T>(int count) where T : LoggerEvent
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            lock (_events)
+                if (_events.OfType<T>().Count() >= count)
+                    return _events.OfType<T>().ToArray();
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException(typeof(T).Name);
+    }
+
+    private MetaEventType[] MetaTypes() { lock (_events) return _events.OfType<MetaEvent>().Select(e => e.Type).ToArray(); }
+
+    [Fact]
+    public async Task ReceivedFrameBecomesAFrameEvent()
+    {
+        await using var source = await Open();
+        Send("2900BCE011010A03010081");
+
+        var frame = (await WaitFor<FrameEvent>(1))[0];
+        Assert.Equal("ip", frame.Interface);
+        Assert.Equal(0x1101, (ushort)frame.Message!.SourceAddress);
+        Assert.Equal(new GroupAddress(0x0A03), frame.Message.DestinationAddress);
+        Assert.Equal(Convert.FromHexString("2900BCE011010A03010081"), frame.RawData);
+        Assert.Equal([MetaEventType.RecordingStarted, MetaEventType.ConnectionEstablished], MetaTypes());
+    }
+
+    [Fact]
+    public async Task BusmonitorModeRecordsBusmonitorFramesAndFrameLoss()
+    {
+        await using var source = await Open(""", "interfaceMode": "Busmon" """);
+        Send("2B03030108BC11020A04E1008100");
+
+        var frame = (await WaitFor<FrameEvent>(1))[0];
+        var message = Assert.IsType<KnxMessageBusmonTp>(frame.Message);
+        Assert.Equal(0x1102, (ushort)message.SourceAddress);
+        Assert.Equal(new GroupAddress(0x0A04), message.DestinationAddress);
+        Assert.Contains(MetaEventType.InterfaceFrameLoss, MetaTypes());
+    }
+
+    [Fact]
+    public async Task ConnectionStateChangesBecomeMetaEvents()
+    {
+        await using (var source = await Open())
+        {
+            Send(""); // the stand-in's link goes down
+            await Task.Delay(300);
+            Send(""); // and comes back
+            await WaitFor<MetaEvent>(4);
+        }
+
+        Assert.Equal(
+            [MetaEventType.RecordingStarted, MetaEventType.ConnectionEstablished, MetaEventType.ConnectionLost, MetaEventType.ConnectionEstablished, MetaEventType.RecordingStopped],
+            MetaTypes());
+    }
+
+    [Fact]
+    public async Task ReportsBusloadWhenSet()
+    {
+        await using var source = await Open(""", "reportBusload": "00:00:01" """);
+        for (var i = 0; i < 20; i++)
+            Send("2900BCE011010A03010081");
+
+        var load = (await WaitFor<BusloadEvent>(1))[0];
+        Assert.Equal("ip", load.Interface);
+        Assert.True(load.Maximum > 0);
+    }
+
+    [Fact]
+    public async Task FailedConnectWithTransientCauseIsRetried()
+    {
+        var blocker = new UdpClient(new IPEndPoint(IPAddress.Loopback, _port)); // the port is taken: the connect fails
+        await using var source = await Open(""", "retryOpen": "00:00:00.2" """);
+        Assert.Equal([MetaEventType.RecordingStarted, MetaEventType.ConnectionLost], MetaTypes());
+
+        blocker.Dispose();
+        await Task.Delay(600);
+        Send("2900BCE011010A03010081");
+
+        await WaitFor<FrameEvent>(1);
+        Assert.Equal(MetaEventType.ConnectionEstablished, MetaTypes()[^1]);
+    }
+}
