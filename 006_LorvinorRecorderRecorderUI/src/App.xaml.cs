@@ -29,6 +29,8 @@ using Lorvinor.Recorder.RecorderUI.Model;
 using Lorvinor.Recorder.RecorderUI.Properties;
 using log4net;
 using log4net.Config;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Lorvinor.Recorder.RecorderUI
 {
@@ -54,9 +56,9 @@ namespace Lorvinor.Recorder.RecorderUI
         {
             // Services registered here exist before OnStartup runs; the parsed options are added
             // later.
-            _serviceProvider = new ServiceProviderImpl(null);
-            _serviceProvider.RegisterService<ILoggerFactory>(new LoggerFactory(Assembly.GetExecutingAssembly()));
-            _serviceProvider.RegisterService<IGroupValueFormatter>(new GroupValueFormatter());
+            _serviceProvider = new ServiceProviderImpl(new ServiceCollection().AddLogging(b => b.AddLog4Net(new Log4NetProviderOptions { ExternalConfigurationSetup = true })).BuildServiceProvider());
+            _serviceProvider.RegisterService<IGroupValueFormatter>(Task.Run(() => GroupValueFormatter.GetAsync()).GetAwaiter().GetResult());
+            _serviceProvider.RegisterService<IPropertyInformation>(Task.Run(() => PropertyInformation.GetAsync()).GetAwaiter().GetResult());
         }
 
         public PluginManager PluginManager

@@ -185,6 +185,7 @@ namespace Lorvinor.Recorder.RecorderUI.Model
                     // The script path is taken relative to the manifest's folder.
                     string filename = Path.Combine(Path.GetDirectoryName(manifestPath), script);
                     powershellImplementation = new PowershellScriptWrapper(_powershellRunSpace, filename);
+                    powershellImplementation.Run();
                 }
                 foreach (XElement pluginElement in root.Elements(defaultNamespace + "Plugin"))
                 {

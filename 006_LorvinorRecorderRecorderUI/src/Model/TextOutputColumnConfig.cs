@@ -1,7 +1,5 @@
 using System;
-using Lorvinor.Recorder.Engine.Binary.FileFormat;
 using Lorvinor.Recorder.Core.MetaData;
-using Lorvinor.Recorder.Evaluation.Column;
 
 namespace Lorvinor.Recorder.RecorderUI.Model
 {

@@ -10,8 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Lorvinor.Recorder.Core;
-using Lorvinor.Recorder.Core.Export;
-using Lorvinor.Recorder.Core.Messages;
 using Lorvinor.Recorder.RecorderUI.Properties;
 using Lorvinor.Recorder.RecorderUI.ViewModel;
 using Microsoft.Win32;

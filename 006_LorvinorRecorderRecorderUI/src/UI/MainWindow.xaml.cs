@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Utilities;
 using Lorvinor.Recorder.RecorderUI.Service;
 using Lorvinor.Recorder.RecorderUI.ViewModel;

@@ -5,9 +5,7 @@
 using System;
 using System.Data;
 using GalaSoft.MvvmLight;
-using Lorvinor.Recorder.Core.Dataflow;
 using Lorvinor.Recorder.Evaluation.Serialization;
-using Lorvinor.Recorder.RecorderUI.Runtime;
 using Lorvinor.Recorder.RecorderUI.Service;
 
 namespace Lorvinor.Recorder.RecorderUI.ViewModel

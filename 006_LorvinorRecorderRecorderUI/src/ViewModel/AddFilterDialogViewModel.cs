@@ -14,11 +14,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Data;
 using GalaSoft.MvvmLight;
-using Lorvinor.Recorder.Core.Dataflow;
 using Lorvinor.Recorder.Core.Dissector;
 using Lorvinor.Recorder.RecorderUI.Properties;
-using Lorvinor.Recorder.RecorderUI.Utilities;
-using Lorvinor.Recorder.Evaluation.Filter;
 using Lorvinor.Recorder.Evaluation.Serialization;
 
 namespace Lorvinor.Recorder.RecorderUI.ViewModel

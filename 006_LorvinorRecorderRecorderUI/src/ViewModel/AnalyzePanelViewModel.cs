@@ -14,6 +14,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.MetaData;
 using Lorvinor.Recorder.Core.Serialization;
@@ -70,9 +71,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         private string _filterError;
 
-        private readonly Lorvinor.Recorder.RecorderUI.Model.MruList _mruFilterList = new Lorvinor.Recorder.RecorderUI.Model.MruList(s => s.MruFilters, (s, v) => s.MruFilters = v);
+        private readonly MruList _mruFilterList = new MruList(s => s.MruFilters, (s, v) => s.MruFilters = v);
 
-        private readonly Lorvinor.Recorder.RecorderUI.Model.MruList _mruSearchList = new Lorvinor.Recorder.RecorderUI.Model.MruList(s => s.MruSearches, (s, v) => s.MruSearches = v);
+        private readonly MruList _mruSearchList = new MruList(s => s.MruSearches, (s, v) => s.MruSearches = v);
 
         private Func<LoggerEvent, bool> _filter;
 
@@ -555,7 +556,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         private static IEnumerable<LoggerEvent[]> Load(string fileName, int firstBunchSize, int nextBunchSize, IServiceProvider serviceProvider, IProgress<AsyncProgressInfo> progress, CancellationToken cancel)
         {
             var data = new List<LoggerEvent>();
-            using (var reader = RecorderStreamReader.Create(fileName))
+            using (var reader = RecorderStreamReader.Create(fileName, serviceProvider))
             {
                 var totalFileSize = new FileInfo(fileName).Length;
                 long records = 0;

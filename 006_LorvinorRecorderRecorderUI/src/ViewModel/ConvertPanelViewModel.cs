@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.MetaData;
 using Lorvinor.Recorder.Core.Serialization;
@@ -134,7 +135,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 		public KeyValuePair<FileFormat, string>[] Formats => Enum.GetValues(typeof(FileFormat))
 			.Cast<FileFormat>()
-			.Where(v => v != FileFormat.Unknown)
+			.Where(v => v != FileFormat.Auto)
 			.Select(v => new KeyValuePair<FileFormat, string>(v, Resources.ResourceManager.GetString("EnumName_FileFormat_" + v) ?? v.ToString()))
 			.ToArray();
 
@@ -496,7 +497,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		{
 			try
 			{
-				return RecorderStreamReader.GetFileFormat(path) != FileFormat.Unknown;
+				return RecorderStreamReader.GetFileFormat(path) != FileFormat.Auto;
 			}
 			catch (Exception)
 			{
@@ -705,7 +706,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 					{
 						foreach (string f in inputFiles)
 						{
-							readers.Add(RecorderStreamReader.Create(f));
+							readers.Add(RecorderStreamReader.Create(f, serviceProvider));
 						}
 					}
 					catch
@@ -843,13 +844,13 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 			InputDataFromAnalysisPanel = false;
 		}
 
-		private static RecorderStreamWriter CreateWriter(string path, FileFormat fileFormat)
+		private static RecorderStreamWriter CreateWriter(string path, FileFormat fileFormat, IServiceProvider serviceProvider)
 		{
 			if (fileFormat == FileFormat.Text)
 			{
-				return new ConfigurableColumnsTextWriter(path, FileMode.CreateNew);
+				return new ConfigurableColumnsTextWriter(path, serviceProvider, FileMode.CreateNew);
 			}
-			return RecorderStreamWriter.Create(path, fileFormat, FileMode.CreateNew);
+			return RecorderStreamWriter.Create(path, serviceProvider, fileFormat, FileMode.CreateNew);
 		}
 
 		private static Task<bool> MergeToFile(string[] inputFiles, List<LoggerEvent> additionalData, string outputFile, IServiceProvider serviceProvider, Func<LoggerEvent, bool> filter, bool removeDuplicates, ColumnSpecification[] columns, char separator, IProgress<AsyncProgressInfo> progress, CancellationToken cancel)
@@ -868,7 +869,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 				                try
 				                {
-					                using (RecorderStreamWriter outputWriter = CreateWriter(tempFile ?? outputFile, RecorderStreamWriter.FileFormatFromFileName(outputFile)))
+					                using (RecorderStreamWriter outputWriter = CreateWriter(tempFile ?? outputFile, RecorderStreamWriter.FileFormatFromFileName(outputFile), serviceProvider))
 					                {
 						                hasWritten = true;
 
@@ -877,7 +878,6 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 						                {
 							                rec.Columns = columns;
 							                rec.Separator = separator;
-							                rec.ServiceProvider = serviceProvider;
 						                }
 
 						                outputWriter.OnOpen();
@@ -893,7 +893,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 						                {
 							                foreach (string f in inputFiles)
 							                {
-								                readers.Add(RecorderStreamReader.Create(f));
+								                readers.Add(RecorderStreamReader.Create(f, serviceProvider));
 							                }
 						                }
 						                catch (Exception)

@@ -13,7 +13,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         private DatabaseProvider _provider;
         private DbConnectionStringBuilder _connectionStringBuilder;
 
-        public DatabaseSinkViewModel(DatabaseSink sink)
+        public DatabaseSinkViewModel(DatabaseSinkConfiguration sink)
             : base(sink)
         {
             if (sink.ProviderTypeName == "System.Data.SqlServerCe.4.0")
@@ -24,9 +24,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                 Provider = DatabaseProvider.SqlServer;
         }
 
-        protected DatabaseSink Sink
+        protected DatabaseSinkConfiguration Sink
         {
-            get { return (DatabaseSink)base.Sink; }
+            get { return (DatabaseSinkConfiguration)base.Sink; }
         }
 
         public override string Type

@@ -1,5 +1,4 @@
 using Lorvinor.Recorder.Core.MetaData;
-using static Lorvinor.Recorder.Core.MetaData.ProjectInformation;
 
 namespace Lorvinor.Recorder.RecorderUI.ViewModel
 {

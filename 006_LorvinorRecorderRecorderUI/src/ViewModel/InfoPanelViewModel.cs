@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Utilities;
 using Lorvinor.Recorder.RecorderUI.Properties;
 using Lorvinor.Recorder.RecorderUI.Service;

@@ -12,7 +12,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 	{
 		private readonly KnxConnectionViewModel _connection;
 
-		internal KnxSourceViewModel(KnxSource source)
+		internal KnxSourceViewModel(KnxSourceConfiguration source)
 		: base(source)
 		{
 			var connectionStringBuilder = new DbConnectionStringBuilder { ConnectionString = source.ConnectionString };
@@ -56,7 +56,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		}
 
 		[System.ComponentModel.Browsable(false)]
-		protected KnxSource Source => (KnxSource)base.Source;
+		protected KnxSourceConfiguration Source => (KnxSourceConfiguration)base.Source;
 
 		[LocalizedDisplayName("PropName_Source_InterfaceMode")]
 		[LocalizedDescription("PropDesc_Source_InterfaceMode")]

@@ -8,6 +8,7 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Lorvinor.Recorder.Core;
 using Lorvinor.Recorder.Core.Dissector;
+using Lorvinor.Recorder.Core.Dissector.ApplicationLayer;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.MetaData;
 using Lorvinor.Recorder.Core.Utilities;
@@ -150,10 +151,10 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                         if (knxTp?.IsAck ?? false)
                             return knxTp.Ack.ToString();
 
-                        if (frame.Apci == Apci.Unknown)
+                        if (frame.Apci == Apci.None)
                         {
                             var tpci = frame.Tpci;
-                            if (tpci == Tpci.UnnumberedPacket2 || tpci == Tpci.NumberedData || tpci == Tpci.NumberedAck)
+                            if (tpci == Tpci.TNak || tpci == Tpci.TDataConnected || tpci == Tpci.TAck)
                                 return $"{tpci}#{frame.TlSequenceNumber}";
                             return frame.Tpci.ToString();
                         }
@@ -206,6 +207,10 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                 return null;
             }
         }
+
+        public Apci Apci => (_loggerEvent as FrameEvent)?.Apci ?? Apci.None;
+
+        public string FormattedData => _loggerEvent.FormattedData;
 
         public string FormattedValue
         {
@@ -261,7 +266,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         public string this[string format]
         {
-            get { return _loggerEvent.Format(format); }
+            get { return _loggerEvent.Format(format, null, null); }
         }
     }
 }

@@ -1,5 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Utilities;
 using Lorvinor.Recorder.RecorderUI.Properties;
 using Lorvinor.Recorder.RecorderUI.Service;

@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using Microsoft.Extensions.DependencyInjection;
 using Lorvinor.Recorder.Core.Utilities;
 using Lorvinor.Recorder.Engine;
 using Lorvinor.Recorder.Engine.Sinks;
@@ -150,7 +151,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             }
         }
 
-        private SourceViewModel CreateSourceViewModel(Source source)
+        private SourceViewModel CreateSourceViewModel(SourceConfiguration source)
         {
             var model = SourceViewModel.Create(source);
             model.PropertyChanged += (sender, args) =>
@@ -191,7 +192,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             }
         }
 
-        private SinkViewModel CreateSinkViewModel(Sink sink)
+        private SinkViewModel CreateSinkViewModel(SinkConfiguration sink)
         {
             SinkViewModel model = SinkViewModel.Create(sink);
             model.PropertyChanged += (sender, args) =>
@@ -302,8 +303,8 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         {
             _configuration = new RecorderConfiguration()
             {
-                Sources = new List<Source>(),
-                Sinks = new List<Sink>(),
+                Sources = new List<SourceConfiguration>(),
+                Sinks = new List<SinkConfiguration>(),
             };
             _sources = null;
             _sinks = null;
@@ -333,11 +334,11 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             if (fileName == null)
                 return;
 
-            _configuration = RecorderConfiguration.Load(fileName);
+            _configuration = Task.Run(() => RecorderConfiguration.LoadAsync(fileName)).GetAwaiter().GetResult();
             if (_configuration.Sources == null)
-                _configuration.Sources = new List<Source>();
+                _configuration.Sources = new List<SourceConfiguration>();
             if (_configuration.Sinks == null)
-                _configuration.Sinks = new List<Sink>();
+                _configuration.Sinks = new List<SinkConfiguration>();
 
             _sources = null;
             _sinks = null;
@@ -368,18 +369,18 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             if (fileName == null)
                 return;
 
-            _configuration.Save(fileName);
+            Task.Run(() => _configuration.SaveAsync(fileName)).GetAwaiter().GetResult();
             _configFileName = fileName;
             IsDirty = false;
         }
 
         private void AddSource(Type type)
         {
-            if (!typeof(Source).IsAssignableFrom(type))
+            if (!typeof(SourceConfiguration).IsAssignableFrom(type))
                 throw new ArgumentException();
 
-            Source source = (Source)Activator.CreateInstance(type);
-            source.Id = ConstructUniqueInterfaceId(type.Name.Replace("Source", ""));
+            SourceConfiguration source = (SourceConfiguration)Activator.CreateInstance(type);
+            source.Id = ConstructUniqueInterfaceId(type.Name.Replace("SourceConfiguration", ""));
             _configuration.Sources.Add(source);
             if (_sources != null)
                 _sources.Add(CreateSourceViewModel(source));
@@ -388,7 +389,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         private void AddKnxSource(string connectionString)
         {
-            KnxSource source = new KnxSource();
+            KnxSourceConfiguration source = new KnxSourceConfiguration();
             source.Id = ConstructUniqueInterfaceId("KNX");
             source.ConnectionString = connectionString;
             _configuration.Sources.Add(source);
@@ -429,10 +430,10 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         private void AddSink(Type type)
         {
-            if (!typeof(Sink).IsAssignableFrom(type))
+            if (!typeof(SinkConfiguration).IsAssignableFrom(type))
                 throw new ArgumentException();
 
-            Sink sink = (Sink)Activator.CreateInstance(type);
+            SinkConfiguration sink = (SinkConfiguration)Activator.CreateInstance(type);
             _configuration.Sinks.Add(sink);
             if (_sinks != null)
                 _sinks.Add(CreateSinkViewModel(sink));
@@ -441,14 +442,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         private void ScanSources()
         {
-            KnxSource.ScanInterfaces()
+            KnxSource.ScanInterfacesAsync()
                 .ContinueWith(t =>
                 {
-                    foreach (KnxSource foundInterface in t.Result)
+                    foreach (KnxSourceConfiguration foundInterface in t.Result)
                     {
-                        if (!_configuration.Sources.OfType<KnxSource>().Any(b => b.ConnectionString == foundInterface.ConnectionString))
+                        if (!_configuration.Sources.OfType<KnxSourceConfiguration>().Any(b => b.ConnectionString == foundInterface.ConnectionString))
                         {
-                            KnxSource source = new KnxSource();
+                            KnxSourceConfiguration source = new KnxSourceConfiguration();
                             source.Id = ConstructUniqueInterfaceId("Knx", foundInterface.Id);
                             source.ConnectionString = foundInterface.ConnectionString;
                             _configuration.Sources.Add(source);
@@ -520,7 +521,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         {
             if (!Licensing.IsComponentLicenced("RECORDER-RUN"))
             {
-                _serviceProvider.GetService<IDialogService>().ShowMessageBox(Resources.Demo_NoService, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                _serviceProvider.GetService<IDialogService>().ShowMessageBox(Resources.Demo_NoService, MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK);
                 return;
             }
 

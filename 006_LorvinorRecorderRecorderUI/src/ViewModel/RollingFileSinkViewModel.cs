@@ -12,14 +12,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 {
 	public class RollingFileSinkViewModel : SinkViewModel
 	{
-		public RollingFileSinkViewModel(RollingFileSink sink)
+		public RollingFileSinkViewModel(RollingFileSinkConfiguration sink)
 		: base(sink)
 		{
 		}
 
-		protected RollingFileSink Sink
+		protected RollingFileSinkConfiguration Sink
 		{
-			get { return (RollingFileSink)base.Sink; }
+			get { return (RollingFileSinkConfiguration)base.Sink; }
 		}
 
 		public override string Type
@@ -64,16 +64,16 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 					RaisePropertyChanged(() => FileFormat);
 					if (!string.IsNullOrEmpty(FilePattern))
 					{
-						if (FileFormat != FileFormat.None)
+						if (FileFormat != FileFormat.Auto)
 						{
 							// Update file pattern (file extension may need adjustment).
 							string extension = null;
 							switch (FileFormat)
 							{
-							case FileFormat.Bin:
+							case FileFormat.Binary:
 								extension = ".bin";
 								break;
-							case FileFormat.Txt:
+							case FileFormat.Text:
 								extension = ".txt";
 								break;
 							case FileFormat.Xml:
@@ -97,7 +97,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		{
 			get
 			{
-				var strategy = Sink.RollingStrategy as RollByEventData;
+				var strategy = Sink.RollingStrategy as RollByEventDataConfiguration;
 				return strategy?.FilePattern;
 			}
 			set
@@ -110,7 +110,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 					}
 					else
 					{
-						Sink.RollingStrategy = new RollByEventData
+						Sink.RollingStrategy = new RollByEventDataConfiguration
 						{
 							FilePattern = value
 						};
@@ -202,14 +202,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue("")]
 		public string Prolog
 		{
-			get { return Escape((Sink.Config ?? RollingFileSink.DefaultConfig).Prolog); }
+			get { return Escape((Sink.Config ?? RollingFileSinkConfiguration.DefaultConfig).Prolog); }
 			set
 			{
 				if (value != Prolog)
 				{
-					if (Sink.Config == null || Sink.Config == RollingFileSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == RollingFileSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = RollingFileSink.DefaultConfig.Clone();
+						Sink.Config = RollingFileSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.Prolog = Unescape(value);
 					RaisePropertyChanged(() => Prolog);
@@ -223,14 +223,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue("T$t{L:yyyy\\-MM\\-dd\\THH\\:mm\\:ss\\.fffK}$t{D}$t{I}")]
 		public string FrameEventFormat
 		{
-			get { return Escape((Sink.Config ?? RollingFileSink.DefaultConfig).FrameEventFormat); }
+			get { return Escape((Sink.Config ?? RollingFileSinkConfiguration.DefaultConfig).FrameEventFormat); }
 			set
 			{
 				if (value != FrameEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == RollingFileSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == RollingFileSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = RollingFileSink.DefaultConfig.Clone();
+						Sink.Config = RollingFileSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.FrameEventFormat = Unescape(value);
 					RaisePropertyChanged(() => FrameEventFormat);
@@ -244,14 +244,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue("M$t{L:yyyy\\-MM\\-dd\\THH\\:mm\\:ss\\.fffK}$t{D}$t{I}")]
 		public string MetaEventFormat
 		{
-			get { return Escape((Sink.Config ?? RollingFileSink.DefaultConfig).MetaEventFormat); }
+			get { return Escape((Sink.Config ?? RollingFileSinkConfiguration.DefaultConfig).MetaEventFormat); }
 			set
 			{
 				if (value != MetaEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == RollingFileSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == RollingFileSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = RollingFileSink.DefaultConfig.Clone();
+						Sink.Config = RollingFileSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.MetaEventFormat = Unescape(value);
 					RaisePropertyChanged(() => MetaEventFormat);
@@ -265,14 +265,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue("L$t{L:yyyy\\-MM\\-dd\\THH\\:mm\\:ss\\.fffK}$t{D}$t{I}")]
 		public string BusloadEventFormat
 		{
-			get { return Escape((Sink.Config ?? RollingFileSink.DefaultConfig).BusloadEventFormat); }
+			get { return Escape((Sink.Config ?? RollingFileSinkConfiguration.DefaultConfig).BusloadEventFormat); }
 			set
 			{
 				if (value != BusloadEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == RollingFileSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == RollingFileSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = RollingFileSink.DefaultConfig.Clone();
+						Sink.Config = RollingFileSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.BusloadEventFormat = Unescape(value);
 					RaisePropertyChanged(() => BusloadEventFormat);

@@ -10,30 +10,30 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		private bool _isSelected;
 
 		[Browsable(false)]
-		internal Sink Sink { get; }
+		internal SinkConfiguration Sink { get; }
 
-		protected SinkViewModel(Sink sink)
+		protected SinkViewModel(SinkConfiguration sink)
 		{
 			Sink = sink;
 		}
 
-		public static SinkViewModel Create(Sink sink)
+		public static SinkViewModel Create(SinkConfiguration sink)
 		{
-			if (sink is RollingFileSink)
+			if (sink is RollingFileSinkConfiguration)
 			{
-				return new RollingFileSinkViewModel((RollingFileSink)sink);
+				return new RollingFileSinkViewModel((RollingFileSinkConfiguration)sink);
 			}
-			if (sink is ConsoleSink)
+			if (sink is ConsoleSinkConfiguration)
 			{
-				return new ConsoleSinkViewModel((ConsoleSink)sink);
+				return new ConsoleSinkViewModel((ConsoleSinkConfiguration)sink);
 			}
-			if (sink is SyslogSink)
+			if (sink is SyslogSinkConfiguration)
 			{
-				return new SyslogSinkViewModel((SyslogSink)sink);
+				return new SyslogSinkViewModel((SyslogSinkConfiguration)sink);
 			}
-			if (sink is DatabaseSink)
+			if (sink is DatabaseSinkConfiguration)
 			{
-				return new DatabaseSinkViewModel((DatabaseSink)sink);
+				return new DatabaseSinkViewModel((DatabaseSinkConfiguration)sink);
 			}
 			return new SinkViewModel(sink);
 		}

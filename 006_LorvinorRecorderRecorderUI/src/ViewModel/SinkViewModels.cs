@@ -7,14 +7,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 	public class ConsoleSinkViewModel : SinkViewModel
 	{
-		public ConsoleSinkViewModel(ConsoleSink sink)
+		public ConsoleSinkViewModel(ConsoleSinkConfiguration sink)
 			: base(sink)
 		{
 		}
 
-		protected new ConsoleSink Sink
+		protected new ConsoleSinkConfiguration Sink
 		{
-			get { return (ConsoleSink) base.Sink; }
+			get { return (ConsoleSinkConfiguration) base.Sink; }
 		}
 
 		public override string Type
@@ -28,14 +28,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"T {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string FrameEventFormat
 		{
-			get { return Escape((Sink.Config ?? ConsoleSink.DefaultConfig).FrameEventFormat); }
+			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).FrameEventFormat); }
 			set
 			{
 				if (value != FrameEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == ConsoleSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == ConsoleSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = ConsoleSink.DefaultConfig.Clone();
+						Sink.Config = ConsoleSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.FrameEventFormat = Unescape(value);
 					RaisePropertyChanged(() => FrameEventFormat);
@@ -49,14 +49,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"M {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string MetaEventFormat
 		{
-			get { return Escape((Sink.Config ?? ConsoleSink.DefaultConfig).MetaEventFormat); }
+			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).MetaEventFormat); }
 			set
 			{
 				if (value != MetaEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == ConsoleSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == ConsoleSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = ConsoleSink.DefaultConfig.Clone();
+						Sink.Config = ConsoleSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.MetaEventFormat = Unescape(value);
 					RaisePropertyChanged(() => MetaEventFormat);
@@ -70,14 +70,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"L {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string BusloadEventFormat
 		{
-			get { return Escape((Sink.Config ?? ConsoleSink.DefaultConfig).BusloadEventFormat); }
+			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).BusloadEventFormat); }
 			set
 			{
 				if (value != BusloadEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == ConsoleSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == ConsoleSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = ConsoleSink.DefaultConfig.Clone();
+						Sink.Config = ConsoleSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.BusloadEventFormat = Unescape(value);
 					RaisePropertyChanged(() => BusloadEventFormat);
@@ -88,14 +88,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 	public class SyslogSinkViewModel : SinkViewModel
 	{
-		public SyslogSinkViewModel(SyslogSink sink)
+		public SyslogSinkViewModel(SyslogSinkConfiguration sink)
 			: base(sink)
 		{
 		}
 
-		protected new SyslogSink Sink
+		protected new SyslogSinkConfiguration Sink
 		{
-			get { return (SyslogSink) base.Sink; }
+			get { return (SyslogSinkConfiguration) base.Sink; }
 		}
 
 		public override string Type
@@ -190,14 +190,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"{D}")]
 		public string FrameEventFormat
 		{
-			get { return (Sink.Config ?? SyslogSink.DefaultConfig).FrameEventFormat; }
+			get { return (Sink.Config ?? SyslogSinkConfiguration.DefaultConfig).FrameEventFormat; }
 			set
 			{
 				if (value != FrameEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == SyslogSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == SyslogSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = SyslogSink.DefaultConfig.Clone();
+						Sink.Config = SyslogSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.FrameEventFormat = value;
 					RaisePropertyChanged(() => FrameEventFormat);
@@ -211,14 +211,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"{D}")]
 		public string MetaEventFormat
 		{
-			get { return (Sink.Config ?? SyslogSink.DefaultConfig).MetaEventFormat; }
+			get { return (Sink.Config ?? SyslogSinkConfiguration.DefaultConfig).MetaEventFormat; }
 			set
 			{
 				if (value != MetaEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == SyslogSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == SyslogSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = SyslogSink.DefaultConfig.Clone();
+						Sink.Config = SyslogSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.MetaEventFormat = value;
 					RaisePropertyChanged(() => MetaEventFormat);
@@ -232,14 +232,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[DefaultValue(@"{D}")]
 		public string BusloadEventFormat
 		{
-			get { return (Sink.Config ?? SyslogSink.DefaultConfig).BusloadEventFormat; }
+			get { return (Sink.Config ?? SyslogSinkConfiguration.DefaultConfig).BusloadEventFormat; }
 			set
 			{
 				if (value != BusloadEventFormat)
 				{
-					if (Sink.Config == null || Sink.Config == SyslogSink.DefaultConfig)
+					if (Sink.Config == null || Sink.Config == SyslogSinkConfiguration.DefaultConfig)
 					{
-						Sink.Config = SyslogSink.DefaultConfig.Clone();
+						Sink.Config = SyslogSinkConfiguration.DefaultConfig.Clone();
 					}
 					Sink.Config.BusloadEventFormat = value;
 					RaisePropertyChanged(() => BusloadEventFormat);

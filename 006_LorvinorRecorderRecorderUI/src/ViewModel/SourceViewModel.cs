@@ -10,24 +10,24 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 	public class SourceViewModel : GalaSoft.MvvmLight.ViewModelBase
 	{
 		private bool _isSelected;
-		private readonly Source _source;
+		private readonly SourceConfiguration _source;
 
-		protected SourceViewModel(Source source)
+		protected SourceViewModel(SourceConfiguration source)
 		{
 			_source = source;
 		}
 
-		public static SourceViewModel Create(Source source)
+		public static SourceViewModel Create(SourceConfiguration source)
 		{
-			if (source is KnxSource)
+			if (source is KnxSourceConfiguration)
 			{
-				return new KnxSourceViewModel((KnxSource)source);
+				return new KnxSourceViewModel((KnxSourceConfiguration)source);
 			}
 			return new SourceViewModel(source);
 		}
 
 		[Browsable(false)]
-		internal Source Source => _source;
+		internal SourceConfiguration Source => _source;
 
 		[Browsable(false)]
 		public bool IsSelected
