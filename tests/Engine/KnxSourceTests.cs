@@ -23,9 +23,9 @@ public class KnxSourceTests : IObserver<LoggerEvent>
         _port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 
-    public void OnNext(LoggerEvent value) { lock (_events) _events.Add(value); }
-    public void OnError(Exception error) { }
-    public void OnCompleted() { }
+    void IObserver<LoggerEvent>.OnNext(LoggerEvent value) { lock (_events) _events.Add(value); }
+    void IObserver<LoggerEvent>.OnError(Exception error) { }
+    void IObserver<LoggerEvent>.OnCompleted() { }
 
     private async Task<KnxSource> Open(string settings = "")
     {

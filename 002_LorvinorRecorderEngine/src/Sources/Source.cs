@@ -109,7 +109,7 @@ public abstract class Source : IObservable<LoggerEvent>
     protected void OnNext(LoggerEvent value)
     {
         value.ServiceProvider ??= _serviceProvider;
-        foreach (var observer in _observers)
+        foreach (var observer in _observers.ToArray()) // a copy: observers may unsubscribe while a timer or bus thread delivers
         {
             observer.OnNext(value);
         }
