@@ -83,4 +83,11 @@ public class SerializationTests
         AssertSame(events, reader.Read().ToList());
         File.Delete(file);
     }
+
+    [Fact]
+    public void UnknownDatabaseProviderIsReportedByName()
+    {
+        var e = Assert.Throws<InvalidOperationException>(() => RecorderDatabaseWriter.GetDbProviderFactory("No.Such.Factory", ""));
+        Assert.Equal("Unable to retrieve the 'No.Such.Factory' from ''.", e.Message);
+    }
 }
