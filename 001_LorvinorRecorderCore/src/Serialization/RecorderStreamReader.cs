@@ -32,7 +32,7 @@ public abstract class RecorderStreamReader : IRecorderReader
 
     public static FileFormat GetFileFormat(string path)
     {
-        var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         try
         {
             return GetFileFormat(fileStream);

@@ -44,6 +44,17 @@ namespace Lorvinor.Recorder.RecorderUI.Properties {
                 this["MruConnectionStrings_SqlCe"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public global::System.Collections.Specialized.StringCollection MruConnectionStrings_SQLite {
+            get {
+                return ((global::System.Collections.Specialized.StringCollection)(this["MruConnectionStrings_SQLite"]));
+            }
+            set {
+                this["MruConnectionStrings_SQLite"] = value;
+            }
+        }
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]

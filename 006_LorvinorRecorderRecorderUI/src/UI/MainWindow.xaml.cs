@@ -72,7 +72,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI
         {
             MainWindowViewModel vm = DataContext as MainWindowViewModel;
             if (vm?.UpdateInfo != null && !String.IsNullOrEmpty(vm.UpdateInfo.ReleaseNotesUrl)) {
-                Process.Start(vm.UpdateInfo.ReleaseNotesUrl);
+                Process.Start(new ProcessStartInfo(vm.UpdateInfo.ReleaseNotesUrl) { UseShellExecute = true });
             }
         }
 
@@ -80,7 +80,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI
         {
             MainWindowViewModel vm = DataContext as MainWindowViewModel;
             if (vm?.UpdateInfo != null && !String.IsNullOrEmpty(vm.UpdateInfo.Url)) {
-                Process.Start(vm.UpdateInfo.Url);
+                Process.Start(new ProcessStartInfo(vm.UpdateInfo.Url) { UseShellExecute = true });
             }
         }
 

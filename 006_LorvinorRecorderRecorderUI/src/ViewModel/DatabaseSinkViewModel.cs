@@ -16,12 +16,17 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         public DatabaseSinkViewModel(DatabaseSinkConfiguration sink)
             : base(sink)
         {
-            if (sink.ProviderTypeName == "System.Data.SqlServerCe.4.0")
+            var connectionString = sink.ConnectionString;
+            if (sink.ProviderTypeName == "Microsoft.Data.Sqlite.SqliteFactory")
+                Provider = DatabaseProvider.SQLite;
+            else if (sink.ProviderTypeName == "System.Data.SqlServerCe.4.0")
                 Provider = DatabaseProvider.SqlServerCe;
             else if (sink.ProviderTypeName == "MySql.Data.MySqlClient.MySqlClientFactory")
                 Provider = DatabaseProvider.MySql;
             else if (sink.ProviderTypeName == "System.Data.SqlClient.SqlClientFactory")
                 Provider = DatabaseProvider.SqlServer;
+            if (_connectionStringBuilder != null)
+                ConnectionString.ConnectionString = Sink.ConnectionString = connectionString;
         }
 
         protected DatabaseSinkConfiguration Sink
@@ -50,6 +55,12 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
                     switch (value)
                     {
+                        case DatabaseProvider.SQLite:
+                            {
+                                Sink.ProviderTypeName = "Microsoft.Data.Sqlite.SqliteFactory";
+                                Sink.ProviderAssemblyName = "Microsoft.Data.Sqlite";
+                                break;
+                            }
                         case DatabaseProvider.SqlServerCe:
                             {
                                 Sink.ProviderTypeName = "System.Data.SqlServerCe.SqlCeProviderFactory";
