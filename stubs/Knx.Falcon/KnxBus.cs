@@ -154,6 +154,11 @@ public sealed class KnxBus : IAsyncDisposable
 
     private void SetState(BusConnectionState state)
     {
+        if (ConnectionState == state)
+        {
+            return;
+        }
+
         ConnectionState = state;
         ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
     }
