@@ -8,23 +8,29 @@ using SyslogNet.Client.Serialization;
 namespace SyslogNet.Client.Transport;
 
 /// <summary>
-/// One datagram per message (RFC 5426). The socket is connected on construction, so LocalIpAddress shows the
-/// interface that reaches the server.
+/// The datagram senders' shared part: one datagram per message on a socket connected on construction, connected
+/// again on the next send after a Dispose.
 /// </summary>
-public class SyslogUdpSender(string hostname, int port) : ISyslogMessageSender
+public abstract class SyslogDatagramSender : ISyslogMessageSender
 {
-    private Socket? _socket = Connect(hostname, port);
+    private readonly Func<Socket> _connect;
 
-    public IPAddress? LocalIpAddress => SocketHelper.LocalAddress(_socket);
+    private protected SyslogDatagramSender(Func<Socket> connect)
+    {
+        _connect = connect;
+        Socket = connect();
+    }
+
+    private protected Socket? Socket { get; private set; }
 
     public void Reconnect()
     {
         Dispose();
-        _socket = Connect(hostname, port);
+        Socket = _connect();
     }
 
     public void Send(SyslogMessage message, ISyslogMessageSerializer serializer) =>
-        (_socket ??= Connect(hostname, port)).Send(SocketHelper.Serialize(message, serializer));
+        (Socket ??= _connect()).Send(SocketHelper.Serialize(message, serializer));
 
     public void Send(IEnumerable<SyslogMessage> messages, ISyslogMessageSerializer serializer)
     {
@@ -34,12 +40,19 @@ public class SyslogUdpSender(string hostname, int port) : ISyslogMessageSender
 
     public void Dispose()
     {
-        _socket?.Dispose();
-        _socket = null;
+        Socket?.Dispose();
+        Socket = null;
     }
+}
 
-    private static Socket Connect(string hostname, int port) =>
-        SocketHelper.Connect(new Socket(SocketType.Dgram, ProtocolType.Udp), s => s.Connect(hostname, port));
+/// <summary>
+/// One datagram per message (RFC 5426). The socket is connected on construction, so LocalIpAddress shows the
+/// interface that reaches the server.
+/// </summary>
+public class SyslogUdpSender(string hostname, int port) : SyslogDatagramSender(
+    () => SocketHelper.Connect(new Socket(SocketType.Dgram, ProtocolType.Udp), s => s.Connect(hostname, port)))
+{
+    public IPAddress? LocalIpAddress => SocketHelper.LocalAddress(Socket);
 }
 
 /// <summary>
@@ -135,35 +148,9 @@ public class SyslogEncryptedTcpSender(string hostname, int port, RemoteCertifica
 /// The machine's own syslog daemon: one datagram per message to the Unix socket /dev/log, as syslog(3) does.
 /// Where /dev/log does not exist (e.g. Windows), construction fails with a SocketException.
 /// </summary>
-public class SyslogLocalSender : ISyslogMessageSender
-{
-    public void Reconnect()
-    {
-        Dispose();
-        _socket = Connect();
-    }
-
-    public void Send(SyslogMessage message, ISyslogMessageSerializer serializer) =>
-        (_socket ??= Connect()).Send(SocketHelper.Serialize(message, serializer));
-
-    public void Send(IEnumerable<SyslogMessage> messages, ISyslogMessageSerializer serializer)
-    {
-        foreach (var message in messages)
-            Send(message, serializer);
-    }
-
-    public void Dispose()
-    {
-        _socket?.Dispose();
-        _socket = null;
-    }
-
-    private static Socket Connect() =>
-        SocketHelper.Connect(new Socket(AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified),
-            s => s.Connect(new UnixDomainSocketEndPoint("/dev/log")));
-
-    private Socket? _socket = Connect();
-}
+public class SyslogLocalSender() : SyslogDatagramSender(
+    () => SocketHelper.Connect(new Socket(AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified),
+        s => s.Connect(new UnixDomainSocketEndPoint("/dev/log"))));
 
 internal static class SocketHelper
 {
