@@ -4,16 +4,13 @@
 // (message code first) and is raised as KnxMessageReceived; an empty datagram stands for the interface's link going
 // down or coming back and flips ConnectionState between Connected and Closed (frames are dropped while Closed).
 // No USB device and no IP device is ever found. The SDK stays locked: Unlock refuses every answer, since the
-// stand-in holds no key to check one against; only the test assembly can start behind the lock (SdkLock).
+// stand-in holds no key to check one against.
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Knx.Falcon.Configuration;
 using Knx.Falcon.Discovery;
 using Knx.Falcon.KnxnetIp;
 using Knx.Falcon.Logging;
-using Knx.Falcon.ManufacturerSdk;
-
-[assembly: InternalsVisibleTo("Lorvinor.Recorder.Tests")]
 
 namespace Knx.Falcon;
 
@@ -65,11 +62,6 @@ public sealed class KnxBus : IAsyncDisposable
 
     public KnxBus(ConnectorParameters connectorParameters)
     {
-        if (!SdkLock.Unlocked)
-        {
-            throw new InvalidOperationException("The Falcon SDK is locked");
-        }
-
         _parameters = connectorParameters;
     }
 
@@ -81,11 +73,6 @@ public sealed class KnxBus : IAsyncDisposable
 
     public static bool Unlock(int manufacturerId, int keyVersion, Func<byte[], byte[]> respond)
     {
-        if (SdkLock.Unlocked)
-        {
-            return true;
-        }
-
         // The stand-in holds no key, so whatever the answer to the challenge, it cannot be verified and is refused.
         try
         {

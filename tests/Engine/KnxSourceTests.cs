@@ -9,7 +9,7 @@ namespace Lorvinor.Recorder.Tests.Engine;
 
 /// <summary>
 /// KnxSource against the Knx.Falcon stand-in, whose bus receives cEMI frames as UDP datagrams on 127.0.0.1.
-/// The tests start behind the SDK unlock, which only the test assembly can pass.
+/// The tests start behind the project's own unlock check: KnxSource's unlocked flag is set, so the SDK is never asked.
 /// </summary>
 public class KnxSourceTests : IObserver<LoggerEvent>
 {
@@ -18,7 +18,8 @@ public class KnxSourceTests : IObserver<LoggerEvent>
 
     public KnxSourceTests()
     {
-        Knx.Falcon.ManufacturerSdk.SdkLock.Unlocked = true;
+        typeof(KnxSource).GetNestedType("Falcon", System.Reflection.BindingFlags.NonPublic)!
+            .GetField("_unlocked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, true);
         using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         _port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }

@@ -9,7 +9,6 @@ using Knx.Falcon;
 using Knx.Falcon.Configuration;
 using Knx.Falcon.Discovery;
 using Knx.Falcon.Logging;
-using Knx.Falcon.ManufacturerSdk;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
