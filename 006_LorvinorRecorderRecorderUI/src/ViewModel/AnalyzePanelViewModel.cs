@@ -637,8 +637,13 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                                                    {
                                                        if (e.PropertyName == nameof(App.PluginManager))
                                                        {
+                                                           // Only the getter read first subscribes, so this handler refreshes both lists.
+                                                           _uiPlugins = null;
+                                                           _analyzePlugins = null;
                                                            RaisePropertyChanged(nameof(UIPlugins));
                                                            RaisePropertyChanged(nameof(HasUIPlugins));
+                                                           RaisePropertyChanged(nameof(AnalysisPlugins));
+                                                           RaisePropertyChanged(nameof(HasAnalysisPlugins));
                                                        }
                                                    };
                         }
@@ -684,6 +689,11 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                                                    {
                                                        if (e.PropertyName == nameof(App.PluginManager))
                                                        {
+                                                           // Only the getter read first subscribes, so this handler refreshes both lists.
+                                                           _uiPlugins = null;
+                                                           _analyzePlugins = null;
+                                                           RaisePropertyChanged(nameof(UIPlugins));
+                                                           RaisePropertyChanged(nameof(HasUIPlugins));
                                                            RaisePropertyChanged(nameof(AnalysisPlugins));
                                                            RaisePropertyChanged(nameof(HasAnalysisPlugins));
                                                        }

@@ -848,6 +848,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		{
 			if (fileFormat == FileFormat.Text)
 			{
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
 				return new ConfigurableColumnsTextWriter(path, serviceProvider, FileMode.CreateNew);
 			}
 			return RecorderStreamWriter.Create(path, serviceProvider, fileFormat, FileMode.CreateNew);
