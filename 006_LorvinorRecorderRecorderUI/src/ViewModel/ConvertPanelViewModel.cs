@@ -688,7 +688,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		                              IProgress<AsyncProgressInfo> progress,
 		                              CancellationToken cancel)
 		{
-			using (var dbWriter = new ConfigurableColumnsDatabaseWriter(provider, ConnectionString, DatabaseTable, columns, filter, _serviceProvider))
+			using (var dbWriter = new ConfigurableColumnsDatabaseWriter(provider, ConnectionString, DatabaseTable, columns, filter, serviceProvider))
 			{
 				dbWriter.Open(GetDatabasePassword);
 
