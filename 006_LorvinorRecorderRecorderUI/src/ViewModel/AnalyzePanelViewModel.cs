@@ -633,19 +633,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                         if ((app.PluginManager == null) && !_listeningToPluginManagerChanges)
                         {
                             _listeningToPluginManagerChanges = true;
-                            app.PropertyChanged += (s, e) =>
-                                                   {
-                                                       if (e.PropertyName == nameof(App.PluginManager))
-                                                       {
-                                                           // Only the getter read first subscribes, so this handler refreshes both lists.
-                                                           _uiPlugins = null;
-                                                           _analyzePlugins = null;
-                                                           RaisePropertyChanged(nameof(UIPlugins));
-                                                           RaisePropertyChanged(nameof(HasUIPlugins));
-                                                           RaisePropertyChanged(nameof(AnalysisPlugins));
-                                                           RaisePropertyChanged(nameof(HasAnalysisPlugins));
-                                                       }
-                                                   };
+                            app.PropertyChanged += AppOnPropertyChanged;
                         }
 
                         _uiPlugins = app.PluginManager != null
@@ -685,19 +673,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                         if ((app.PluginManager == null) && !_listeningToPluginManagerChanges)
                         {
                             _listeningToPluginManagerChanges = true;
-                            app.PropertyChanged += (s, e) =>
-                                                   {
-                                                       if (e.PropertyName == nameof(App.PluginManager))
-                                                       {
-                                                           // Only the getter read first subscribes, so this handler refreshes both lists.
-                                                           _uiPlugins = null;
-                                                           _analyzePlugins = null;
-                                                           RaisePropertyChanged(nameof(UIPlugins));
-                                                           RaisePropertyChanged(nameof(HasUIPlugins));
-                                                           RaisePropertyChanged(nameof(AnalysisPlugins));
-                                                           RaisePropertyChanged(nameof(HasAnalysisPlugins));
-                                                       }
-                                                   };
+                            app.PropertyChanged += AppOnPropertyChanged;
                         }
 
                         _analyzePlugins = app.PluginManager != null
@@ -715,6 +691,22 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         }
 
         public bool HasAnalysisPlugins => AnalysisPlugins.Any();
+
+        /// <summary>
+        /// Only the plugin getter read first subscribes, so a new plugin manager refreshes both lists.
+        /// </summary>
+        private void AppOnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(App.PluginManager))
+            {
+                _uiPlugins = null;
+                _analyzePlugins = null;
+                RaisePropertyChanged(nameof(UIPlugins));
+                RaisePropertyChanged(nameof(HasUIPlugins));
+                RaisePropertyChanged(nameof(AnalysisPlugins));
+                RaisePropertyChanged(nameof(HasAnalysisPlugins));
+            }
+        }
 
         public bool IsTimeColumnVisible
         {
