@@ -46,13 +46,18 @@ public class KnxSourceTests : IObserver<LoggerEvent>
         client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, _port));
     }
 
-    private async Task<T[]> WaitFor<T>(int count) where T : LoggerEvent
+    private async Task<T[]> WaitFor<T>(int count, Func<T, bool>? match = null, Action? repeat = null) where T : LoggerEvent
     {
         for (var i = 0; i < 100; i++)
         {
+            repeat?.Invoke();
             lock (_events)
-                if (_events.OfType<T>().Count() >= count)
-                    return _events.OfType<T>().ToArray();
+            {
+                var found = _events.OfType<T>().Where(match ?? (_ => true)).ToArray();
+                if (found.Length >= count)
+                    return found;
+            }
+
             await Task.Delay(50);
         }
 
@@ -111,7 +116,8 @@ public class KnxSourceTests : IObserver<LoggerEvent>
         for (var i = 0; i < 20; i++)
             Send("2900BCE011010A03010081");
 
-        var load = (await WaitFor<BusloadEvent>(1))[0];
+        // A report made before the frames were counted is valid and carries 0.
+        var load = (await WaitFor<BusloadEvent>(1, e => e.Maximum > 0))[0];
         Assert.Equal("ip", load.Interface);
         Assert.True(load.Maximum > 0);
     }
@@ -121,13 +127,12 @@ public class KnxSourceTests : IObserver<LoggerEvent>
     {
         var blocker = new UdpClient(new IPEndPoint(IPAddress.Loopback, _port)); // the port is taken: the connect fails
         await using var source = await Open(""", "retryOpen": "00:00:00.2" """);
-        Assert.Equal([MetaEventType.RecordingStarted, MetaEventType.ConnectionLost], MetaTypes());
+        // Retries that fail while the port is still taken each add a ConnectionLost.
+        Assert.Equal([MetaEventType.RecordingStarted, MetaEventType.ConnectionLost], MetaTypes()[..2]);
 
         blocker.Dispose();
-        await Task.Delay(600);
-        Send("2900BCE011010A03010081");
-
-        await WaitFor<FrameEvent>(1);
+        // The frame is resent until the retried connection receives it.
+        await WaitFor<FrameEvent>(1, repeat: () => Send("2900BCE011010A03010081"));
         Assert.Equal(MetaEventType.ConnectionEstablished, MetaTypes()[^1]);
     }
 }

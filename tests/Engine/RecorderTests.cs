@@ -78,11 +78,11 @@ public class RecorderTests
 
         var recorder = new Lorvinor.Recorder.Engine.Recorder(config, new ServiceCollection().BuildServiceProvider(), NullLogger<Lorvinor.Recorder.Engine.Recorder>.Instance);
         await recorder.OpenAsync();
-        await Task.Delay(300);
-        await recorder.DisposeAsync();
-
         FrameEvent[] Frames(string name) =>
             RecorderStreamReader.Create(Path.Combine(dir, name + ".txt"), new ServiceCollection().BuildServiceProvider()).Read().OfType<FrameEvent>().ToArray();
+        SinksTests.WaitFor(() => Frames("usb").Length > 0 && Frames("ip").Length > 0);
+        await recorder.DisposeAsync();
+
         Assert.NotEmpty(Frames("usb"));
         Assert.All(Frames("usb"), f => Assert.Equal("usb1", f.Interface));
         Assert.NotEmpty(Frames("ip"));

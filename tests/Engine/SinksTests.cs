@@ -119,7 +119,11 @@ public class SinksTests
         await using (var recorder = new EngineRecorder(configuration, Services, NullLogger<EngineRecorder>.Instance))
         {
             await recorder.OpenAsync();
-            await Task.Delay(200);
+            WaitFor(() =>
+            {
+                using var table = RecorderDatabaseReader.Create(SqliteFactory.Instance, connectionString, "Trace");
+                return table.Read().OfType<FrameEvent>().Any();
+            });
         }
 
         using var reader = RecorderDatabaseReader.Create(SqliteFactory.Instance, connectionString, "Trace");
