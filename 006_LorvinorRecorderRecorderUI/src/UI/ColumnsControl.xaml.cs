@@ -33,8 +33,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
     private object _draggedItem;
 
     public static readonly DependencyProperty ColumnsProperty =
-      DependencyProperty.Register(nameof(Columns), typeof(ObservableCollection<ColumnViewModel>), typeof(ColumnsControl),
-                                  new PropertyMetadata(new ObservableCollection<ColumnViewModel>()));
+      DependencyProperty.Register(nameof(Columns), typeof(ObservableCollection<ColumnViewModel>), typeof(ColumnsControl));
 
     public static readonly DependencyProperty TargetProperty =
       DependencyProperty.Register(nameof(Target), typeof(ColumnsControlTarget), typeof(ColumnsControl),
@@ -46,6 +45,8 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
 
     public ColumnsControl() {
       InitializeComponent();
+      // Each control gets its own collection unless Columns is bound.
+      SetCurrentValue(ColumnsProperty, new ObservableCollection<ColumnViewModel>());
     }
 
     #endregion
@@ -106,11 +107,15 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
       if (rows.Any()) {
         // Indices are taken in ascending order, so each selected row swaps with the row above
         // before that row is handled. With rows 2 and 3 selected, 2 moves to 1 and then 3 moves to
-        // 2, and the block stays together.
+        // 2, and the block stays together. A selected row at the top stays, and so does each
+        // selected row right below one that stays: with rows 0 and 1 selected nothing moves.
+        var top = 0;
         var indices = rows.Select(b => ColumnDataGrid.Items.IndexOf(b)).OrderBy(b => b);
         foreach (var item in indices) {
-          if (item > 0) {
+          if (item > top) {
             Columns.Move(item, item - 1);
+          } else {
+            top = item + 1;
           }
         }
       }
@@ -120,11 +125,14 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
       var rows = GetRows(sender);
       if (rows.Any()) {
         // Descending order mirrors the upward case: with rows 1 and 2 selected out of four, 2
-        // moves to 3 and then 1 moves to 2.
+        // moves to 3 and then 1 moves to 2; rows 2 and 3 of four stay.
+        var bottom = Columns.Count - 1;
         var indices = rows.Select(b => ColumnDataGrid.Items.IndexOf(b)).OrderByDescending(b => b);
         foreach (var item in indices) {
-          if (item < Columns.Count - 1) {
+          if (item < bottom) {
             Columns.Move(item, item + 1);
+          } else {
+            bottom = item - 1;
           }
         }
       }

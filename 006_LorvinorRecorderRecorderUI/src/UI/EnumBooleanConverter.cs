@@ -1,6 +1,6 @@
 /*
  * Yields true when an enum value equals the member named by the string parameter, and converts
- * back to that member, which suits radio buttons bound to one enum property.
+ * back to that member when checked, which suits radio buttons bound to one enum property.
  */
 using System;
 using System.Globalization;
@@ -29,7 +29,11 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
       if (parameterString == null)
         return DependencyProperty.UnsetValue;
 
-      // Returns the named member whatever value arrives.
+      // Only a checked button writes its member; an unchecked one leaves the value to the button
+      // that was checked.
+      if (!true.Equals(value))
+        return Binding.DoNothing;
+
       return Enum.Parse(targetType, parameterString);
     }
   }

@@ -1,6 +1,6 @@
 /*
  * Multi-value converter that shows the second value, a path, relative to the first, a base folder;
- * with no base the path is returned unchanged.
+ * with no base, or a path that is not absolute, the path is returned unchanged.
  */
 using System;
 using System.Globalization;
@@ -14,11 +14,10 @@ namespace Lorvinor.Recorder.RecorderUI.UI
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
             string basePath = values[0] as String;
-            string sourcePath = (string)values[1];
-            if (basePath == null) {
+            string sourcePath = values[1] as String;
+            if (basePath == null || !Uri.TryCreate(sourcePath, UriKind.Absolute, out Uri sourceUri)) {
                 return sourcePath;
             }
-            Uri sourceUri = new Uri(sourcePath);
             // A trailing separator makes the base URI a folder, so MakeRelativeUri keeps its last
             // segment: base C:\data and C:\data\a.rec give a.rec, not data\a.rec.
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString())) {

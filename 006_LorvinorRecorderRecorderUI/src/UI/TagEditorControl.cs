@@ -39,7 +39,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
             set { SetValue(SuggestedTagsProperty, value); }
         }
         public static readonly DependencyProperty SuggestedTagsProperty = DependencyProperty.Register(
-            "SuggestedTags", typeof(ObservableCollection<string>), typeof(TagEditorControl), new PropertyMetadata(new ObservableCollection<string>()));
+            "SuggestedTags", typeof(ObservableCollection<string>), typeof(TagEditorControl));
 
         public bool IsReadOnly {
             get { return (bool)GetValue(IsReadOnlyProperty); }
@@ -50,6 +50,8 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
 
         public TagEditorControl() {
             InitializeComponent();
+            // Each editor gets its own suggestions unless SuggestedTags is bound.
+            SetCurrentValue(SuggestedTagsProperty, new ObservableCollection<string>());
         }
 
         /// <summary>
@@ -163,12 +165,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
 		}
 
         /// <summary>
-        /// Returns false and changes nothing when the tag is already selected; otherwise the add
+        /// Returns false and changes nothing when the tag is already selected or there is no
+        /// SelectedTags collection; otherwise the add
         /// triggers a full panel rebuild through CollectionChanged, which also creates a fresh
         /// editor slot.
         /// </summary>
         bool TryAddTag(string tag) {
-            if (!SelectedTags.Contains(tag)) {
+            if (SelectedTags != null && !SelectedTags.Contains(tag)) {
                 SelectedTags.Add(tag);
                 if (SuggestedTags != null && !SuggestedTags.Contains(tag)) {
                     SuggestedTags.Add(tag);

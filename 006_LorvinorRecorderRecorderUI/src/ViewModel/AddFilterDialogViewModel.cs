@@ -279,9 +279,8 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
                 filter.Append(prop.Path);
 
-                // With the empty true-operator of a bool, this branch still runs and appends two
-                // spaces, followed by whatever value text is left.
-                if (!isNegation && SelectedOperator != null)
+                // The empty true-operator of a bool leaves just the path.
+                if (!isNegation && !string.IsNullOrEmpty(SelectedOperator?.Op))
                 {
                     filter.Append(" ");
                     filter.Append(SelectedOperator.Op);

@@ -467,17 +467,24 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             Data = null;
             _collectionView?.Refresh();
 
-            _cancelSource = new CancellationTokenSource();
+            // A load still running for the previous file is cancelled, and its queued chunks are dropped.
+            _cancelSource?.Cancel();
+            CancellationTokenSource cancelSource = _cancelSource = new CancellationTokenSource();
 
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
             _loadTask = new Task(() =>
             {
                 bool licensed = Licensing.IsComponentLicenced("RECORDER");
                 bool truncated = false;
-                foreach (LoggerEvent[] chunk in Load(fileName, int.MaxValue, int.MaxValue, _serviceProvider, new LoadProgressImpl(this), _cancelSource.Token))
+                foreach (LoggerEvent[] chunk in Load(fileName, int.MaxValue, int.MaxValue, _serviceProvider, new LoadProgressImpl(this), cancelSource.Token))
                 {
                     dispatcher.BeginInvoke(DispatcherPriority.Background, new Action<LoggerEvent[]>(i =>
                     {
+                        if (cancelSource != _cancelSource)
+                        {
+                            return;
+                        }
+
                         if (Data == null)
                         {
                             if (!licensed && i.Length > 10000)
@@ -535,6 +542,11 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
             _loadTask.ContinueWith(t =>
             {
+                if (cancelSource != _cancelSource)
+                {
+                    return;
+                }
+
                 if (t.IsFaulted)
                 {
                     LoadError = t.Exception.Flatten().InnerExceptions.First().Message;
@@ -615,7 +627,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             {
                 if (_allUsedTags == null)
                 {
-                    _allUsedTags = new ObservableCollection<string>(new HashSet<string>(Data.SelectMany(e => e.TagList)));
+                    _allUsedTags = new ObservableCollection<string>(new HashSet<string>(Data?.SelectMany(e => e.TagList) ?? Enumerable.Empty<string>()));
                 }
 
                 return _allUsedTags;

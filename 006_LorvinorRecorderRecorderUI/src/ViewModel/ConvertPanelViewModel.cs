@@ -637,7 +637,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 						return;
 				}
 
-				File.Delete(outputFile);
+				// An output file that is also an input is replaced only after the merge has read it.
+				if (!inputFiles.Any(f => f.Equals(outputFile, StringComparison.OrdinalIgnoreCase)))
+					File.Delete(outputFile);
 			}
 
 			List<LoggerEvent> additionalData = null;
@@ -865,7 +867,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 				                string tempFile = null;
 				                if (inputFiles.Any(f => f.Equals(outputFile, StringComparison.OrdinalIgnoreCase)))
 				                {
-					                tempFile = Path.GetTempFileName();
+					                tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 				                }
 
 				                try

@@ -19,7 +19,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             var connectionString = sink.ConnectionString;
             if (sink.ProviderTypeName == "Microsoft.Data.Sqlite.SqliteFactory")
                 Provider = DatabaseProvider.SQLite;
-            else if (sink.ProviderTypeName == "System.Data.SqlServerCe.4.0")
+            else if (sink.ProviderTypeName == "System.Data.SqlServerCe.SqlCeProviderFactory")
                 Provider = DatabaseProvider.SqlServerCe;
             else if (sink.ProviderTypeName == "MySql.Data.MySqlClient.MySqlClientFactory")
                 Provider = DatabaseProvider.MySql;
@@ -94,8 +94,14 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                             // Well, we could not create an instance ...we will fail later, but for now a missing sink is OK.
                         }
                     }
-                    if (_connectionStringBuilder != null)
-                        _connectionStringBuilder.ConnectionString = Sink.ConnectionString;
+                    try
+                    {
+                        temp.ConnectionString = Sink.ConnectionString;
+                    }
+                    catch (ArgumentException)
+                    {
+                        // A keyword the new provider does not know leaves its builder empty.
+                    }
                     _connectionStringBuilder = temp;
                     Sink.ConnectionString = _connectionStringBuilder?.ConnectionString;
                     RaisePropertyChanged(() => ConnectionString);

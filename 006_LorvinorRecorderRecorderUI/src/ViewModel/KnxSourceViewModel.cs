@@ -16,7 +16,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		: base(source)
 		{
 			var connectionStringBuilder = new DbConnectionStringBuilder { ConnectionString = source.ConnectionString };
-			var type = connectionStringBuilder["Type"] as string;
+			var type = connectionStringBuilder.ContainsKey("Type") ? connectionStringBuilder["Type"] as string : null;
 			if (type != null)
 			{
 				switch (type)
