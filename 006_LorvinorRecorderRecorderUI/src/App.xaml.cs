@@ -138,13 +138,22 @@ namespace Lorvinor.Recorder.RecorderUI
             if (Directory.Exists(pluginDir))
             {
                 // Manifests load off the UI thread. The continuation runs on the startup
-                // synchronisation context and only after success, so a failed load leaves
-                // PluginManager null. A missing Plugins folder instead assigns the empty manager
-                // at once.
+                // synchronisation context; a failed load is logged, its manager disposed, and
+                // PluginManager stays null. A missing Plugins folder instead assigns the empty
+                // manager at once.
                 Task.Run(() => { pluginManager.LoadAllManifests(pluginDir, PluginType.UIPlugin | PluginType.AnalysisPlugin); })
-                    .ContinueWith(t => { PluginManager = pluginManager; },
+                    .ContinueWith(t =>
+                        {
+                            if (t.IsFaulted)
+                            {
+                                _log.Error("Error loading plugins", t.Exception);
+                                pluginManager.Dispose();
+                                return;
+                            }
+                            PluginManager = pluginManager;
+                        },
                         CancellationToken.None,
-                        TaskContinuationOptions.OnlyOnRanToCompletion,
+                        TaskContinuationOptions.None,
                         TaskScheduler.FromCurrentSynchronizationContext());
             }
             else

@@ -49,7 +49,7 @@ namespace Lorvinor.Recorder.RecorderUI
                 string lang = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
 
                 var uris = new List<string>();
-                var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\IT GmbH\Recorder\1.0");
+                using var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\IT GmbH\Recorder\1.0");
                 if (key != null)
                 {
                     var customUri = (string)key.GetValue("UpdateInfoUri");

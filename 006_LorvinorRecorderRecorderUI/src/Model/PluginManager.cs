@@ -5,8 +5,8 @@
  * walks the folder tree and hands each file to LoadManifest. While a manifest loads, a temporary
  * resolve handler looks for dependencies in that manifest's folder. Afterwards the folder joins
  * _pluginDirs, so the handler added in the constructor keeps resolving dependencies that plugin
- * assemblies request later. GetPlugins filters the recorded plugins by flag, and Dispose clears
- * them and closes the runspace.
+ * assemblies request later. GetPlugins filters the recorded plugins by flag, and Dispose detaches
+ * that handler, clears the plugins and closes the runspace.
  */
 using System;
 using System.Collections.Generic;
@@ -233,6 +233,7 @@ namespace Lorvinor.Recorder.RecorderUI.Model
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomainOnAssemblyResolve;
             _plugins.Clear();
             if (_powershellRunSpace != null)
             {

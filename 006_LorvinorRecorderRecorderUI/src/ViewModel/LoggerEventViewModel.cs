@@ -251,9 +251,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                                 break;
 
                             default:
-                                foreach (string tag in _loggerEvent.TagList.Except(_tagList).ToList())
+                                foreach (string tag in (_loggerEvent.TagList ?? Enumerable.Empty<string>()).Except(_tagList).ToList())
                                     _loggerEvent.RemoveTag(tag);
-                                foreach (string tag in _tagList.Except(_loggerEvent.TagList).ToList())
+                                foreach (string tag in _tagList.Except(_loggerEvent.TagList ?? Enumerable.Empty<string>()).ToList())
                                     _loggerEvent.AddTag(tag);
                                 break;
                         }

@@ -59,9 +59,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             if (values.Count == 0 || values[0] != value)
             {
                 values.Remove(value);
-                while (values.Count > MaxMru)
+                while (values.Count >= MaxMru)
                 {
-                    values.RemoveAt(MaxMru);
+                    values.RemoveAt(MaxMru - 1);
                 }
                 values.Insert(0, value);
                 Settings.Default.Save();

@@ -101,10 +101,20 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
         /// <param name="state">The timer state.</param>
         private void QueryRegistryTimer(object state)
         {
-            if (_servicesKey != null)
+            RegistryKey servicesKey = _servicesKey;
+            if (servicesKey != null)
             {
                 bool serviceIsInstalled = false;
-                RegistryKey serviceKey = _servicesKey.OpenSubKey("Recorder");
+                RegistryKey serviceKey;
+                try
+                {
+                    serviceKey = servicesKey.OpenSubKey("Recorder");
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Cleanup disposed the key after the check above.
+                    return;
+                }
                 if (serviceKey != null)
                 {
                     serviceIsInstalled = true;
@@ -445,6 +455,12 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             KnxSource.ScanInterfacesAsync()
                 .ContinueWith(t =>
                 {
+                    if (t.IsFaulted)
+                    {
+                        _serviceProvider?.GetService<IDialogService>()?.ShowMessageBox(t.Exception.GetBaseException().Message, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
+                        return;
+                    }
+
                     foreach (KnxSourceConfiguration foundInterface in t.Result)
                     {
                         if (!_configuration.Sources.OfType<KnxSourceConfiguration>().Any(b => b.ConnectionString == foundInterface.ConnectionString))
@@ -532,7 +548,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                     return;
             }
 
-            StartConsole("-install", _configFileName);
+            StartConsole("-install", _configFileName)?.Dispose();
             // Manually query the registry so that we do not have to wait for the timer.
             QueryRegistryTimer(null);
         }
@@ -556,7 +572,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                     return;
             }
 
-            StartConsole("-uninstall", _configFileName);
+            StartConsole("-uninstall", _configFileName)?.Dispose();
             // Manually query the registry so that we do not have to wait for the timer.
             QueryRegistryTimer(null);
         }

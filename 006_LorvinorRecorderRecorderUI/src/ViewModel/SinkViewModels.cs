@@ -25,7 +25,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[LocalizedDisplayName("PropName_Sink_FrameEventFormat")]
 		[LocalizedDescription("PropDesc_Sink_FrameEventFormat")]
 		[LocalizedCategory("Category_Format")]
-		[DefaultValue(@"T {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
+		[DefaultValue("T {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string FrameEventFormat
 		{
 			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).FrameEventFormat); }
@@ -46,7 +46,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[LocalizedDisplayName("PropName_Sink_MetaEventFormat")]
 		[LocalizedDescription("PropDesc_Sink_MetaEventFormat")]
 		[LocalizedCategory("Category_Format")]
-		[DefaultValue(@"M {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
+		[DefaultValue("M {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string MetaEventFormat
 		{
 			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).MetaEventFormat); }
@@ -67,7 +67,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		[LocalizedDisplayName("PropName_Sink_BusloadEventFormat")]
 		[LocalizedDescription("PropDesc_Sink_BusloadEventFormat")]
 		[LocalizedCategory("Category_Format")]
-		[DefaultValue(@"L {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
+		[DefaultValue("L {L:HH\\:mm\\:ss\\.fff} {D} {I}")]
 		public string BusloadEventFormat
 		{
 			get { return Escape((Sink.Config ?? ConsoleSinkConfiguration.DefaultConfig).BusloadEventFormat); }
