@@ -1,5 +1,6 @@
 using Lorvinor.Recorder.Core.Dissector;
 using Lorvinor.Recorder.Core.Dissector.ApplicationLayer;
+using Lorvinor.Recorder.Core.Utilities;
 
 namespace Lorvinor.Recorder.Tests.Core;
 
@@ -35,5 +36,36 @@ public class DissectorTests
         var asdu = Assert.IsType<MemoryAsdu>(message.Asdu);
         Assert.Equal(0x1000, asdu.Address);
         Assert.Equal(new byte[] { 0xAA, 0xBB }, asdu.Data);
+    }
+
+    [Fact]
+    public void RfSyncDataFrameCarriesGroupData()
+    {
+        var frame = Convert.FromHexString("2B0012" + "0000000000000000000000" + "401105" + "0A03800081" + "00" + "0000");
+        var message = KnxMessage.Create(frame, BusmonFrameFormat.Rf);
+
+        Assert.Equal(RfFrameType.SyncData, ((KnxMessageBusmonRf)message).RfFrameType);
+        Assert.Equal(0x1105, (ushort)message.SourceAddress);
+        Assert.Equal(new GroupAddress(0x0A03), message.DestinationAddress);
+    }
+
+    [Fact]
+    public void AddressPartsBeyondTheirFieldsAreRefused()
+    {
+        foreach (var text in new[] { "1/2/300", "32/0/0", "1/8/3", "1/2048" })
+        {
+            Assert.False(AddressConverter.TryParseAsGroupAddress(text, out _), text);
+            Assert.False(AddressConverter.TryParseAsGroupAddressWithWildcards(text, out _, out _), text);
+        }
+        Assert.False(AddressConverter.TryParseAsGroupAddressWithWildcards("*/1/300", out _, out _));
+        foreach (var text in new[] { "16.1.1", "1.16.1", "1.1.256" })
+        {
+            Assert.False(AddressConverter.TryParseAsIndividualAddress(text, out _), text);
+            Assert.False(AddressConverter.TryParseAsIndividualAddressWithWildcards(text, out _, out _), text);
+        }
+
+        Assert.True(AddressConverter.TryParseAsGroupAddress("31/7/255", out var group) && group == 0xFFFF);
+        Assert.True(AddressConverter.TryParseAsGroupAddress("31/2047", out group) && group == 0xFFFF);
+        Assert.True(AddressConverter.TryParseAsIndividualAddress("15.15.255", out var individual) && individual == 0xFFFF);
     }
 }

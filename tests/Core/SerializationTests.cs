@@ -1,3 +1,6 @@
+using System.Data;
+using System.Data.Common;
+using System.IO.Compression;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.Serialization;
 using Microsoft.Data.Sqlite;
@@ -81,7 +84,15 @@ public class SerializationTests
 
         using var reader = RecorderDatabaseReader.Create(SqliteFactory.Instance, connectionString, "Events");
         AssertSame(events, reader.Read().ToList());
+        using var stoppedEarly = new StateReader(new SqliteConnection(connectionString));
+        stoppedEarly.Read().First();
+        Assert.Equal(ConnectionState.Closed, stoppedEarly.State);
         File.Delete(file);
+    }
+
+    private sealed class StateReader(DbConnection connection) : RecorderDatabaseReader(connection, "Events")
+    {
+        public ConnectionState State => Connection.State;
     }
 
     [Fact]
@@ -89,5 +100,62 @@ public class SerializationTests
     {
         var e = Assert.Throws<InvalidOperationException>(() => RecorderDatabaseWriter.GetDbProviderFactory("No.Such.Factory", ""));
         Assert.Equal("Unable to retrieve the 'No.Such.Factory' from ''.", e.Message);
+    }
+
+    [Theory]
+    [InlineData(FileFormat.Binary)]
+    [InlineData(FileFormat.Xml)]
+    public void WritersOpenOnStreamsThatCannotSeek(FileFormat format)
+    {
+        var compressed = new MemoryStream();
+        using (var writer = RecorderStreamWriter.Create(new GZipStream(compressed, CompressionLevel.Fastest), Services, format))
+        {
+            writer.OnOpen();
+            writer.Write(SampleEvents()[1]);
+        }
+
+        var plain = new MemoryStream();
+        new GZipStream(new MemoryStream(compressed.ToArray()), CompressionMode.Decompress).CopyTo(plain);
+        using var reader = RecorderStreamReader.Create(new MemoryStream(plain.ToArray()), Services);
+        AssertSame(SampleEvents().GetRange(1, 1), reader.Read().ToList());
+    }
+
+    [Fact]
+    public void XmlEventsAfterAnEmptyCommentAreRead()
+    {
+        var xml = """
+            <CommunicationLog xmlns="http://knx.org/xml/telegrams/01">
+              <Comment Timestamp="2024-05-03T10:20:30.123Z" />
+              <Telegram Timestamp="2024-05-03T10:20:30.128Z" RawData="2900BCE011010A03010081" Comment="usb &quot;1&quot;" />
+            </CommunicationLog>
+            """;
+        using var reader = new RecorderXmlReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)));
+
+        AssertSame(SampleEvents().GetRange(1, 1), reader.Read().ToList());
+    }
+
+    [Fact]
+    public void TextTimesWithSevenFractionDigits()
+    {
+        var reader = new RecorderTextReader(new MemoryStream(), Services);
+        var ev = reader.CreateEvent("T\t2024-05-03T10:20:30.6250000Z\t2900BCE011010A03010081\tusb", '\t',
+            @"yyyy\-MM\-dd\THH\:mm\:ss\.fffffffK", Start.Date, false);
+
+        Assert.Equal(new DateTime(2024, 5, 3, 10, 20, 30, 625, DateTimeKind.Utc), ev?.Timestamp);
+    }
+
+    [Fact]
+    public void FileWriterTakesABareFileNameAndFileFormatLeavesTheFileClosed()
+    {
+        var name = Guid.NewGuid() + ".rec";
+        using (var writer = RecorderStreamWriter.Create(name, Services))
+        {
+            writer.OnOpen();
+            writer.Write(SampleEvents());
+        }
+
+        Assert.Equal(FileFormat.Binary, RecorderStreamReader.GetFileFormat(name));
+        File.Open(name, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        File.Delete(name);
     }
 }

@@ -9,7 +9,7 @@ public enum RfFrameType : int
     FastAck = 0x01,
     Reserved2 = 0x02,
     Reserved3 = 0x03,
-    SyncData = 0x40,
+    SyncData = 0x04,
     BiBatSync = 0x05,
     BiBatHelpCall = 0x06,
     BiBatHelpResponse = 0x07,

@@ -30,7 +30,7 @@ namespace Lorvinor.Recorder.Core.Serialization
             SqlCeInvalidDatabaseFormatException = asm.GetType("System.Data.SqlServerCe.SqlCeInvalidDatabaseFormatException");
         }
 
-        internal DbProviderSqlCe(DbProviderFactory factory) : base(DatabaseProvider.SqlCe, factory ?? _factory.Value)
+        internal DbProviderSqlCe(DbProviderFactory factory) : base(DatabaseProvider.SqlServerCe, factory ?? _factory.Value)
         {
         }
 

@@ -50,7 +50,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
 
         _binaryWriter = new BinaryWriter(Stream);
 
-        if (Stream.Length == 0) // write header
+        if (!Stream.CanSeek || Stream.Length == 0) // write header
         {
             _binaryWriter.Write(new byte[] { 0x52, 0x45, 0x43, 0x1A });
         }

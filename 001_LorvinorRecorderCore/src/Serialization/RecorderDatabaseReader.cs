@@ -112,7 +112,7 @@ public class RecorderDatabaseReader : IRecorderReader, IDisposable
         {
             command.CommandText = "SELECT [TimeStamp],[Interface],[Type],[Data] FROM [" + _tableName?.Replace("]", "]]") + "]";
             command.CommandType = System.Data.CommandType.Text;
-            using (var reader = command.ExecuteReader())
+            using (var reader = command.ExecuteReader(System.Data.CommandBehavior.CloseConnection))
             {
                 var stringPool = new Dictionary<string, string>();
                 while (reader.Read())

@@ -54,8 +54,14 @@ public class RecorderDatabaseWriter : IDisposable
     /// <inheritdoc />
     public void Dispose()
     {
-        OnClose();
-        _connection?.Dispose();
+        try
+        {
+            OnClose();
+        }
+        finally
+        {
+            _connection?.Dispose();
+        }
     }
 
     /// <summary>

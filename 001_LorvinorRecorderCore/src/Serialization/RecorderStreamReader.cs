@@ -236,7 +236,7 @@ public abstract class RecorderStreamReader : IRecorderReader
             y += 2000;
         }
 
-        var F = (int)((1000 * f) / Math.Pow(10, ff));
+        var F = (int)((1000L * f) / Math.Pow(10, ff));
 
         try
         {

@@ -50,8 +50,9 @@ public abstract class RecorderStreamWriter : IDisposable
             fileFormat = FileFormatFromFileName(path);
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        var fileStream = new FileStream(path, fileMode, FileAccess.ReadWrite, FileShare.Read);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+        // Append opens the file for reading and writing; the writers continue at its end.
+        var fileStream = new FileStream(path, fileMode == FileMode.Append ? FileMode.OpenOrCreate : fileMode, FileAccess.ReadWrite, FileShare.Read);
         try
         {
             return Create(fileStream, serviceProvider, fileFormat);

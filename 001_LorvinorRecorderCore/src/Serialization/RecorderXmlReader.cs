@@ -11,6 +11,7 @@ public class RecorderXmlReader : RecorderStreamReader
         public RawElement(XmlReader reader)
         {
             LocalName = reader.LocalName;
+            var isEmptyElement = reader.IsEmptyElement;
             Timestamp = reader.GetAttribute("Timestamp");
             Comment = reader.GetAttribute("Comment");
             if (reader.MoveToFirstAttribute())
@@ -35,7 +36,7 @@ public class RecorderXmlReader : RecorderStreamReader
                         Type = reader.Value;
                 } while (reader.MoveToNextAttribute());
             }
-            if (LocalName == CommentName)
+            if (LocalName == CommentName && !isEmptyElement)
             {
                 while (reader.Read())
                 {
@@ -229,11 +230,11 @@ public class RecorderXmlReader : RecorderStreamReader
             }
             else if (raw.LocalName == MetaName)
             {
-                if (raw.Type is null) continue;
+                if (raw.Type is null || !Enum.TryParse<MetaEventType>(raw.Type, out var metaEventType)) continue;
                 yield return new MetaEvent(
                     timestamp,
                     comment ?? "",
-                    (MetaEventType)Enum.Parse(typeof(MetaEventType), raw.Type),
+                    metaEventType,
                     tags);
             }
             else if (raw.LocalName == CommentName)

@@ -31,7 +31,7 @@ public class RecorderXmlWriter : RecorderStreamWriter
         }
         _textWriter = new StreamWriter(Stream);
         _closeTagWritten = false;
-        if (Stream.Length == 0)
+        if (!Stream.CanSeek || Stream.Length == 0)
         {
             _textWriter.WriteLine(@"<?xml version=""1.0"" encoding=""utf-8"" ?> ");
             _textWriter.WriteLine(@"<CommunicationLog xmlns=""http://knx.org/xml/telegrams/01"">");

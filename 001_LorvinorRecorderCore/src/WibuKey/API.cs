@@ -389,10 +389,11 @@ namespace WibuKey
         public HWKBSYSTEM WkbAccess(uint flCtrl, WKBACCESS pvCtrl)
         {
             IntPtr hglobal = IntPtr.Zero;
+            IntPtr serverName = IntPtr.Zero;
             HWKBSYSTEM hwkbsystem = (HWKBSYSTEM) null;
             try
             {
-                Serializer.ZeroTerminate(pvCtrl.pszServerName);
+                serverName = Serializer.ZeroTerminate(pvCtrl.pszServerName);
                 hglobal = Marshal.AllocHGlobal(Marshal.SizeOf<WKBACCESS>(pvCtrl));
                 Marshal.StructureToPtr<WKBACCESS>(pvCtrl, hglobal, false);
                 hwkbsystem = this.DllCaller.Access2(flCtrl | 256U, hglobal);
@@ -407,6 +408,7 @@ namespace WibuKey
             finally
             {
                 Marshal.FreeHGlobal(hglobal);
+                Marshal.FreeHGlobal(serverName);
             }
         }
 

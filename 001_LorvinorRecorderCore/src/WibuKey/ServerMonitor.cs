@@ -35,7 +35,7 @@ namespace WibuKey
                 uint dcQueryList = 0x000C0100;
                 pWkmServer = Marshal.AllocHGlobal(228);
 
-                uint returnValue = DllCaller.QueryNetServer(hwkbsys, dcQueryList, pWkmServer, 228);
+                int returnValue = DllCaller.QueryNetServer(hwkbsys, dcQueryList, pWkmServer, 228);
                 if (returnValue == 0) // Error
                 {
                     throw new WibuKeyException(HWKBENTRY.NUL, hwkbsys, null);
@@ -124,7 +124,7 @@ namespace WibuKey
                     }
                     i++;
                 }
-                while (i <= WkmUserorig.cEntry);
+                while (i < WkmUserorig.cEntry);
                 return WkmUser;
             }
             catch (Exception)

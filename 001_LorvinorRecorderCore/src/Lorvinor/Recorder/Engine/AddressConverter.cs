@@ -89,7 +89,7 @@ namespace Lorvinor.Recorder.Core.Utilities
         public static bool TryParseAsGroupAddress(string str, out UInt16 addr)
         {
             var m = GroupAddressRegex.Match(str);
-            if (m.Success)
+            if (m.Success && IsInRange(m, "m", 31) && IsInRange(m, "i", 7) && IsInRange(m, "s", m.Groups["i"].Success ? 0xFF : 0x7FF))
             {
                 addr = m.Groups["i"].Success
                     ? (UInt16)((Convert.ToByte(m.Groups["m"].Value) << 11) | (Convert.ToByte(m.Groups["i"].Value) << 8) | Convert.ToByte(m.Groups["s"].Value))
@@ -111,7 +111,7 @@ namespace Lorvinor.Recorder.Core.Utilities
         public static bool TryParseAsIndividualAddress(string str, out UInt16 addr)
         {
             Match m = IndividualAddressRegex.Match(str);
-            if (m.Success)
+            if (m.Success && IsInRange(m, "a", 15) && IsInRange(m, "l", 15) && IsInRange(m, "d", 0xFF))
             {
                 addr = (UInt16)((Convert.ToByte(m.Groups["a"].Value) << 12) | (Convert.ToByte(m.Groups["l"].Value) << 8) | Convert.ToByte(m.Groups["d"].Value));
                 return true;
@@ -134,7 +134,7 @@ namespace Lorvinor.Recorder.Core.Utilities
             mask = 0xffff;
 
             var m = GroupAddressWithWildcardsRegex.Match(str);
-            if (m.Success)
+            if (m.Success && IsInRange(m, "m", 31) && IsInRange(m, "i", 7) && IsInRange(m, "s", m.Groups["i"].Success ? 0xFF : 0x7FF))
             {
                 // check if we're in 3-level or 2-level mode
                 if (m.Groups["i"].Success)
@@ -183,7 +183,7 @@ namespace Lorvinor.Recorder.Core.Utilities
             mask = 0xffff;
 
             var m = IndividualAddressWithWildcardsRegex.Match(str);
-            if (m.Success)
+            if (m.Success && IsInRange(m, "a", 15) && IsInRange(m, "l", 15) && IsInRange(m, "d", 0xFF))
             {
                 addr = (UInt16)(
                     ((m.Groups["a"].Value == "*") ? 0 : Convert.ToByte(m.Groups["a"].Value) << 12) |
@@ -202,6 +202,14 @@ namespace Lorvinor.Recorder.Core.Utilities
             {
                 return UInt16.TryParse(str, out addr);
             }
+        }
+
+        /// <summary>
+        /// Tells whether a matched address part is absent, a wildcard or a number that fits its field (at most <paramref name="max"/>).
+        /// </summary>
+        private static bool IsInRange(Match m, string part, int max)
+        {
+            return !m.Groups[part].Success || m.Groups[part].Value == "*" || (int.TryParse(m.Groups[part].Value, out var value) && value <= max);
         }
 
         /// <summary>
