@@ -26,6 +26,7 @@ public class FilterExpressionTests
     [InlineData("Busload.Mean > 10 OR /* comment */ Tags ? 'x'", "TL")]
     [InlineData("Interface ~ '^i' AND NOT Frame", "M")]
     [InlineData("Interface = \"bus\" || Interface !~ 'b'", "TML")]
+    [InlineData("Timestamp.Minute = 20 AND Busload", "L")]
     public void FilterSelectsEvents(string filter, string expected) => Assert.Equal(expected, Match(filter));
 
     [Theory]

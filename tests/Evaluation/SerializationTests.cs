@@ -35,6 +35,7 @@ public class SerializationTests
     [InlineData("Frame.DestinationAddress", "01/2/003")]
     [InlineData("Frame.Message.SourceName", "Switch")]
     [InlineData("Frame.Message.DestinationName", "Light")]
+    [InlineData("Timestamp.Minute", "20")]
     public void ExtractExpressionReadsColumnValues(string path, string expected) =>
         Assert.Equal(expected, ExtractExpression.Parse(path)(Frame(0, "a"), Services).ToString());
 
@@ -60,7 +61,7 @@ public class SerializationTests
     private static (ConfigurableColumnsDatabaseWriter Writer, string ConnectionString) OpenDatabase()
     {
         var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db"), Pooling = false }.ToString();
-        ColumnSpecification[] columns = [new("Timestamp", null, "Time", DbType.DateTime), new("Frame.DestinationAddress", null, "Dest", DbType.String) { MaxLength = 20 }];
+        ColumnSpecification[] columns = [new("Timestamp", null, "Time", DbType.DateTime), new("Frame.DestinationAddress", null, "Frame.Dest", DbType.String) { MaxLength = 20 }];
         var writer = new ConfigurableColumnsDatabaseWriter(DbProvider.FromProviderType(DatabaseProvider.SQLite), connectionString, "Events", columns, FilterExpression.Parse("Frame"), Services);
         writer.Open(null);
         return (writer, connectionString);
@@ -88,7 +89,7 @@ public class SerializationTests
             foreach (var e in new LoggerEvent[] { Frame(0, "a"), new MetaEvent(T, "a", MetaEventType.RecordingStarted), Frame(5, "a", "2900BCE011010A04010081") })
                 writer.Write(context, e);
 
-        Assert.Equal(["01/2/003", "01/2/004"], Query(connectionString, "SELECT Dest FROM Events ORDER BY Time"));
+        Assert.Equal(["01/2/003", "01/2/004"], Query(connectionString, "SELECT \"Frame.Dest\" FROM Events ORDER BY Time"));
     }
 
     [Fact]

@@ -102,8 +102,8 @@ public class ExtractExpression
 
             // Each step is guarded: if the previous value is null, the step yields null for class
             // types or the default value otherwise, e.g. 0 for an int, so "Frame.X" on a non-frame
-            // event gives null or default instead of throwing.
-            body = Expression.Condition(
+            // event gives null or default instead of throwing. A value-type parent is never null.
+            body = body.Type.IsValueType ? member : Expression.Condition(
                 Expression.ReferenceNotEqual(body, Expression.Constant(null)),
                 member,
                 currentType.IsClass ? Expression.Constant(null, currentType) : Expression.Constant(Activator.CreateInstance(currentType)),

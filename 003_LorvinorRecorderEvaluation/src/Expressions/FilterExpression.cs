@@ -359,8 +359,8 @@ public class FilterExpression
 
               // Each step is guarded. A null parent gives null for reference types, or the default
               // value, such as 0, for value types, instead of throwing. So "Frame.X = 0" can be
-              // true for events that are not frames.
-              expression = Expression.Condition(Expression.ReferenceNotEqual(expression, Expression.Constant(null)), memberExpression, type.IsClass || type.IsInterface ? Expression.Constant(null, type) : Expression.Constant(Activator.CreateInstance(type)), type);
+              // true for events that are not frames. A value-type parent is never null.
+              expression = expression.Type.IsValueType ? memberExpression : Expression.Condition(Expression.ReferenceNotEqual(expression, Expression.Constant(null)), memberExpression, type.IsClass || type.IsInterface ? Expression.Constant(null, type) : Expression.Constant(Activator.CreateInstance(type)), type);
             }
           }
           return Tuple.Create<Expression, Type>(expression, type);
@@ -634,7 +634,7 @@ public class FilterExpression
               case '\n':
                 ++offset;
                 ++line;
-                ++column;
+                column = 1;
                 continue;
               default:
                 if (char.IsWhiteSpace(c))
@@ -654,10 +654,10 @@ public class FilterExpression
                 else if (c == '/' && offset + 1 < expression.Length && expression[offset + 1] == '/')
                 {
                   int index;
-                  // A "//" comment skips everything up to and including the newline.
+                  // A "//" comment skips everything up to the newline, which the '\n' case counts.
                   for (index = 2; offset + index < expression.Length && expression[offset + index] != '\n'; ++index) { }
-                  offset += index + 1;
-                  column += index + 1;
+                  offset += index;
+                  column += index;
                 }
                 else if (c == '/' && offset + 1 < expression.Length && expression[offset + 1] == '*')
                 {

@@ -49,9 +49,9 @@ public class ColumnSpecification
     {
         var result = new System.Text.StringBuilder();
 
-        // Plain word/dot captions go in bare; anything else, such as spaces, is wrapped in
+        // Plain word captions go in bare; anything else, such as spaces or dots, is wrapped in
         // brackets so CREATE TABLE accepts it.
-        if (System.Text.RegularExpressions.Regex.IsMatch(Caption, @"^[\w\.]+$"))
+        if (System.Text.RegularExpressions.Regex.IsMatch(Caption, @"^\w+$"))
         {
             result.Append(Caption);
         }

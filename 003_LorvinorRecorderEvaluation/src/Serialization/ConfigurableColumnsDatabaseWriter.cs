@@ -138,6 +138,7 @@ public class ConfigurableColumnsDatabaseWriter : IDisposable
         try
         {
             command = _connection.CreateCommand();
+            command.Transaction = tr;
             var columnNames = string.Join(",", _columns.Select(c => _provider.QuoteIdentifierIfNecessary(c.Caption)));
             var columnValues = string.Join(",", _columns.Select((c, i) => "@c" + i));
             command.CommandText = $"INSERT INTO {_provider.QuoteIdentifierIfNecessary(_tableName)} ({columnNames}) VALUES({columnValues})";
