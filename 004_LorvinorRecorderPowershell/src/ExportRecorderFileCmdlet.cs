@@ -12,10 +12,10 @@ namespace Lorvinor.Recorder.Powershell
 {
     /// <summary>
     /// Streams piped LoggerEvent objects into one file, opened once in BeginProcessing and closed
-    /// once in EndProcessing.
+    /// once in EndProcessing, or in Dispose when the pipeline is stopped or fails before it.
     /// </summary>
     [Cmdlet(VerbsData.Export, "RecorderFile")]
-    public sealed class ExportRecorderFileCmdlet : PSCmdlet
+    public sealed class ExportRecorderFileCmdlet : PSCmdlet, IDisposable
     {
         private System.IServiceProvider? _serviceProvider;
         /// <summary>
@@ -86,6 +86,13 @@ namespace Lorvinor.Recorder.Powershell
                 _writer = null;
             }
             _serviceProvider = null;
+        }
+
+        ///<inheritdoc/>
+        public void Dispose()
+        {
+            _writer?.Dispose();
+            _writer = null;
         }
 
         ///<inheritdoc/>

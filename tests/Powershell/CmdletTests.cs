@@ -90,6 +90,17 @@ public sealed class CmdletTests : IDisposable
     }
 
     [Fact]
+    public void ExportRecorderFileClosesItsFileWhenThePipelineFails()
+    {
+        Write("a.txt", [Frame(0, "a"), Frame(20, "a", dest: 4)]);
+
+        Assert.Equal(["2"], Pwsh("""
+            try { & { Get-RecorderFrame a.txt; throw 'stop' } | Export-RecorderFile -Path out.txt } catch { }
+            (Get-RecorderFrame out.txt).Count
+            """));
+    }
+
+    [Fact]
     public void GetRecorderProjectInfoNamesAreUsedByGetRecorderFrame()
     {
         WriteProject();
