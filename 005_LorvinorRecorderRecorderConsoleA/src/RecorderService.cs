@@ -34,6 +34,7 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
             catch(Exception e)
             {
                 ReportError("OnStart", e);
+                throw;
             }
         }
 

@@ -27,12 +27,13 @@ namespace Lorvinor.Recorder.RecorderConsoleApp
 
         public static void InstallService(ServiceAccount serviceAccount, string configFile, string serviceName)
         {
+            string parameters = configFile;
             if(configFile != null && configFile.Contains(' ') && !configFile.StartsWith("\""))
             {
-                configFile = "\"" + configFile + "\"";
+                parameters = "\"" + configFile + "\"";
             }
 
-            Installer installer = GetInstaller(serviceAccount, serviceName, configFile);
+            Installer installer = GetInstaller(serviceAccount, serviceName, parameters);
 
             // Now install it
             Hashtable savedData = new Hashtable();
