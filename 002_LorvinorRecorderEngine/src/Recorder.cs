@@ -98,8 +98,8 @@ public class Recorder: IAsyncDisposable
             _unsubscribers = null;
         }
 
-        // Every source is closed, enabled or not. Any exception is swallowed so the remaining
-        // sources and the sinks still get shut down.
+        // Every source is closed, enabled or not. Any exception is logged and swallowed so the
+        // remaining sources and the sinks still get shut down.
         foreach (var source in _sources)
         {
             try
@@ -110,8 +110,9 @@ public class Recorder: IAsyncDisposable
                 else if (source is IDisposable disposable)
                     disposable.Dispose();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogError(ex, "Failed to close source {0}", source.Id);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Knx.Falcon;
 using Lorvinor.Recorder.Core.Dissector;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Engine.Sources;
@@ -134,5 +135,28 @@ public class KnxSourceTests : IObserver<LoggerEvent>
         // The frame is resent until the retried connection receives it.
         await WaitFor<FrameEvent>(1, repeat: () => Send("2900BCE011010A03010081"));
         Assert.Equal(MetaEventType.ConnectionEstablished, MetaTypes()[^1]);
+    }
+
+    [Fact]
+    public async Task FailedConnectWithoutRetryFailsTheOpen()
+    {
+        using var blocker = new UdpClient(new IPEndPoint(IPAddress.Loopback, _port));
+        await Assert.ThrowsAsync<ConnectorException>(() => Open(""", "retryOpen": "00:00:00" """));
+        Assert.Equal([MetaEventType.RecordingStarted, MetaEventType.ConnectionLost], MetaTypes());
+    }
+
+    [Fact]
+    public async Task CloseStopsAPendingRetry()
+    {
+        var blocker = new UdpClient(new IPEndPoint(IPAddress.Loopback, _port));
+        await (await Open(""", "retryOpen": "00:00:00.1" """)).DisposeAsync();
+        blocker.Dispose();
+        await Task.Delay(500);
+        Send("2900BCE011010A03010081");
+        await Task.Delay(200);
+
+        Assert.Equal(MetaEventType.RecordingStopped, MetaTypes()[^1]);
+        lock (_events) Assert.Empty(_events.OfType<FrameEvent>());
+        using var unbound = new UdpClient(new IPEndPoint(IPAddress.Loopback, _port)); // no bus holds the port
     }
 }

@@ -13,6 +13,7 @@ public class MetaDataMasterDataTests
     [InlineData("80FF", 5, 1, "100 %")]
     [InlineData("800C33", 9, 1, "21.5 °C")]
     [InlineData("80C5", 17, 1, "5")] // scene number after two reserved bits, which are set here
+    [InlineData("82", 23, 1, "2=off/on")] // enumeration value with its top bit set
     [InlineData("8041AC0000", 14, 68, "21.5")] // not in the master data: the DPT 14 decoder
     [InlineData("801234", 7, 1, "1234")] // not known at all: hex
     public async Task GroupValueFormatterFormatsByDatapointType(string rawAsdu, int type, int subType, string expected)
@@ -27,7 +28,8 @@ public class MetaDataMasterDataTests
     [InlineData(null, 1, "0000", "PID_OBJECT_TYPE", "0")]
     [InlineData(0, 11, "00FA12345678", "PID_SERIAL_NUMBER", "00FA12345678h")]
     [InlineData(0, 56, "00FE", "PID_MAX_APDULENGTH", "254")]
-    public async Task PropertyInformationNamesAndFormatsProperties(int? objectType, ushort propertyId, string value, string name, string expected)
+    [InlineData(null, 2, "00", "PID_OBJECT_NAME", null)] // no PDT in the master data: no formatted value
+    public async Task PropertyInformationNamesAndFormatsProperties(int? objectType, ushort propertyId, string value, string name, string? expected)
     {
         var info = await PropertyInformation.GetAsync();
 

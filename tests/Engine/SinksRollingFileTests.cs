@@ -63,7 +63,8 @@ public class SinksRollingFileTests
         var dir = TempDir();
         var old = Path.Combine(dir, "Trace-2020-01-01.txt");
         var other = Path.Combine(dir, "notes-2020-01-01.txt");
-        foreach (var file in new[] { old, other })
+        var backup = Path.Combine(dir, "Trace-2020-01-01.txt.bak"); // holds the pattern's text, but is no recording
+        foreach (var file in new[] { old, other, backup })
         {
             File.WriteAllText(file, "");
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-10));
@@ -73,6 +74,7 @@ public class SinksRollingFileTests
 
         WaitFor(() => !File.Exists(old));
         Assert.True(File.Exists(other));
+        Assert.True(File.Exists(backup));
         Assert.Equal(3, Read(Path.Combine(dir, $"Trace-{T.ToLocalTime():yyyy-MM-dd}.txt")).Length);
     }
 

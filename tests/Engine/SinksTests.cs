@@ -60,7 +60,8 @@ public class SinksTests
     private sealed class Collector : IObserver<LoggerEvent>
     {
         public readonly ConcurrentQueue<LoggerEvent> Events = new();
-        public void OnNext(LoggerEvent value) => Events.Enqueue(value);
+        public IDisposable? UnsubscribeOnNext;
+        public void OnNext(LoggerEvent value) { Events.Enqueue(value); UnsubscribeOnNext?.Dispose(); }
         public void OnError(Exception error) { }
         public void OnCompleted() { }
     }
@@ -170,6 +171,8 @@ public class SinksTests
         writer.Flush();
 
         using var file = new ObservableFile(path, Services);
+        var once = new Collector(); // unsubscribes while it is called; the observers after it still get the event
+        once.UnsubscribeOnNext = file.Subscribe(once);
         var received = new Collector();
         file.Subscribe(received);
         file.Start();
@@ -179,5 +182,6 @@ public class SinksTests
         writer.Flush();
         WaitFor(() => received.Events.Count == 3);
         Assert.Equal(Describe(events), Describe(received.Events));
+        Assert.Single(once.Events);
     }
 }

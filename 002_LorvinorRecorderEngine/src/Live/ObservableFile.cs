@@ -28,7 +28,7 @@ public class ObservableFile : ObservableStream
     {
         // The watcher is created before the existing file is read, but it raises no events until
         // EnableRaisingEvents is set below.
-        _watcher = new FileSystemWatcher(Path.GetDirectoryName(_path), Path.GetFileName(_path));
+        _watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(_path)), Path.GetFileName(_path));
         if (File.Exists(_path))
         {
             _logger.LogInformation("File {0} exists", _path);

@@ -95,7 +95,7 @@ public abstract class ObservableStream : IObservable<LoggerEvent>, IDisposable
 
     private void OnNext(LoggerEvent value)
     {
-        foreach (var observer in _observers)
+        foreach (var observer in _observers.ToArray()) // a copy: an observer may unsubscribe or subscribe another while it is called
         {
             observer.OnNext(value);
         }

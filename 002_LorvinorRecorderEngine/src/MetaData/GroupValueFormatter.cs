@@ -573,7 +573,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
 
                 result = (d, c, o) =>
                 {
-                    int i = ExtractInt(d, o, e.Width);
+                    int i = (int)ExtractUInt(d, o, e.Width);
                     if (e.Values.TryGetValue(i, out string value))
                         return i + "=" + value;
                     else

@@ -99,7 +99,7 @@ public sealed class PropertyInformation : IPropertyInformation
             var valueLength = value.Length;
             // The data type is chosen by width: a 2-byte value matches only a PDT whose SizeInBit
             // is 16. When none of the listed types fits, the method returns null.
-            var type = info.DataTypes.FirstOrDefault(t => t.SizeInBit == 8 * valueLength);
+            var type = info.DataTypes?.FirstOrDefault(t => t.SizeInBit == 8 * valueLength);
             if (type != null)
             {
                 var result = type.ToValue(value.ToArray());

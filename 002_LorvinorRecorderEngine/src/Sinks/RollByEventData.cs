@@ -45,9 +45,9 @@ public class RollByEventData : RollingFileStrategy<RollByEventDataConfiguration>
 
 	public override async Task DeleteOutdatedFilesAsync(string baseDir, int deleteAfterDays)
 	{
-		// Turns FilePattern into a regex: each escaped {placeholder} becomes "(.*)", which may
-		// span folders, so files in nested subdirectories also match.
-		var pattern = new Regex(Regex.Replace((Regex.Escape(Configuration.FilePattern.Replace('\\', '/'))), @"\\\{.*?\}", "(.*)"));
+		// Turns FilePattern into a regex over the whole relative path: each escaped {placeholder}
+		// becomes "(.*)", which may span folders, so files in nested subdirectories also match.
+		var pattern = new Regex("^" + Regex.Replace((Regex.Escape(Configuration.FilePattern.Replace('\\', '/'))), @"\\\{.*?\}", "(.*)") + "$");
 		var filesToBeDeleted = new List<string>();
 		foreach (var file in Directory.EnumerateFiles(baseDir, "*.*", SearchOption.AllDirectories))
 		{
@@ -129,8 +129,8 @@ public class RollByEventData : RollingFileStrategy<RollByEventDataConfiguration>
 	private static Regex GetRegexFromFilePattern(string filePattern)
 	{
 		// Unlike the delete pattern, placeholders here match "[^/]+", so one placeholder never
-		// spans a folder boundary.
-		return new Regex(Regex.Replace((Regex.Escape(filePattern.Replace('\\', '/'))), @"\\\{.*?\}", "([^/]+)"));
+		// spans a folder boundary; the whole relative path must match.
+		return new Regex("^" + Regex.Replace((Regex.Escape(filePattern.Replace('\\', '/'))), @"\\\{.*?\}", "([^/]+)") + "$");
 	}
 
 	public async Task SynchronizeFilesFtpAsync(string baseDir, Uri target)

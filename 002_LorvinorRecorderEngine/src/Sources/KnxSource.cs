@@ -229,16 +229,15 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
 
             try
             {
-                // A failed first connect is reported as Unavailable and swallowed here. The
-                // returned Falcon may have no bus. Whether it ever connects depends on
-                // ConnectAsync having scheduled a retry, which happens only for transient causes
-                // with a positive retry interval.
+                // A first connect that fails for a transient cause with a positive retry interval
+                // returns with a retry scheduled, so the returned Falcon may have no bus yet. Any
+                // other failure is final: it is reported as Unavailable and fails the open.
                 await falcon.ConnectAsync();
             }
             catch (Exception)
             {
                 onNext(new MetaEvent(PreciseTime.UtcNow, id, MetaEventType.ConnectionLost));
-                // We cannot connect to the falcon, this is fine when we have setup retrying
+                throw;
             }
 
             return falcon;
@@ -246,6 +245,13 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
 
         public async ValueTask DisposeAsync()
         {
+            // A pending retry is stopped first, so it cannot connect a new bus after the close.
+            if (_retryConnectTimer is not null)
+            {
+                await _retryConnectTimer.DisposeAsync();
+                _retryConnectTimer = null;
+            }
+
             await DisconnectAsync();
         }
 
@@ -298,6 +304,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
 
         private async Task ConnectAsync()
         {
+            KnxBus? bus = null;
             try
             {
                 // Resolve USB devices at connection time to get accurate host device info,
@@ -315,7 +322,7 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
                     }
                 }
 
-                var bus = new KnxBus(connectorParameters);
+                bus = new KnxBus(connectorParameters);
                 var connectedInBusmonMode = false;
                 switch (_interfaceMode)
                 {
@@ -405,6 +412,14 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
             {
                 _logger.LogError("Failed to connect to {ConnectorParameters}: {ExceptionMessage}", _connectorParameters, e.Message);
                 throw;
+            }
+            finally
+            {
+                // A bus whose connect failed is released; only a connected one is kept in _bus.
+                if (bus is not null && bus != _bus)
+                {
+                    await bus.DisposeAsync();
+                }
             }
 
             // Handlers are attached only after a successful connect. On the retry path _bus stays

@@ -65,6 +65,6 @@ public class RandomSource : Source<RandomSourceConfiguration>
         }
     }
 
-    private static readonly Random _random = new Random();
+    private static readonly Random _random = Random.Shared; // thread-safe: the timers of several sources call it at once
     private Timer _timer;
 }
