@@ -136,6 +136,29 @@ public class SinksTests
         Assert.All(events, e => Assert.Equal("random", e.Interface));
     }
 
+    [Fact]
+    public void DatabaseSinkKeepsEventsThatAFlushFailedToStore()
+    {
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(TempDir(), "trace.db"), Pooling = false }.ToString();
+        void Sql(string sql)
+        {
+            using var connection = new SqliteConnection(connectionString);
+            connection.Open();
+            new SqliteCommand(sql, connection).ExecuteNonQuery();
+        }
+
+        var sink = Feed(new DatabaseSinkConfiguration { ConnectionString = connectionString, FlushPeriod = TimeSpan.FromMilliseconds(50) }, Services, []);
+        Sql("ALTER TABLE Trace RENAME TO Away"); // the timer's flushes fail meanwhile
+        foreach (var e in Events(T))
+            sink.OnNext(e);
+        Thread.Sleep(1000); // long enough for a timer flush to run (the pool may be slow to start its first)
+        Sql("ALTER TABLE Away RENAME TO Trace");
+        sink.OnCompleted();
+
+        using var reader = RecorderDatabaseReader.Create(SqliteFactory.Instance, connectionString, "Trace");
+        Assert.Equal(Describe(Events(T)), Describe(reader.Read()));
+    }
+
     [DllImport("libc")]
     private static extern int dup(int fd);
 

@@ -7,6 +7,7 @@
 using Dahomey.Json.Attributes;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.Serialization;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Text.Json.Serialization;
@@ -77,7 +78,15 @@ public class DatabaseSink : Sink<DatabaseSinkConfiguration>
         {
             _writer?.Write(evt);
         }
-        _writer?.Flush();
+        try
+        {
+            _writer?.Flush();
+        }
+        catch (Exception ex)
+        {
+            // The writer keeps the events it could not store and tries them again on the next flush.
+            _logger.LogError(ex, "Flush to {0} failed", Configuration.TableName);
+        }
         if (Configuration.FlushPeriod != TimeSpan.Zero)
         {
             _timer?.Change(Configuration.FlushPeriod, TimeSpan.Zero);
