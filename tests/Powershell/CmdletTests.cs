@@ -12,7 +12,7 @@ public sealed class CmdletTests : IDisposable
     private static readonly DateTime T = new(2024, 5, 3, 10, 0, 0, DateTimeKind.Utc);
 
     // Beside the tests' output: <repo>/tests/bin/<Configuration>/net10.0 -> <repo>/004_.../bin/<Configuration>/net10.0
-    private static readonly string Module = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../004_LorvinorRecorderPowershell/bin",
+    private static readonly string Module = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Lorvinor.Recorder.Powershell/bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/Lorvinor.Recorder.Powershell.dll"));
 
     private readonly string _dir = Directory.CreateTempSubdirectory("recorder-ps-").FullName;
