@@ -8,7 +8,7 @@ namespace Lorvinor.Recorder.Tests.Recorder;
 public class ConsoleRecorderTests
 {
     private static readonly string RecorderDll = Path.Combine(
-        AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("005_LorvinorRecorderRecorderConsoleA", "bin")), "Recorder.dll");
+        AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("Lorvinor.Recorder.RecorderConsoleApp", "bin")), "Recorder.dll");
 
     private static Process Start(string workDir, string arguments)
     {
