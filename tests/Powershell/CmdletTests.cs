@@ -5,13 +5,13 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Lorvinor.Recorder.Tests.Powershell;
 
-// Runs the module of 004 in the real pwsh 7.6.10 (the repo's local dotnet tool), one process per test.
+// Runs the module of Lorvinor.Recorder.Powershell in the real pwsh 7.6.10 (the repo's local dotnet tool), one process per test.
 public sealed class CmdletTests : IDisposable
 {
     private static readonly IServiceProvider Services = new ServiceCollection().BuildServiceProvider();
     private static readonly DateTime T = new(2024, 5, 3, 10, 0, 0, DateTimeKind.Utc);
 
-    // Beside the tests' output: <repo>/tests/bin/<Configuration>/net10.0 -> <repo>/004_.../bin/<Configuration>/net10.0
+    // Beside the tests' output: <repo>/tests/bin/<Configuration>/net10.0 -> <repo>/Lorvinor.Recorder.Powershell/bin/<Configuration>/net10.0
     private static readonly string Module = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Lorvinor.Recorder.Powershell/bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/Lorvinor.Recorder.Powershell.dll"));
 
