@@ -137,7 +137,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 		[LocalizedDisplayName("PropName_Sink_SyslogPort")]
 		[LocalizedDescription("PropDesc_Sink_SyslogPort")]
-		[DefaultValue(514)]
+		[DefaultValue(SyslogSinkConfiguration.DefaultPort)]
 		public int SyslogPort
 		{
 			get { return Sink.SyslogPort; }
@@ -170,7 +170,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
 		[LocalizedDisplayName("PropName_Sink_SyslogAppName")]
 		[LocalizedDescription("PropDesc_Sink_SyslogAppName")]
-		[DefaultValue("Recorder")]
+		[DefaultValue(SyslogSinkConfiguration.DefaultAppName)]
 		public string AppName
 		{
 			get { return Sink.AppName; }
@@ -178,7 +178,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 			{
 				if (value != AppName)
 				{
-					Sink.AppName = value == "Recorder" ? null : value;
+					Sink.AppName = value == SyslogSinkConfiguration.DefaultAppName ? null : value;
 					RaisePropertyChanged(() => AppName);
 				}
 			}
