@@ -805,10 +805,9 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 			List<LoggerEvent> additionalData = null;
 			if (InputDataFromAnalysisPanel)
 			{
-				var analysisPanel2 = _serviceProvider.GetService<AnalyzePanelViewModel>();
-				if (analysisPanel2 != null && analysisPanel2.FilteredData != null && analysisPanel2.FilteredData.Any())
+				if (analysisPanel.FilteredData != null && analysisPanel.FilteredData.Any())
 				{
-					additionalData = analysisPanel2.FilteredData.Select(v => v.Event).ToList();
+					additionalData = analysisPanel.FilteredData.Select(v => v.Event).ToList();
 				}
 			}
 

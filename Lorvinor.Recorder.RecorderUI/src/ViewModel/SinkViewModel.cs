@@ -77,8 +77,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 		{
 			get
 			{
-				var completeName = Sink.GetType().Name;
-				var name = completeName;
+				var name = Sink.GetType().Name;
 				if (name.EndsWith("Sink"))
 				{
 					name = name.Substring(0, name.Length - "Sink".Length);
