@@ -50,7 +50,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 				{
 					var bitmap = new BitmapImage(new Uri(_uiPlugin.MenuIcon, UriKind.RelativeOrAbsolute));
 					bitmap.Freeze();
-					_image = new Image { Source = new BitmapImage(new Uri(_uiPlugin.MenuIcon, UriKind.RelativeOrAbsolute)) };
+					_image = new Image { Source = bitmap };
 				}
 				return _image;
 			}
