@@ -77,7 +77,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         private Func<LoggerEvent, bool> _filter;
 
-        private ushort _filterExtend;
+        private ushort _filterExtent;
 
         private class ReportImpl : IReportAnalysisIssue
         {
@@ -203,7 +203,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             }
 
             // Apply context/extend
-            if (_filter != null && _filterExtend > 0)
+            if (_filter != null && _filterExtent > 0)
             {
                 for (int index = 0; index < _data.Count; index++)
                 {
@@ -212,7 +212,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                         continue;
                     }
 
-                    for (int extendIndex = 1; extendIndex <= _filterExtend; extendIndex++)
+                    for (int extendIndex = 1; extendIndex <= _filterExtent; extendIndex++)
                     {
                         if (((index - extendIndex) >= 0) && (_data[index - extendIndex].FilterMatch == FilterMatch.None))
                         {
@@ -277,10 +277,10 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
 
         public ushort FilterExtent
         {
-            get => _filterExtend;
+            get => _filterExtent;
             set
             {
-                if (Set(() => FilterExtent, ref _filterExtend, value) && (_filter != null))
+                if (Set(() => FilterExtent, ref _filterExtent, value) && (_filter != null))
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
                     FilterEvents();
@@ -419,7 +419,7 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                 ? Array.Empty<LoggerEvent>()
                 : _collectionView.Cast<LoggerEventViewModel>().Where(b => b.IsSelected).Select(b => b.Event).ToArray();
 
-            ReportImpl reg = new ReportImpl(i =>
+            ReportImpl reporter = new ReportImpl(i =>
             {
                 AnalyzeOutput += i.Message + Environment.NewLine;
             });
@@ -428,11 +428,11 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             {
                 try
                 {
-                    plugin.Plugin.Analyze(events, selectedEvents, _serviceProvider, reg);
+                    plugin.Plugin.Analyze(events, selectedEvents, _serviceProvider, reporter);
                 }
                 catch (Exception ex)
                 {
-                    reg.Report(plugin.Plugin, new AnalysisIssue(AnalysisIssueSeverity.Error, 0, "Plugin failed: {0}", ex.Message));
+                    reporter.Report(plugin.Plugin, new AnalysisIssue(AnalysisIssueSeverity.Error, 0, "Plugin failed: {0}", ex.Message));
                 }
             }
         }

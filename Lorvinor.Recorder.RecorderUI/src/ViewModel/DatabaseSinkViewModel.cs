@@ -82,12 +82,12 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                         default:
                             throw new ArgumentOutOfRangeException(nameof(value), value, null);
                     }
-                    var temp = new DbConnectionStringBuilder();
+                    var connectionStringBuilder = new DbConnectionStringBuilder();
                     if (!string.IsNullOrEmpty(Sink.ProviderTypeName))
                     {
                         try
                         {
-                            temp = RecorderDatabaseWriter.GetDbProviderFactory(Sink.ProviderTypeName, Sink.ProviderAssemblyName).CreateConnectionStringBuilder();
+                            connectionStringBuilder = RecorderDatabaseWriter.GetDbProviderFactory(Sink.ProviderTypeName, Sink.ProviderAssemblyName).CreateConnectionStringBuilder();
                         }
                         catch (Exception)
                         {
@@ -96,13 +96,13 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
                     }
                     try
                     {
-                        temp.ConnectionString = Sink.ConnectionString;
+                        connectionStringBuilder.ConnectionString = Sink.ConnectionString;
                     }
                     catch (ArgumentException)
                     {
                         // A keyword the new provider does not know leaves its builder empty.
                     }
-                    _connectionStringBuilder = temp;
+                    _connectionStringBuilder = connectionStringBuilder;
                     Sink.ConnectionString = _connectionStringBuilder?.ConnectionString;
                     RaisePropertyChanged(() => ConnectionString);
                 }

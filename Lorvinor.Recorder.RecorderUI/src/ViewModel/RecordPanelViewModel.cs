@@ -236,10 +236,10 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
             get { return _configuration.MetaData; }
             set
             {
-                string temp = _configuration.MetaData;
-                if (Set(() => MetaData, ref temp, value))
+                string metaData = _configuration.MetaData;
+                if (Set(() => MetaData, ref metaData, value))
                 {
-                    _configuration.MetaData = temp;
+                    _configuration.MetaData = metaData;
                     IsDirty = true;
                 }
             }
