@@ -5,15 +5,15 @@ namespace Lorvinor.Recorder.RecorderUI.ViewModel
   public enum FilterMatch
   {
     /// <summary>
-    /// The file was not a valid candidate for being a potential match
+    /// The event does not pass the filter
     /// </summary>
     None,
     /// <summary>
-    /// The file matched the environment ID in the project file (data.xml)
+    /// The event lies within the filter extent of a matching event
     /// </summary>
     Environment,
     /// <summary>
-    /// The file matched both the environment and file ID in the project file (data.xml)
+    /// The event passes the filter, or no filter is set
     /// </summary>
     Match
   }
