@@ -59,7 +59,7 @@ public class ConsoleSink : Sink<ConsoleSinkConfiguration>
         if (Configuration.EvaluatedConfig.FrameEventFormat != null)
         {
             // Frames are printed in the current console colour.
-            Console.Out.WriteLine(((LoggerEvent)frameReceivedEvent).Format(Configuration.EvaluatedConfig.FrameEventFormat, null, ServiceProvider));
+            Console.Out.WriteLine(frameReceivedEvent.Format(Configuration.EvaluatedConfig.FrameEventFormat, null, ServiceProvider));
         }
     }
 
@@ -71,7 +71,7 @@ public class ConsoleSink : Sink<ConsoleSinkConfiguration>
             // restored.
             using (var color = new Color(ConsoleColor.Magenta))
             {
-                Console.Out.WriteLine(((LoggerEvent)metaEvent).Format(Configuration.EvaluatedConfig.MetaEventFormat, null, ServiceProvider));
+                Console.Out.WriteLine(metaEvent.Format(Configuration.EvaluatedConfig.MetaEventFormat, null, ServiceProvider));
             }
         }
     }
@@ -82,7 +82,7 @@ public class ConsoleSink : Sink<ConsoleSinkConfiguration>
         {
             using (var color = new Color(ConsoleColor.Cyan))
             {
-                Console.Out.WriteLine(((LoggerEvent)busloadEvent).Format(Configuration.EvaluatedConfig.BusloadEventFormat, null, ServiceProvider));
+                Console.Out.WriteLine(busloadEvent.Format(Configuration.EvaluatedConfig.BusloadEventFormat, null, ServiceProvider));
             }
         }
     }

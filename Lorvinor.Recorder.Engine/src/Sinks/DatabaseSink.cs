@@ -7,7 +7,9 @@
 using Dahomey.Json.Attributes;
 using Lorvinor.Recorder.Core.Events;
 using Lorvinor.Recorder.Core.Serialization;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using System;
 using System.Collections.Concurrent;
 using System.Text.Json.Serialization;
@@ -42,7 +44,7 @@ public class DatabaseSinkConfiguration : SinkConfiguration
 
 public class DatabaseSink : Sink<DatabaseSinkConfiguration>
 {
-    private readonly Microsoft.Extensions.Logging.ILogger<DatabaseSink> _logger;
+    private readonly ILogger<DatabaseSink> _logger;
     private readonly ConcurrentQueue<LoggerEvent> _buffer = new ConcurrentQueue<LoggerEvent>();
     private RecorderDatabaseWriter _writer;
     private Timer _timer;
@@ -51,7 +53,7 @@ public class DatabaseSink : Sink<DatabaseSinkConfiguration>
         : base(configuration, serviceProvider)
     {
         // Falls back to a no-op logger when none is registered.
-        _logger = ServiceProvider.GetService(typeof(Microsoft.Extensions.Logging.ILogger<DatabaseSink>)) is Microsoft.Extensions.Logging.ILogger<DatabaseSink> logger ? logger : new Microsoft.Extensions.Logging.Abstractions.NullLogger<DatabaseSink>();
+        _logger = ServiceProvider.GetService<ILogger<DatabaseSink>>() ?? new NullLogger<DatabaseSink>();
     }
 
     public override void Open()
@@ -146,7 +148,6 @@ public class DatabaseSink : Sink<DatabaseSinkConfiguration>
     {
         // Any existing writer is closed first, so at most one connection is open at a time.
         CloseConnection();
-        var loggerFactory = ServiceProvider.GetService(typeof(Microsoft.Extensions.Logging.ILoggerFactory)) is Microsoft.Extensions.Logging.ILoggerFactory z ? z : Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
         _writer = RecorderDatabaseWriter.Create(Configuration.ProviderTypeName, Configuration.ProviderAssemblyName, Configuration.ConnectionString, Configuration.TableName, ServiceProvider);
         _writer.OnOpen();
     }

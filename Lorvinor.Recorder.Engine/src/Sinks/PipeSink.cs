@@ -25,21 +25,20 @@ public class PipeSinkConfiguration : SinkConfiguration
 
 public class PipeSink : Sink
 {
-    private readonly Microsoft.Extensions.Logging.ILogger<Lorvinor.Recorder.Engine.Live.ObservableStream> _logger;
+    private readonly ILogger<ObservableStream> _logger;
     private AnonymousPipeClientStream _stream;
     private RecorderTextWriter _writer;
 
     public PipeSink(SinkConfiguration configuration, IServiceProvider serviceProvider) : base(configuration, serviceProvider)
     {
-        _logger = ServiceProvider.GetService(typeof(Microsoft.Extensions.Logging.ILogger<Lorvinor.Recorder.Engine.Live.ObservableStream>)) is Microsoft.Extensions.Logging.ILogger<Lorvinor.Recorder.Engine.Live.ObservableStream> logger ? logger : new NullLogger<Lorvinor.Recorder.Engine.Live.ObservableStream>();
+        _logger = ServiceProvider.GetService<ILogger<ObservableStream>>() ?? new NullLogger<ObservableStream>();
     }
 
     public override void Open()
     {
         // The cast throws InvalidCastException if the sink was built with another configuration
         // type.
-        var z = (PipeSinkConfiguration)Configuration;
-        _stream = new AnonymousPipeClientStream(PipeDirection.Out, z.PipeHandle);
+        _stream = new AnonymousPipeClientStream(PipeDirection.Out, ((PipeSinkConfiguration)Configuration).PipeHandle);
         _writer = new(_stream, ServiceProvider) { AutoFlush = true };
         _writer.OnOpen();
     }

@@ -317,12 +317,11 @@ public class SyslogSink : Sink<SyslogSinkConfiguration>
     /// </summary>
     private static IPAddress? GetLocalIpAddress()
     {
-        var addresses = IPGlobalProperties.GetIPGlobalProperties().GetUnicastAddresses()
+        return IPGlobalProperties.GetIPGlobalProperties().GetUnicastAddresses()
             .Where(a => !OperatingSystem.IsWindows() || a.IsDnsEligible)
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork || a.Address.AddressFamily == AddressFamily.InterNetworkV6)
             .Select(a => a.Address)
             .MinBy(a => a.AddressFamily);
-        return addresses;
     }
 
     public override string ToString()

@@ -53,7 +53,7 @@ public class SyslogSinkConfiguration : SinkConfiguration
 
     public const int DefaultPort = 514;
 
-    [DefaultValue(514)]
+    [DefaultValue(DefaultPort)]
     public int SyslogPort { get; set; } = DefaultPort;
 
     [DefaultValue(SyslogSerializer.Rfc5424)]
