@@ -41,7 +41,7 @@ public class RecorderConfiguration
             var files = MetaData.Split(new char[] {';'});
             foreach (var file in files)
             {
-                Func<SecureString?>? _password = null;
+                Func<SecureString?>? getPassword = null;
                 string fileName;
                 var pos = file.IndexOf(':', Math.Min(2, file.Length));
                 // The colon must be at index 2 or later. This keeps a drive letter such as
@@ -50,14 +50,14 @@ public class RecorderConfiguration
                 if (pos >= 2)
                 {
                     fileName = file.Substring(0, pos);
-                    var tmp = new SecureString();
+                    var password = new SecureString();
                     foreach (var c in file.Skip(pos + 1))
                     {
-                        tmp.AppendChar(c);
+                        password.AppendChar(c);
                     }
 
                     // The delegate hands the same SecureString back on every call.
-                    _password = () => tmp;
+                    getPassword = () => password;
                 }
                 else
                 {
@@ -76,10 +76,10 @@ public class RecorderConfiguration
                     }
                 }
 
-                var md = ProjectInformation.Load(fileName, _password, GroupNameFormat, DeviceNameFormat);
+                var project = ProjectInformation.Load(fileName, getPassword, GroupNameFormat, DeviceNameFormat);
                 // A file that yields null is dropped without an error.
-                if (md != null)
-                    projects.Add(md);
+                if (project != null)
+                    projects.Add(project);
             }
 
             if (projects.Count == 1)

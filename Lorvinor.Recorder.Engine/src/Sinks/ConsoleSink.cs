@@ -49,8 +49,8 @@ public class ConsoleSinkConfiguration : SinkConfiguration
 
 public class ConsoleSink : Sink<ConsoleSinkConfiguration>
 {
-    public ConsoleSink(ConsoleSinkConfiguration configuration, IServiceProvider serviceProvicer)
-        : base(configuration, serviceProvicer)
+    public ConsoleSink(ConsoleSinkConfiguration configuration, IServiceProvider serviceProvider)
+        : base(configuration, serviceProvider)
     {
     }
 

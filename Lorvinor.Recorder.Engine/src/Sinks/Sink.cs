@@ -30,8 +30,8 @@ public abstract class Sink : IObserver<LoggerEvent>
     {
         switch (configuration)
         {
-            case ConsoleSinkConfiguration consoleConfigration:
-                return new ConsoleSink(consoleConfigration, serviceProvider);
+            case ConsoleSinkConfiguration consoleSinkConfiguration:
+                return new ConsoleSink(consoleSinkConfiguration, serviceProvider);
             case RollingFileSinkConfiguration rollingFileSinkConfiguration:
                 return new RollingFileSink(rollingFileSinkConfiguration, serviceProvider);
             case DatabaseSinkConfiguration databaseSinkConfiguration:

@@ -117,10 +117,10 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
             _totalOccupiedBits += bits;
             // The timer fires about once per second, so bits per tick are taken as bits per
             // second. Dividing by 96 gives the load figure. Example: 4800 bits in a tick gives 50.
-            var lineBitsPerSecond = (byte)(bits / 96);
-            if (lineBitsPerSecond > _maxBusload)
+            var busload = (byte)(bits / 96);
+            if (busload > _maxBusload)
             {
-                _maxBusload = lineBitsPerSecond;
+                _maxBusload = busload;
             }
 
             var utcNow = PreciseTime.UtcNow;
@@ -523,11 +523,11 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
                             // converts the tick delta to milliseconds. Example: a delta of 1000
                             // ticks with a time base of 1000 gives 1000 * 1000 / 1,000,000 = 1 ms.
                             var changeInMilliSeconds = (extendedRelativeTimestampInfo.Ticks - _lastRelativeTimestamp.Value) * _timeBase / 1_000_000.0;
-                            var d = (utcNow - _lastBusmonTimestamp.Value).TotalMilliseconds - changeInMilliSeconds;
+                            var deviation = (utcNow - _lastBusmonTimestamp.Value).TotalMilliseconds - changeInMilliSeconds;
                             // The interface time is trusted only while it stays within 5 s of the
                             // wall-clock delta. Past that, for example after a counter reset, the
                             // wall clock is used and becomes the new reference.
-                            if (Math.Abs(d) < 5000)
+                            if (Math.Abs(deviation) < 5000)
                             {
                                 utcNow = _lastBusmonTimestamp.Value.AddMilliseconds(changeInMilliSeconds);
                             }
@@ -557,20 +557,20 @@ public sealed class KnxSource : Source<KnxSourceConfiguration>, IAsyncDisposable
 
             if (octetCount >= 2)
             {
-                var additionalInfo = telegram[1];
+                var additionalInfoLength = telegram[1];
                 // Strips the message code octet and the additional-info block, whose length is in
                 // telegram[1], leaving only the frame octets. With fewer than 2 octets nothing is
                 // stripped.
-                octetCount -= 1 + additionalInfo;
+                octetCount -= 1 + additionalInfoLength;
                 // The bounds check keeps the look-ahead index inside the span when the additional
                 // info fills the whole message.
-                if (messageCode != MessageCode.LBusmonInd && telegram.Length > 2 + additionalInfo)
+                if (messageCode != MessageCode.LBusmonInd && telegram.Length > 2 + additionalInfoLength)
                 {
                     // Possibly an extended frame, which has an LData.length octet in addition
                     // However, there is no easy way to tell, because LSDU can itself end in an octet with bit 7 set.
                     // Hence, we look at the next octet to make sure.
                     // The next octet typically (or only?) has bit 7 set in extended frames, since it would be source and dest address
-                    if ((telegram[2 + additionalInfo] & 0x80) != 0)
+                    if ((telegram[2 + additionalInfoLength] & 0x80) != 0)
                     {
                         octetCount--;
                     }

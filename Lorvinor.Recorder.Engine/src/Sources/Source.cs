@@ -54,8 +54,8 @@ public abstract class Source : IObservable<LoggerEvent>
     {
         return configuration switch
         {
-            KnxSourceConfiguration z => new KnxSource(z, serviceProvider),
-            RandomSourceConfiguration z => new RandomSource(z, serviceProvider),
+            KnxSourceConfiguration knxSourceConfiguration => new KnxSource(knxSourceConfiguration, serviceProvider),
+            RandomSourceConfiguration randomSourceConfiguration => new RandomSource(randomSourceConfiguration, serviceProvider),
             _ => throw new NotSupportedException(configuration.GetType().Name + " not supported"),
         };
     }
