@@ -273,8 +273,8 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
                 {
                     foreach (XElement subtypeElement in subTypes.Elements(ns + "DatapointSubtype"))
                     {
-                        DatapointTypeId guid = DatapointTypeId.Parse((string)subtypeElement.Attribute("Id"));
-                        if (guid != null)
+                        DatapointTypeId subtypeId = DatapointTypeId.Parse((string)subtypeElement.Attribute("Id"));
+                        if (subtypeId != null)
                         {
                             bool? subtypeDefault = (bool?)subtypeElement.Attribute("Default");
 
@@ -284,7 +284,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
                                 Func<byte[], CultureInfo, string> datapointTypeInfo = CreateDatapointTypeInfo(dataElement, sizeInBit, datapointParseInfo, translations);
                                 if (datapointTypeInfo != null)
                                 {
-                                    result.Add(guid, datapointTypeInfo);
+                                    result.Add(subtypeId, datapointTypeInfo);
                                 }
                             }
                         }
@@ -496,9 +496,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
                         if (d[o + i] == 0)
                             break;
 
-                    var x = BufferExtractor.Extract(d, (int)o, i);
-
-                    return t.Encoding.GetString(x);
+                    return t.Encoding.GetString(BufferExtractor.Extract(d, (int)o, i));
                 };
                 offset += t.Width;
                 break;
@@ -517,7 +515,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
                         case 16:
                             // A 16-bit float is decoded with the library's DPT 9 codec from the
                             // byte holding the offset and printed with four significant digits.
-                            float v16 = Convert.ToSingle(((DptBase)new Dpt9()).ToValue(new GroupValue(d.Skip((int)o / 8).Take(2).ToArray())));
+                            float v16 = Convert.ToSingle(new Dpt9().ToValue(new GroupValue(d.Skip((int)o / 8).Take(2).ToArray())));
                             if (f.Coefficient.HasValue && f.Coefficient.Value != 1)
                                 sb.AppendFormat(c, "{0:G4}", v16 * Convert.ToSingle(f.Coefficient.Value));
                             else
@@ -525,7 +523,7 @@ public sealed class GroupValueFormatter : IGroupValueFormatter
                             break;
                         case 32:
                             // A 32-bit float uses the library's DPT 14 codec.
-                            float v32 = Convert.ToSingle(((DptBase)new Dpt14()).ToValue(new GroupValue(d.Skip((int)o / 8).Take(4).ToArray())));
+                            float v32 = Convert.ToSingle(new Dpt14().ToValue(new GroupValue(d.Skip((int)o / 8).Take(4).ToArray())));
                             if (f.Coefficient.HasValue && f.Coefficient.Value != 1)
                                 sb.AppendFormat(c, "{0}", v32 * Convert.ToSingle(f.Coefficient.Value));
                             else

@@ -135,19 +135,19 @@ namespace Lorvinor.Recorder.Engine.MetaData
                                 }
                             }
 
-                            foreach (var n in doc.Root.Descendants(ns + "Product")) // there should be exactly one element
+                            foreach (var product in doc.Root.Descendants(ns + "Product")) // there should be exactly one element
                             {
-                                string nid = (string)n.Attribute("Id");
-                                if (!translations.TryGetValue(nid, out string itemName))
+                                string productId = (string)product.Attribute("Id");
+                                if (!translations.TryGetValue(productId, out string itemName))
                                 {
-                                    itemName = (string)n.Attribute("Text");
+                                    itemName = (string)product.Attribute("Text");
                                 }
                                 if (itemName != null)
                                 {
                                     // All products of the file are cached at once, so later ids
                                     // from the same folder need no reread. A product without a
                                     // translation or Text attribute is skipped.
-                                    productNames.Add(nid, itemName);
+                                    productNames.Add(productId, itemName);
                                 }
                             }
                         }
@@ -551,9 +551,9 @@ namespace Lorvinor.Recorder.Engine.MetaData
                         var connectors = comObjectRef.Element(ns + "Connectors");
                         if (connectors != null)
                         {
-                            foreach (var sc in connectors.Elements())
+                            foreach (var connector in connectors.Elements())
                             {
-                                var refId = (string)sc.Attribute("GroupAddressRefId");
+                                var refId = (string)connector.Attribute("GroupAddressRefId");
                                 if (refId != null)
                                 {
                                     // A group address without its own datapoint type takes the

@@ -131,7 +131,7 @@ public sealed class PropertyInformation : IPropertyInformation
         {
             // Returns null when the object type is not in the master data or has no property with
             // this id.
-            var objectTypeInfo = _interfaceObjectTypes.FirstOrDefault(x => x.ObjectType == (int?)objectType);
+            var objectTypeInfo = _interfaceObjectTypes.FirstOrDefault(x => x.ObjectType == objectType);
             return objectTypeInfo?.SpecificProperties.FirstOrDefault(p => p.PropertyId == propertyId);
         }
 
