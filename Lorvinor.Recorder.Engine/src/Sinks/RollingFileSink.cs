@@ -407,7 +407,7 @@ public class RollingFileSink : Sink<RollingFileSinkConfiguration>
 			throw;
 		}
 
-		// With Unknown format the format is taken from the file name.
+		// With Auto format the format is taken from the file name.
 		_currentWriter = RecorderStreamWriter.Create(_currentStream, ServiceProvider, Configuration.FileFormat == FileFormat.Auto ? RecorderStreamWriter.FileFormatFromFileName(fullFileName) : Configuration.FileFormat);
 		if (_currentWriter is RecorderTextWriter recorderTextWriter)
 		{

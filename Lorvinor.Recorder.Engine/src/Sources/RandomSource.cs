@@ -5,6 +5,7 @@
  * and then publishes the Close event.
  */
 using Dahomey.Json.Attributes;
+using Lorvinor.Recorder.Core.Dissector;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -50,7 +51,7 @@ public class RandomSource : Source<RandomSourceConfiguration>
         if (_timer != null)
         {
             byte[] bytes = new byte[15];
-            bytes[0] = 0x29;
+            bytes[0] = (byte)MessageCode.LDataInd;
             bytes[1] = 0;
             bytes[2] = 0b10111100;
             bytes[3] = 0b11100000;
