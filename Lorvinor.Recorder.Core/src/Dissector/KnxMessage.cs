@@ -208,7 +208,7 @@ public class KnxMessage
     /// <summary>
     /// Gets the source address.
     /// </summary>
-    [AdditionalTypeInfo(10)] public virtual IndividualAddress SourceAddress => (IndividualAddress)BufferExtractor.ExtractUInt16(_buffer, 2 + AdditionalInfoLength + 2);
+    [AdditionalTypeInfo(10)] public virtual IndividualAddress SourceAddress => BufferExtractor.ExtractUInt16(_buffer, 2 + AdditionalInfoLength + 2);
 
     /// <summary>
     /// Gets the destination address.
@@ -541,10 +541,10 @@ public class KnxMessage
 
         if (this.IsDestinationIndividual)
         {
-	        return serviceProvider?.GetService<IProjectInformation>()?.GetDeviceName((ushort)(IndividualAddress)this.DestinationAddress);
+	        return serviceProvider?.GetService<IProjectInformation>()?.GetDeviceName((ushort)this.DestinationAddress);
         }
 
-		return serviceProvider?.GetService<IProjectInformation>()?.GetGroupName((ushort)(GroupAddress)this.DestinationAddress);
+		return serviceProvider?.GetService<IProjectInformation>()?.GetGroupName((ushort)this.DestinationAddress);
     }
 
     /// <summary>
@@ -554,7 +554,7 @@ public class KnxMessage
     [PropertyWithContext("DatapointType"), AdditionalTypeInfo(10)]
     public DatapointTypeId GetDatapointType(IServiceProvider serviceProvider)
     {
-        return this.IsDestinationGroup ? serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)(GroupAddress)this.DestinationAddress) : null;
+        return this.IsDestinationGroup ? serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)this.DestinationAddress) : null;
     }
 
     /// <summary>
@@ -571,7 +571,7 @@ public class KnxMessage
         if (asdu is GroupValueAsdu groupValueAsdu)
         {
             if (this.IsDestinationGroup)
-                groupValueAsdu.DatapointType = serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)(GroupAddress)this.DestinationAddress);
+                groupValueAsdu.DatapointType = serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)this.DestinationAddress);
 
             return groupValueAsdu.GetValue(serviceProvider);
         }
@@ -593,7 +593,7 @@ public class KnxMessage
         if (asdu is GroupValueAsdu groupValueAsdu)
         {
             if (this.IsDestinationGroup)
-                groupValueAsdu.DatapointType = serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)(GroupAddress)this.DestinationAddress);
+                groupValueAsdu.DatapointType = serviceProvider?.GetService<IProjectInformation>()?.GetDatapointTypeId((ushort)this.DestinationAddress);
 
             return groupValueAsdu.GetFormattedValue(serviceProvider);
         }

@@ -66,7 +66,7 @@ public class KnxMessageBusmonTp : KnxMessage
         {
             if (IsAck)
             {
-                return (byte)(0);
+                return 0;
             }
 
             return IsStandardFrame ? (byte)(RawData[2 + AdditionalInfoLength + 5] & 0x0F) : base.TpduLength;

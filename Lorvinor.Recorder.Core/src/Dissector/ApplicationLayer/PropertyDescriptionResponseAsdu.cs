@@ -16,7 +16,7 @@ public sealed class PropertyDescriptionResponseAsdu : Asdu
     public byte PropertyIndex => RawAsdu[2];
     public bool IsWritable => (RawAsdu[3] & 0b_1000_0000) != 0;
     public PropertyDataType Type => (PropertyDataType)(RawAsdu[3] & 0b_0011_1111);
-    public ushort MaxNumberOfElements => (ushort)(((ushort)(RawAsdu[4] & 0b_0000_1111) << 8) | RawAsdu[5]);
+    public ushort MaxNumberOfElements => (ushort)(((RawAsdu[4] & 0b_0000_1111) << 8) | RawAsdu[5]);
     public byte ReadLevel => (byte)((RawAsdu[6] & 0b_1111_0000) >> 4);
     public byte WriteLevel => (byte)(RawAsdu[6] & 0b_0000_1111);
 
