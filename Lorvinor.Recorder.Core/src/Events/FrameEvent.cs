@@ -53,7 +53,7 @@ public sealed class FrameEvent(
                 return false;
             }
 
-            if (_data[0] == 0x2B)
+            if (_data[0] == (byte)MessageCode.LBusmonInd)
             {
                 if (_data.Length - (2 + _data[1]) != 1 && _data.Length - (2 + _data[1]) < 6)
                 {

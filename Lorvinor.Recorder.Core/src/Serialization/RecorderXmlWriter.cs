@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Security;
 using System.Text;
+using Lorvinor.Recorder.Core.Dissector;
 using Lorvinor.Recorder.Core.Events;
 
 namespace Lorvinor.Recorder.Core.Serialization;
@@ -71,8 +72,8 @@ public class RecorderXmlWriter : RecorderStreamWriter
             {
                 var service = frameEvent.RawData[0] switch
                 {
-                    0x29 => "L_Data.ind",
-                    0x2B => "L_Busmon.ind",
+                    (byte)MessageCode.LDataInd => "L_Data.ind",
+                    (byte)MessageCode.LBusmonInd => "L_Busmon.ind",
                     _ => frameEvent.RawData[0].ToString("X2")
                 };
                 _textWriter.WriteLine(

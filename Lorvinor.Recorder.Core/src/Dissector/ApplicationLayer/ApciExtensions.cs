@@ -10,9 +10,9 @@ namespace Lorvinor.Recorder.Core.Dissector.ApplicationLayer
         public static byte HighByte(this Apci apci) =>
             (byte)(((ushort)apci >> 8) & 0x03);
         public static bool IsReservedUserMessage(this Apci apci) =>
-            (ushort)apci >= 0x2ca && (ushort)apci <= 0x2f7;
+            apci >= Apci.AUserMsgBegin && apci <= Apci.AUserMsgEnd;
         public static bool IsReservedManufacturerUserMessage(this Apci apci) =>
-            (ushort)apci >= 0x2f8 && (ushort)apci <= 0x2fe;
+            apci >= Apci.AManufUserMsgBegin && apci <= Apci.AManufUserMsgEnd;
 
         public static bool IsShortApci(this Apci apci)
         {
