@@ -77,13 +77,13 @@ public class KnxMessage
         if (buffer[0] != (byte)MessageCode.LBusmonInd)
             return BusmonFrameFormat.Unknown;
 
-        var ctrl2Offs = 2 + buffer[1];
-        if (buffer.Length > ctrl2Offs + 2)
+        var frameOffset = 2 + buffer[1];
+        if (buffer.Length > frameOffset + 2)
         {
-            if (buffer[ctrl2Offs + 1] == 0x44 || buffer[ctrl2Offs + 1] == 0x00)
+            if (buffer[frameOffset + 1] == 0x44 || buffer[frameOffset + 1] == 0x00)
             {
                 // This is RF frame data
-                if (buffer[ctrl2Offs + 2] == 0xFF)
+                if (buffer[frameOffset + 2] == 0xFF)
                 {
                     return BusmonFrameFormat.Rf;
                 }
@@ -681,10 +681,10 @@ public class KnxMessage
 	        {
 		        if (Enum.TryParse(info, out AdditionalInfoType infoType))
 		        {
-			        var sval = this.AdditionalInfo.FirstOrDefault(a => a.Type == infoType);
-			        if (sval != null)
+			        var additionalInfo = this.AdditionalInfo.FirstOrDefault(a => a.Type == infoType);
+			        if (additionalInfo != null)
 			        {
-				        return sval.ToString();
+				        return additionalInfo.ToString();
 			        }
 		        }
 
@@ -703,48 +703,48 @@ public class KnxMessage
     {
         plainMessage = null;
 
-        if (this.Asdu is not SecureDataAsdu securData)
+        if (this.Asdu is not SecureDataAsdu secureData)
             return false;
 
         var iv = new byte[16];
-        BufferExtractor.WriteUInt48(iv, 0, securData.SequenceNumber);
+        BufferExtractor.WriteUInt48(iv, 0, secureData.SequenceNumber);
         BufferExtractor.WriteUInt16(iv, 6, (ushort)this.SourceAddress);
         BufferExtractor.WriteUInt16(iv, 8, (ushort)this.DestinationAddress);
         iv[14] = 1;
 
-        var input = securData.Mac.Concat(securData.EncryptedApdu).ToArray();
+        var input = secureData.Mac.Concat(secureData.EncryptedApdu).ToArray();
         var pad = this.GenerateCipherPad(key, input.Length, iv);
 
         var decrypted = input.Zip(pad, (a, b) => (byte)(a ^ b)).ToArray();
 
-        var enc_mac = BufferExtractor.Extract(decrypted, 0, 4);
-        var plain_data = BufferExtractor.Extract(decrypted, 4, decrypted.Length - 4);
+        var receivedMac = BufferExtractor.Extract(decrypted, 0, 4);
+        var plainApdu = BufferExtractor.Extract(decrypted, 4, decrypted.Length - 4);
 
-        var b0 = new byte[] { securData.SCF };
-        if ((securData.SCF & 0b0111_0111) == 0)
-            b0 = b0.Concat(plain_data).ToArray();
+        var associatedData = new byte[] { secureData.SCF };
+        if ((secureData.SCF & 0b0111_0111) == 0)
+            associatedData = associatedData.Concat(plainApdu).ToArray();
 
-        var ad = new byte[16];
-        BufferExtractor.WriteUInt48(ad, 0, securData.SequenceNumber);
-        BufferExtractor.WriteUInt16(ad, 6, (ushort)this.SourceAddress);
-        BufferExtractor.WriteUInt16(ad, 8, (ushort)this.DestinationAddress);
-        ad[11] = (byte)(this.Ctrl2 & 0b1000_1111);
-        ad[12] = this.RawData[2 + this.AdditionalInfoLength + 7];
-        ad[13] = this.RawData[2 + this.AdditionalInfoLength + 8];
-        ad[15] = (byte)plain_data.Length;
+        var b0 = new byte[16];
+        BufferExtractor.WriteUInt48(b0, 0, secureData.SequenceNumber);
+        BufferExtractor.WriteUInt16(b0, 6, (ushort)this.SourceAddress);
+        BufferExtractor.WriteUInt16(b0, 8, (ushort)this.DestinationAddress);
+        b0[11] = (byte)(this.Ctrl2 & 0b1000_1111);
+        b0[12] = this.RawData[2 + this.AdditionalInfoLength + 7];
+        b0[13] = this.RawData[2 + this.AdditionalInfoLength + 8];
+        b0[15] = (byte)plainApdu.Length;
 
-        var mac = this.CcmCalcCbcMac(key, b0, 0, b0.Length, plain_data, 0, plain_data.Length, ad).Take(4).ToArray();
+        var mac = this.CcmCalcCbcMac(key, associatedData, 0, associatedData.Length, plainApdu, 0, plainApdu.Length, b0).Take(4).ToArray();
 
-        if (!mac.SequenceEqual(enc_mac))
+        if (!mac.SequenceEqual(receivedMac))
             return false;
 
-        var plainData = new byte[2 + this.AdditionalInfoLength + 7 + plain_data.Length];
-        Array.Copy(this.RawData, 0, plainData, 0, 2 + this.AdditionalInfoLength + 7);
-        plainData[2 + this.AdditionalInfoLength + 7] = (byte)((this.RawData[2 + this.AdditionalInfoLength + 7] & 0xFC) | (plain_data[0] & 0x03));
-        Array.Copy(plain_data, 1, plainData, 2 + this.AdditionalInfoLength + 8, plain_data.Length - 1);
-        plainData[2 + this.AdditionalInfoLength + 6] -= 13;
+        var plainFrame = new byte[2 + this.AdditionalInfoLength + 7 + plainApdu.Length];
+        Array.Copy(this.RawData, 0, plainFrame, 0, 2 + this.AdditionalInfoLength + 7);
+        plainFrame[2 + this.AdditionalInfoLength + 7] = (byte)((this.RawData[2 + this.AdditionalInfoLength + 7] & 0xFC) | (plainApdu[0] & 0x03));
+        Array.Copy(plainApdu, 1, plainFrame, 2 + this.AdditionalInfoLength + 8, plainApdu.Length - 1);
+        plainFrame[2 + this.AdditionalInfoLength + 6] -= 13;
 
-        plainMessage = Create(plainData);
+        plainMessage = Create(plainFrame);
 
         return true;
     }

@@ -9,9 +9,9 @@ public class KnxMessageBusmonRf : KnxMessage
 
     internal KnxMessageBusmonRf(byte[] buffer) : base(buffer)
     {
-        var addInfoLength = 2 + buffer[1];
-        byte dataLength = buffer[addInfoLength];
-        int pos = addInfoLength + 12;
+        var frameOffset = 2 + buffer[1];
+        byte dataLength = buffer[frameOffset];
+        int pos = frameOffset + 12;
         var rawData = new byte[Math.Max(dataLength - 9, 0)];
         int offs = 0;
         while (pos < buffer.Length - 2 && offs < rawData.Length)
