@@ -225,9 +225,9 @@ public class RecorderBinaryReader : RecorderStreamReader
             return segmentData[(length & 0b01111111) - 1];
         }
 
-        var str = reader.ReadBytes(length);
-        segmentData.Add(str);
+        var data = reader.ReadBytes(length);
+        segmentData.Add(data);
 
-        return str;
+        return data;
     }
 }

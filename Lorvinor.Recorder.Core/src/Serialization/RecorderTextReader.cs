@@ -158,20 +158,20 @@ public class RecorderTextReader : RecorderStreamReader
                 var timestamp = RecorderStreamReader.ParseDateTime(line, positions[0].Value.offset,
                     positions[0].Value.length, timeFormat, defaultDate, defaultLocal);
 
-                string tag = positions[2] != null && positions[2].Value.length > 0
+                string interfaceName = positions[2] != null && positions[2].Value.length > 0
                     ? line.Substring(positions[2].Value.offset, positions[2].Value.length)
                     : null;
 
-                if (tag != null && stringPool != null)
+                if (interfaceName != null && stringPool != null)
                 {
-                    tag = Unquote(tag);
-                    if (stringPool.TryGetValue(tag, out var pooledTag))
+                    interfaceName = Unquote(interfaceName);
+                    if (stringPool.TryGetValue(interfaceName, out var pooledInterfaceName))
                     {
-                        tag = pooledTag;
+                        interfaceName = pooledInterfaceName;
                     }
                     else
                     {
-                        stringPool.Add(tag, tag);
+                        stringPool.Add(interfaceName, interfaceName);
                     }
                 }
 
@@ -202,26 +202,26 @@ public class RecorderTextReader : RecorderStreamReader
                     case 'T':
                         return new FrameEvent(
                             timestamp,
-                            tag ?? "",
+                            interfaceName ?? "",
                             Convert.FromHexString(line.AsSpan(positions[1].Value.offset, positions[1].Value.length)),
                             tagList);
                     case 'M':
                         return new MetaEvent(
                             timestamp,
-                            tag ?? "",
+                            interfaceName ?? "",
                             (MetaEventType)Enum.Parse(typeof(MetaEventType),
                                 line.Substring(positions[1].Value.offset, positions[1].Value.length)),
                             tagList);
                     case 'L':
                         return new BusloadEvent(
                             timestamp,
-                            tag ?? "",
+                            interfaceName ?? "",
                             line.Substring(positions[1].Value.offset, positions[1].Value.length),
                             tagList);
                     case 'C':
                         return new MetaEvent(
                             timestamp,
-                            tag ?? "",
+                            interfaceName ?? "",
                             line[separators[1] + 1].Equals('T')
                                 ? MetaEventType.ConnectionEstablished
                                 : MetaEventType.ConnectionLost,
@@ -229,7 +229,7 @@ public class RecorderTextReader : RecorderStreamReader
                     case 'S':
                         return new MetaEvent(
                             timestamp,
-                            tag ?? "",
+                            interfaceName ?? "",
                             line[separators[1] + 1].Equals('T')
                                 ? MetaEventType.RecordingStarted
                                 : MetaEventType.RecordingStopped,
