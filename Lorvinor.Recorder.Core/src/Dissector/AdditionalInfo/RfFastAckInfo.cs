@@ -40,8 +40,7 @@ public sealed class RfFastAckInfo : AdditionalInfo
 
     IEnumerable<string> GetAsRanges()
     {
-        bool isAck(int ackSlot) => IsAcked(ackSlot);
-        var ackArray = Enumerable.Range(0, Length / 2).Select(isAck);
+        var ackArray = Enumerable.Range(0, Length / 2).Select(IsAcked);
         var ranges = FormattingHelper.GetTrueRanges(ackArray);
 
         return ranges.Select(r => r.last == r.first ? $"{r.first}" : $"{r.first}-{r.last}");

@@ -13,8 +13,7 @@ public sealed class RfMediumInfo : AdditionalInfo
     {
         get
         {
-            int value = Data[0] & 0x30;
-            return (RfSignalStrength)(value >> 4);
+            return (RfSignalStrength)((Data[0] & 0x30) >> 4);
         }
     }
 
@@ -22,8 +21,7 @@ public sealed class RfMediumInfo : AdditionalInfo
     {
         get
         {
-            int value = Data[0] & 0x0c;
-            return (RfSignalStrength)(value >> 2);
+            return (RfSignalStrength)((Data[0] & 0x0c) >> 2);
         }
     }
 

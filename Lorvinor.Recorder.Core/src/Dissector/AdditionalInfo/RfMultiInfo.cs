@@ -13,8 +13,7 @@ public sealed class RfMultiInfo : AdditionalInfo
     {
         get
         {
-            int value = Data[1] >> 4;
-            return (FastCallChannel)value;
+            return (FastCallChannel)(Data[1] >> 4);
         }
     }
 
@@ -22,8 +21,7 @@ public sealed class RfMultiInfo : AdditionalInfo
     {
         get
         {
-            int value = Data[1] & 0x0f;
-            return (SlowCallChannel)value;
+            return (SlowCallChannel)(Data[1] & 0x0f);
         }
     }
 

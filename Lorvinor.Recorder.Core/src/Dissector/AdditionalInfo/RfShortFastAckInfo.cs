@@ -30,8 +30,7 @@ public sealed class RfShortFastAckInfo : AdditionalInfo
 
     IEnumerable<string> GetAsRanges()
     {
-        bool isAck(int ackSlot) => IsAcked(ackSlot);
-        var ackArray = Enumerable.Range(0, 8 * Length).Select(isAck);
+        var ackArray = Enumerable.Range(0, 8 * Length).Select(IsAcked);
         var ranges = FormattingHelper.GetTrueRanges(ackArray);
 
         return ranges.Select(r => r.last == r.first ? $"{r.first}" : $"{r.first}-{r.last}");
