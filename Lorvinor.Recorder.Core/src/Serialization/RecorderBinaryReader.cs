@@ -57,7 +57,7 @@ public class RecorderBinaryReader : RecorderStreamReader
                     }
 
                     var longBaseTime = reader.ReadInt64();
-                    lastSegmentTime = new DateTime(longBaseTime * 10000);
+                    lastSegmentTime = new DateTime(longBaseTime * TimeSpan.TicksPerMillisecond);
 
                     segmentStrings.Clear();
                     segmentData.Clear();
@@ -67,7 +67,7 @@ public class RecorderBinaryReader : RecorderStreamReader
                 // FRAME
                 case 0x54:
                 {
-                    var subTicks = 10000L * (reader.ReadUInt16() - 10L);
+                    var subTicks = TimeSpan.TicksPerMillisecond * (reader.ReadUInt16() - 10L);
                     var absoluteTime = lastSegmentTime.AddTicks(subTicks);
                     lastSegmentTime = absoluteTime;
 
@@ -91,7 +91,7 @@ public class RecorderBinaryReader : RecorderStreamReader
                 // Meta (GENERIC, any further type values are bus-specific, and supported in future software versions)
                 case 0x4D:
                 {
-                    var subTicks = 10000L * (reader.ReadUInt16() - 10L);
+                    var subTicks = TimeSpan.TicksPerMillisecond * (reader.ReadUInt16() - 10L);
                     var absoluteTime = lastSegmentTime.AddTicks(subTicks);
                     lastSegmentTime = absoluteTime;
 
@@ -113,7 +113,7 @@ public class RecorderBinaryReader : RecorderStreamReader
                 // BUSLOAD
                 case 0x4C:
                 {
-                    var subTicks = 10000L * (reader.ReadUInt16() - 10L);
+                    var subTicks = TimeSpan.TicksPerMillisecond * (reader.ReadUInt16() - 10L);
                     var absoluteTime = lastSegmentTime.AddTicks(subTicks);
                     lastSegmentTime = absoluteTime;
 

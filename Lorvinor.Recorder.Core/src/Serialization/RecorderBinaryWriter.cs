@@ -73,11 +73,11 @@ public class RecorderBinaryWriter : RecorderStreamWriter
         foreach (var loggerEvent in loggerEvents)
         {
             // need to start new segment?
-            var subTicks = (loggerEvent.Timestamp.Ticks - _lastSegmentTime.Ticks) / 10000L + 10;
+            var subTicks = (loggerEvent.Timestamp.Ticks - _lastSegmentTime.Ticks) / TimeSpan.TicksPerMillisecond + 10;
             if (subTicks is < 0 or >= ushort.MaxValue || _segmentStrings.Count > MaxSegmentStrings || _segmentData.Count > MaxSegmentData)
             {
                 StartSegment(loggerEvent.Timestamp);
-                subTicks = (loggerEvent.Timestamp.Ticks - _lastSegmentTime.Ticks) / 10000L + 10;
+                subTicks = (loggerEvent.Timestamp.Ticks - _lastSegmentTime.Ticks) / TimeSpan.TicksPerMillisecond + 10;
             }
 
             switch (loggerEvent)
@@ -93,7 +93,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                         this.WriteTags(loggerEvent.TagList);
                     }
 
-                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * TimeSpan.TicksPerMillisecond);
                     break;
                 // META
                 case MetaEvent metaEvent:
@@ -106,7 +106,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                         this.WriteTags(loggerEvent.TagList);
                     }
 
-                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * TimeSpan.TicksPerMillisecond);
                     break;
                 // LOAD
                 case BusloadEvent busloadEvent:
@@ -120,7 +120,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
                     {
                         this.WriteTags(loggerEvent.TagList);
                     }
-                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * 10000L);
+                    _lastSegmentTime = _lastSegmentTime.AddTicks((subTicks - 10) * TimeSpan.TicksPerMillisecond);
                     break;
             }
         }
@@ -133,7 +133,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
             return; // abort if not initialized
         }
 
-        _lastSegmentTime = new DateTime(baseTime.Ticks / 10000L * 10000L);
+        _lastSegmentTime = new DateTime(baseTime.Ticks / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond);
 
         // clear pools
         _segmentStrings.Clear();
@@ -141,7 +141,7 @@ public class RecorderBinaryWriter : RecorderStreamWriter
 
         _binaryWriter.Write((byte)0x52);
         _binaryWriter.Write(_version);
-        _binaryWriter.Write(_lastSegmentTime.Ticks / 10000L);
+        _binaryWriter.Write(_lastSegmentTime.Ticks / TimeSpan.TicksPerMillisecond);
     }
 
     private void WriteString(string str)
