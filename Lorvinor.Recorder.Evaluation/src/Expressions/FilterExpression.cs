@@ -71,9 +71,8 @@ public class FilterExpression
           // has to come first for substring matching to apply.
           IEnumerable<string> strings = left as IEnumerable<string>;
           if (strings != null)
-            return strings.Any<string>((Func<string, bool>) (s => s.Equals(right, StringComparison.CurrentCultureIgnoreCase)));
-          string str2 = left.ToString();
-          return (str2 ?? "").IndexOf(right, StringComparison.CurrentCultureIgnoreCase) >= 0;
+            return strings.Any(s => s.Equals(right, StringComparison.CurrentCultureIgnoreCase));
+          return (left.ToString() ?? "").IndexOf(right, StringComparison.CurrentCultureIgnoreCase) >= 0;
         }
 
         /// <summary>
@@ -203,7 +202,7 @@ public class FilterExpression
                   throw new Exception(string.Format("Missing ']' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
                 string fromString = tokenize.Current.Value;
                 tokenize.MoveNext();
-                string toString = (string) null;
+                string toString = null;
                 if (tokenize.Current.Type == TokenType.Minus)
                 {
                   tokenize.MoveNext();
@@ -363,7 +362,7 @@ public class FilterExpression
               expression = expression.Type.IsValueType ? memberExpression : Expression.Condition(Expression.ReferenceNotEqual(expression, Expression.Constant(null)), memberExpression, type.IsClass || type.IsInterface ? Expression.Constant(null, type) : Expression.Constant(Activator.CreateInstance(type)), type);
             }
           }
-          return Tuple.Create<Expression, Type>(expression, type);
+          return Tuple.Create(expression, type);
         }
 
         /// <summary>
@@ -456,7 +455,7 @@ public class FilterExpression
             to = from;
             from = num;
           }
-          for (int index = from; index <= (int) to; ++index)
+          for (int index = from; index <= to; ++index)
             bitArray.Set(index, value);
         }
 
@@ -469,7 +468,7 @@ public class FilterExpression
         {
           if (mask == ushort.MaxValue)
           {
-            bitArray.Set((int) index, value);
+            bitArray.Set(index, value);
           }
           else
           {
@@ -499,7 +498,7 @@ public class FilterExpression
             to = from;
             from = num;
           }
-          for (int index = from; index <= (int) to; ++index)
+          for (int index = from; index <= to; ++index)
             SetWithMask(bitArray, (ushort) index, mask, value);
         }
 
@@ -593,8 +592,7 @@ public class FilterExpression
                 }
                 // For a range, only the bits fixed in both endpoints stay fixed, so a wildcard on
                 // either end widens the whole range.
-                ushort num = (ushort) ((uint) mask & (uint) mask2);
-                SetRangeWithMask(bitArray, address, to, num, true);
+                SetRangeWithMask(bitArray, address, to, (ushort) (mask & mask2), true);
               }
               else
                 SetWithMask(bitArray, address, mask, true);
@@ -612,7 +610,6 @@ public class FilterExpression
               }
               else
                 bitArray.Set(from, true);
-              valueType.GetCustomAttribute<FlagsAttribute>();
             }
           }
         }
