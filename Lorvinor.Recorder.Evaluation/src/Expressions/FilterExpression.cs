@@ -64,9 +64,9 @@ public class FilterExpression
         {
           if (left == null)
             return false;
-          string str1 = left as string;
-          if (str1 != null)
-            return str1.IndexOf(right, StringComparison.CurrentCultureIgnoreCase) >= 0;
+          string text = left as string;
+          if (text != null)
+            return text.IndexOf(right, StringComparison.CurrentCultureIgnoreCase) >= 0;
           // A string is itself an enumerable of chars, not of strings, so the string check above
           // has to come first for substring matching to apply.
           IEnumerable<string> strings = left as IEnumerable<string>;
@@ -107,31 +107,31 @@ public class FilterExpression
           return func;
         }
 
-        private static Expression Expr(IEnumerator<Token> tokenize, ParameterExpression parameter)
+        private static Expression Expr(IEnumerator<Token> tokens, ParameterExpression parameter)
         {
-          if (tokenize.Current.Type == TokenType.End)
-            throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokenize.Current.Type, tokenize.Current.Line, tokenize.Current.Column));
-          return OrExpr(tokenize, parameter);
+          if (tokens.Current.Type == TokenType.End)
+            throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokens.Current.Type, tokens.Current.Line, tokens.Current.Column));
+          return OrExpr(tokens, parameter);
         }
 
-        private static Expression OrExpr(IEnumerator<Token> tokenize, ParameterExpression parameter)
+        private static Expression OrExpr(IEnumerator<Token> tokens, ParameterExpression parameter)
         {
-          Expression left = AndExpr(tokenize, parameter);
-          while (tokenize.Current.Type == TokenType.Or)
+          Expression left = AndExpr(tokens, parameter);
+          while (tokens.Current.Type == TokenType.Or)
           {
-            tokenize.MoveNext();
-            left = Expression.OrElse(left, AndExpr(tokenize, parameter));
+            tokens.MoveNext();
+            left = Expression.OrElse(left, AndExpr(tokens, parameter));
           }
           return left;
         }
 
-        private static Expression AndExpr(IEnumerator<Token> tokenize, ParameterExpression parameter)
+        private static Expression AndExpr(IEnumerator<Token> tokens, ParameterExpression parameter)
         {
-          Expression left = ComparisonExpr(tokenize, parameter);
-          while (tokenize.Current.Type == TokenType.And)
+          Expression left = ComparisonExpr(tokens, parameter);
+          while (tokens.Current.Type == TokenType.And)
           {
-            tokenize.MoveNext();
-            left = Expression.AndAlso(left, ComparisonExpr(tokenize, parameter));
+            tokens.MoveNext();
+            left = Expression.AndAlso(left, ComparisonExpr(tokens, parameter));
           }
           return left;
         }
@@ -143,93 +143,93 @@ public class FilterExpression
         /// only the parity of the count matters: "(!!x)" is the same as "(x)".
         /// </summary>
         private static Expression ComparisonExpr(
-          IEnumerator<Token> tokenize,
+          IEnumerator<Token> tokens,
           ParameterExpression parameter)
         {
-          int num1 = 0;
-          while (tokenize.Current.Type == TokenType.Not)
+          int notCount = 0;
+          while (tokens.Current.Type == TokenType.Not)
           {
-            tokenize.MoveNext();
-            ++num1;
+            tokens.MoveNext();
+            ++notCount;
           }
-          if (tokenize.Current.Type == TokenType.LParen)
+          if (tokens.Current.Type == TokenType.LParen)
           {
-            tokenize.MoveNext();
-            while (tokenize.Current.Type == TokenType.Not)
+            tokens.MoveNext();
+            while (tokens.Current.Type == TokenType.Not)
             {
-              tokenize.MoveNext();
-              ++num1;
+              tokens.MoveNext();
+              ++notCount;
             }
-            Expression group = Expr(tokenize, parameter);
-            if (tokenize.Current.Type != TokenType.RParen)
-              throw new Exception(string.Format("Missing ')' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
-            tokenize.MoveNext();
-            return num1 % 2 == 1 ? Expression.IsFalse(group) : group;
+            Expression group = Expr(tokens, parameter);
+            if (tokens.Current.Type != TokenType.RParen)
+              throw new Exception(string.Format("Missing ')' in line {0}, column {1}", tokens.Current.Line, tokens.Current.Column));
+            tokens.MoveNext();
+            return notCount % 2 == 1 ? Expression.IsFalse(group) : group;
           }
-          if (tokenize.Current.Type != TokenType.Symbol)
-            throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokenize.Current.Type, tokenize.Current.Line, tokenize.Current.Column));
-          string symbol = tokenize.Current.Value;
-          tokenize.MoveNext();
+          if (tokens.Current.Type != TokenType.Symbol)
+            throw new Exception(string.Format("Unexpected token {0} in line {1}, column {2}", tokens.Current.Type, tokens.Current.Line, tokens.Current.Column));
+          string symbol = tokens.Current.Value;
+          tokens.MoveNext();
           Tuple<Expression, Type> tuple = ResolveSymbol(symbol, parameter);
           if (tuple == null)
-            throw new Exception(string.Format("Unknown symbol {0} in line {1}, column {2}", symbol, tokenize.Current.Line, tokenize.Current.Column));
+            throw new Exception(string.Format("Unknown symbol {0} in line {1}, column {2}", symbol, tokens.Current.Line, tokens.Current.Column));
           Expression left = tuple.Item1;
           Type type = tuple.Item2;
           // With NOT prefixes no operator is read.
-          if (num1 == 0 && tokenize.Current.Type == TokenType.CompareOp)
+          if (notCount == 0 && tokens.Current.Type == TokenType.CompareOp)
           {
-            string value = tokenize.Current.Value;
-            tokenize.MoveNext();
-            Token current = tokenize.Current;
-            tokenize.MoveNext();
+            string op = tokens.Current.Value;
+            tokens.MoveNext();
+            Token valueToken = tokens.Current;
+            tokens.MoveNext();
             // Regex operators compare against the ToString() of the left side. A null left side
             // stays null so the null guard below yields false.
-            if (value == "~" || value == "!~")
+            if (op == "~" || op == "!~")
             {
               type = typeof (string);
               left = Expression.Condition(Expression.ReferenceNotEqual(left, Expression.Constant(null)), Expression.Call(left, ObjectToString), Expression.Constant(null, typeof (string)));
             }
             
-            object obj;
+            object constant;
             // A bracket list such as "[1-5, 7]" becomes a 65536-bit set, one bit for every ushort
             // value. Membership is then a single bit lookup.
-            if (current.Type == TokenType.LBracket)
+            if (valueToken.Type == TokenType.LBracket)
             {
               BitArray bitArray = new BitArray(65536);
-              while (tokenize.Current.Type != TokenType.RBracket)
+              while (tokens.Current.Type != TokenType.RBracket)
               {
-                if (tokenize.Current.Type == TokenType.End)
-                  throw new Exception(string.Format("Missing ']' in line {0}, column {1}", tokenize.Current.Line, tokenize.Current.Column));
-                string fromString = tokenize.Current.Value;
-                tokenize.MoveNext();
+                if (tokens.Current.Type == TokenType.End)
+                  throw new Exception(string.Format("Missing ']' in line {0}, column {1}", tokens.Current.Line, tokens.Current.Column));
+                string fromString = tokens.Current.Value;
+                tokens.MoveNext();
                 string toString = null;
-                if (tokenize.Current.Type == TokenType.Minus)
+                if (tokens.Current.Type == TokenType.Minus)
                 {
-                  tokenize.MoveNext();
-                  toString = tokenize.Current.Value;
-                  tokenize.MoveNext();
+                  tokens.MoveNext();
+                  toString = tokens.Current.Value;
+                  tokens.MoveNext();
                 }
                 AddUInt16RangeListToBitArray(fromString, toString, type, bitArray);
-                if (tokenize.Current.Type == TokenType.Comma)
-                  tokenize.MoveNext();
+                if (tokens.Current.Type == TokenType.Comma)
+                  tokens.MoveNext();
               }
               // Skips the closing ']'. Items may be separated by commas or simply follow one
               // another.
-              tokenize.MoveNext();
-              obj = bitArray;
+              tokens.MoveNext();
+              constant = bitArray;
             }
             else
             {
               // For a string list, CONTAINS compares against a single string, so the value is not
               // converted to the list type.
-              if (type == typeof (IReadOnlyList<string>) && (value == "?" || value == "!?"))
-                obj = ConvertValue(current.Value, typeof (string));
+              if (type == typeof (IReadOnlyList<string>) && (op == "?" || op == "!?"))
+                constant = ConvertValue(valueToken.Value, typeof (string));
               else
-                obj = ConvertValue(current.Value, type);
+                constant = ConvertValue(valueToken.Value, type);
             }
-            ConstantExpression right = Expression.Constant(obj);
+            ConstantExpression right = Expression.Constant(constant);
             Expression expression;
-            switch (value)
+            switch (op)
             {
               case "!=":
               case "=":
@@ -249,7 +249,7 @@ public class FilterExpression
                 {
                   expression = Expression.Equal(left, right);
                 }
-                if (value == "!=")
+                if (op == "!=")
                 {
                   expression = Expression.IsFalse(expression);
                   break;
@@ -270,7 +270,7 @@ public class FilterExpression
               case "!~":
               case "~":
                 expression = Expression.AndAlso(Expression.ReferenceNotEqual(left, Expression.Constant(null)), Expression.Call(RegexIsMatch, left, right, Expression.Constant(RegexOptions.IgnoreCase)));
-                if (value == "!~")
+                if (op == "!~")
                 {
                   expression = Expression.IsFalse(expression);
                   break;
@@ -280,14 +280,14 @@ public class FilterExpression
               case "?":
                 // Handle .NET lists
                 expression = Expression.Call(ContainsMethod, left, right);
-                if (value == "!?") expression = Expression.IsFalse(expression);
+                if (op == "!?") expression = Expression.IsFalse(expression);
                 break;
               case "!:":
               case ":":
                 // The left side is narrowed to ushort and then widened to int to index the bit
                 // set. Any address or enum value therefore maps into 0..65535.
                 expression = Expression.Call(right, BitArrayGet, Expression.Convert(Expression.Convert(left, typeof (ushort)), typeof (int)));
-                if (value == "!:")
+                if (op == "!:")
                 {
                   expression = Expression.IsFalse(expression);
                   break;
@@ -298,8 +298,8 @@ public class FilterExpression
             }
             // A class-typed left side is null on events of another kind (e.g. Frame.* on a meta
             // event): relational operators and ':' then give false and '!:' true, as '=' and '!=' do.
-            if (type.IsClass && value is ">" or ">=" or "<" or "<=" or ":" or "!:")
-              expression = Expression.Condition(Expression.ReferenceNotEqual(left, Expression.Constant(null)), expression, Expression.Constant(value == "!:"));
+            if (type.IsClass && op is ">" or ">=" or "<" or "<=" or ":" or "!:")
+              expression = Expression.Condition(Expression.ReferenceNotEqual(left, Expression.Constant(null)), expression, Expression.Constant(op == "!:"));
             // Relational operators on nullable or class-typed values may not yield a plain bool. A
             // class result counts as false when it is null, and any other result is converted to
             // bool.
@@ -313,7 +313,7 @@ public class FilterExpression
           // With no operator, a value type tests for "not its default", for example non-zero or
           // true, and a reference type tests for "not null". An odd count of NOTs inverts it.
           Expression test = left.Type.IsValueType ? Expression.NotEqual(left, Expression.Constant(Activator.CreateInstance(left.Type))) : Expression.ReferenceNotEqual(left, Expression.Constant(null));
-          return num1 % 2 == 1 ? Expression.IsFalse(test) : test;
+          return notCount % 2 == 1 ? Expression.IsFalse(test) : test;
         }
 
         /// <summary>
@@ -325,26 +325,26 @@ public class FilterExpression
         {
           Expression expression = parameter;
           Type type = typeof (LoggerEvent);
-          foreach (string str in symbol.Split('.'))
+          foreach (string part in symbol.Split('.'))
           {
-            if (type == typeof (LoggerEvent) && str.Equals("Frame", StringComparison.OrdinalIgnoreCase))
+            if (type == typeof (LoggerEvent) && part.Equals("Frame", StringComparison.OrdinalIgnoreCase))
             {
               expression = Expression.TypeAs(parameter, typeof (FrameEvent));
               type = typeof (FrameEvent);
             }
-            else if (type == typeof (LoggerEvent) && str.Equals("Meta", StringComparison.OrdinalIgnoreCase))
+            else if (type == typeof (LoggerEvent) && part.Equals("Meta", StringComparison.OrdinalIgnoreCase))
             {
               expression = Expression.TypeAs(parameter, typeof (MetaEvent));
               type = typeof (MetaEvent);
             }
-            else if (type == typeof (LoggerEvent) && str.Equals("Busload", StringComparison.OrdinalIgnoreCase))
+            else if (type == typeof (LoggerEvent) && part.Equals("Busload", StringComparison.OrdinalIgnoreCase))
             {
               expression = Expression.TypeAs(parameter, typeof (BusloadEvent));
               type = typeof (BusloadEvent);
             }
             else
             {
-              PropertyInfo property = type.GetProperty(str, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+              PropertyInfo property = type.GetProperty(part, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
               MemberExpression memberExpression;
               if(property != null)
               {
@@ -427,10 +427,10 @@ public class FilterExpression
               // Hex pairs become bytes, for example "0A1B" gives {0x0A, 0x1B}. An odd trailing
               // character is dropped because the length is value.Length / 2.
               int length = value.Length / 2;
-              byte[] numArray = new byte[length];
-              for (int startIndex = 0; startIndex < length; ++startIndex)
-                numArray[startIndex] = Convert.ToByte(value.Substring(2 * startIndex, 2), 16);
-              val = numArray;
+              byte[] bytes = new byte[length];
+              for (int i = 0; i < length; ++i)
+                bytes[i] = Convert.ToByte(value.Substring(2 * i, 2), 16);
+              val = bytes;
             }
             else
               val = Convert.ChangeType(value, valueType);
@@ -473,10 +473,10 @@ public class FilterExpression
           else
           {
             index &= mask;
-            for (int index1 = 0; index1 <= ushort.MaxValue; ++index1)
+            for (int candidate = 0; candidate <= ushort.MaxValue; ++candidate)
             {
-              if ((index1 & mask) == index)
-                bitArray.Set(index1, value);
+              if ((candidate & mask) == index)
+                bitArray.Set(candidate, value);
             }
           }
         }
@@ -832,22 +832,22 @@ public class FilterExpression
                   // A word may contain dots, so a dotted path arrives as a single Symbol token.
                   // Keywords are matched ignoring case and map onto the symbolic operators.
                   for (length = 1; offset + length < expression.Length && (char.IsLetterOrDigit(expression[offset + length]) || expression[offset + length] == '.'); ++length) { }
-                  string str = expression.Substring(offset, length);
-                  if (str.Equals("AND", StringComparison.OrdinalIgnoreCase))
-                    yield return new Token(TokenType.And, str, line, column);
-                  else if (str.Equals("OR", StringComparison.OrdinalIgnoreCase))
-                    yield return new Token(TokenType.Or, str, line, column);
-                  else if (str.Equals("NOT", StringComparison.OrdinalIgnoreCase))
-                    yield return new Token(TokenType.Not, str, line, column);
-                  else if (str.Equals("MATCH", StringComparison.OrdinalIgnoreCase))
+                  string word = expression.Substring(offset, length);
+                  if (word.Equals("AND", StringComparison.OrdinalIgnoreCase))
+                    yield return new Token(TokenType.And, word, line, column);
+                  else if (word.Equals("OR", StringComparison.OrdinalIgnoreCase))
+                    yield return new Token(TokenType.Or, word, line, column);
+                  else if (word.Equals("NOT", StringComparison.OrdinalIgnoreCase))
+                    yield return new Token(TokenType.Not, word, line, column);
+                  else if (word.Equals("MATCH", StringComparison.OrdinalIgnoreCase))
                     yield return new Token(TokenType.CompareOp, "~", line, column);
-                  else if (str.Equals("IN", StringComparison.OrdinalIgnoreCase))
+                  else if (word.Equals("IN", StringComparison.OrdinalIgnoreCase))
                     yield return new Token(TokenType.CompareOp, ":", line, column);
-                  else if (str.Equals("CONTAINS", StringComparison.OrdinalIgnoreCase))
+                  else if (word.Equals("CONTAINS", StringComparison.OrdinalIgnoreCase))
                     yield return new Token(TokenType.CompareOp, "?", line, column);
                   else
                   {
-                    yield return new Token(TokenType.Symbol, str, line, column);
+                    yield return new Token(TokenType.Symbol, word, line, column);
                   }
                   offset += length;
                   column += length;
