@@ -121,16 +121,16 @@ public sealed class MergeReader : IRecorderReader, IDisposable
             do
             {
                 _current = null;
-                var i = -1;
+                var selected = -1;
                 LoggerEvent? candidate = null;
-                for (var c = 0; c < _enumerators.Length; c++)
+                for (var i = 0; i < _enumerators.Length; i++)
                 {
-                    if (_valid[c])
+                    if (_valid[i])
                     {
-                        if (candidate == null || _comparer.Compare(_enumerators[c].Current, candidate) < 0)
+                        if (candidate == null || _comparer.Compare(_enumerators[i].Current, candidate) < 0)
                         {
-                            i = c;
-                            candidate = _enumerators[c].Current;
+                            selected = i;
+                            candidate = _enumerators[i].Current;
                         }
                     }
                 }
@@ -142,7 +142,7 @@ public sealed class MergeReader : IRecorderReader, IDisposable
                 _current = candidate;
                 // Advances only the input the event was taken from, keeping each input's own
                 // order.
-                _valid[i] = _enumerators[i].MoveNext();
+                _valid[selected] = _enumerators[selected].MoveNext();
             } 
             while (this.FindDuplicate(_current) != null);
 
