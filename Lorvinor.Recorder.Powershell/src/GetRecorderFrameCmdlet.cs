@@ -28,12 +28,12 @@ namespace Lorvinor.Recorder.Powershell
         /// </summary>
         private static bool _licensed;
 
-        [Parameter(Position = 0, Mandatory = true, ParameterSetName = "LiteralPath", ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+        [Parameter(Position = 0, Mandatory = true, ParameterSetName = ParamSetLiteralPath, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [ValidateNotNullOrEmpty()]
         [Alias("PSPath")]
         public string[]? LiteralPath { get; set; }
 
-        [Parameter(Position = 0, Mandatory = true, ParameterSetName = "Path", ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+        [Parameter(Position = 0, Mandatory = true, ParameterSetName = ParamSetPath, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
         [SupportsWildcards()]
         [ValidateNotNullOrEmpty()]
         public string[]? Path { get; set; }
