@@ -104,10 +104,10 @@ namespace Lorvinor.Recorder.Powershell
                 {
                     // LiteralPath is not wildcard-expanded, so a path that does not exist yet is
                     // resolved and reported later by GetFiles.
-                    var resolved_path = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out var psdrive);
+                    var providerPath = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out _);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return GetFiles(resolved_path);
+                        return GetFiles(providerPath);
                     }
                     return Enumerable.Empty<string>();
                 }));
@@ -119,10 +119,10 @@ namespace Lorvinor.Recorder.Powershell
                 {
                     // Path may expand a wildcard into several provider paths, each expanded again
                     // into files.
-                    var evaluated_path = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
+                    var providerPaths = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return evaluated_path.SelectMany(GetFiles);
+                        return providerPaths.SelectMany(GetFiles);
                     }
                     return Enumerable.Empty<string>();
                 }));

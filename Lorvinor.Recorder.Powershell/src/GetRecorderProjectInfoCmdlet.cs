@@ -79,10 +79,10 @@ namespace Lorvinor.Recorder.Powershell
             {
                 paths.AddRange(LiteralPath.SelectMany(p =>
                 {
-                    var resolved_path = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out var psdrive);
+                    var providerPath = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out _);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return GetFiles(resolved_path);
+                        return GetFiles(providerPath);
                     }
                     return Enumerable.Empty<string>();
                 }));
@@ -92,10 +92,10 @@ namespace Lorvinor.Recorder.Powershell
             {
                 paths.AddRange(Path.SelectMany(p =>
                 {
-                    var evaluated_path = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
+                    var providerPaths = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return evaluated_path.SelectMany(GetFiles);
+                        return providerPaths.SelectMany(GetFiles);
                     }
                     return Enumerable.Empty<string>();
                 }));
