@@ -22,12 +22,12 @@ namespace Lorvinor.Recorder.Powershell
         private const string ParamSetLiteralPath = "LiteralPath";
         private const string ParamSetPath = "Path";
 
-        [Parameter(Position = 0, Mandatory = true, ParameterSetName = "LiteralPath", ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+        [Parameter(Position = 0, Mandatory = true, ParameterSetName = ParamSetLiteralPath, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [ValidateNotNullOrEmpty()]
         [Alias("PSPath")]
         public string[]? LiteralPath { get; set; }
 
-        [Parameter(Position = 0, Mandatory = true, ParameterSetName = "Path", ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+        [Parameter(Position = 0, Mandatory = true, ParameterSetName = ParamSetPath, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
         [SupportsWildcards()]
         [ValidateNotNullOrEmpty()]
         public string[]? Path { get; set; }
@@ -79,10 +79,10 @@ namespace Lorvinor.Recorder.Powershell
             {
                 paths.AddRange(LiteralPath.SelectMany(p =>
                 {
-                    var resolved_path = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out var psdrive);
+                    var providerPath = SessionState.Path.GetUnresolvedProviderPathFromPSPath(p, out var provider, out _);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return GetFiles(resolved_path);
+                        return GetFiles(providerPath);
                     }
                     return Enumerable.Empty<string>();
                 }));
@@ -92,10 +92,10 @@ namespace Lorvinor.Recorder.Powershell
             {
                 paths.AddRange(Path.SelectMany(p =>
                 {
-                    var evaluated_path = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
+                    var providerPaths = SessionState.Path.GetResolvedProviderPathFromPSPath(p, out var provider);
                     if (VerifyFileSystem(provider, p))
                     {
-                        return evaluated_path.SelectMany(GetFiles);
+                        return providerPaths.SelectMany(GetFiles);
                     }
                     return Enumerable.Empty<string>();
                 }));
