@@ -1,0 +1,8 @@
+namespace Lorvinor.Recorder.RecorderUI.UI
+{
+  public enum ColumnsControlTarget
+  {
+    Text,
+    Database
+  }
+}
