@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 
-// ReSharper disable once CheckNamespace
 namespace Lorvinor.Recorder
 .RecorderUI
 .UI

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Media;
 using Ookii.Dialogs.Wpf;
 
-// ReSharper disable once CheckNamespace
 namespace Lorvinor.Recorder
 .RecorderUI
 .Service
