@@ -111,11 +111,11 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
         // selected row right below one that stays: with rows 0 and 1 selected nothing moves.
         var top = 0;
         var indices = rows.Select(b => ColumnDataGrid.Items.IndexOf(b)).OrderBy(b => b);
-        foreach (var item in indices) {
-          if (item > top) {
-            Columns.Move(item, item - 1);
+        foreach (var index in indices) {
+          if (index > top) {
+            Columns.Move(index, index - 1);
           } else {
-            top = item + 1;
+            top = index + 1;
           }
         }
       }
@@ -128,11 +128,11 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
         // moves to 3 and then 1 moves to 2; rows 2 and 3 of four stay.
         var bottom = Columns.Count - 1;
         var indices = rows.Select(b => ColumnDataGrid.Items.IndexOf(b)).OrderByDescending(b => b);
-        foreach (var item in indices) {
-          if (item < bottom) {
-            Columns.Move(item, item + 1);
+        foreach (var index in indices) {
+          if (index < bottom) {
+            Columns.Move(index, index + 1);
           } else {
-            bottom = item - 1;
+            bottom = index - 1;
           }
         }
       }
@@ -232,11 +232,11 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
         return;
       }
       if ((targetItem != null) && (_draggedItem != targetItem)) {
-        var listControl = dataGrid.ItemsSource as IList;
-        if (listControl != null) {
-          var targetIndex = listControl.IndexOf(targetItem);
-          listControl.Remove(_draggedItem);
-          listControl.Insert(targetIndex, _draggedItem);
+        var list = dataGrid.ItemsSource as IList;
+        if (list != null) {
+          var targetIndex = list.IndexOf(targetItem);
+          list.Remove(_draggedItem);
+          list.Insert(targetIndex, _draggedItem);
         }
       }
     }

@@ -95,17 +95,17 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
     private void MruConnectionString_OnClick(object sender, RoutedEventArgs e) {
       // note that we need to use Environment.TickCount as timestamp here
       // see https://stackoverflow.com/questions/20543971/timestamp-in-input-manager-doesnt-update
-      var mouseMoveEvent = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Right) {
+      var mouseDownEvent = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Right) {
         RoutedEvent = Mouse.MouseDownEvent,
         Source = sender
       };
-      InputManager.Current.ProcessInput(mouseMoveEvent);
+      InputManager.Current.ProcessInput(mouseDownEvent);
 
-      var mouseLeaveEvent = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Right) {
+      var mouseUpEvent = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Right) {
         RoutedEvent = Mouse.MouseUpEvent,
         Source = sender
       };
-      InputManager.Current.ProcessInput(mouseLeaveEvent);
+      InputManager.Current.ProcessInput(mouseUpEvent);
     }
 
     #endregion

@@ -187,10 +187,10 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
         /// </summary>
         protected override void OnLostFocus(RoutedEventArgs e) {
             base.OnLostFocus(e);
-            AutoCompleteBox textbox = e.OriginalSource as AutoCompleteBox;
-            if (textbox != null) {
-                Item item = textbox.DataContext as Item;
-                if (item != null && !textbox.IsDropDownOpen) {
+            AutoCompleteBox autoCompleteBox = e.OriginalSource as AutoCompleteBox;
+            if (autoCompleteBox != null) {
+                Item item = autoCompleteBox.DataContext as Item;
+                if (item != null && !autoCompleteBox.IsDropDownOpen) {
                     item.IsEditing = false;
                 }
             }
