@@ -1,8 +1,8 @@
 /*
  * Checks a web feed for a newer release of the running program. LookForUpdates builds a list of
- * feed addresses and passes each in turn to LookForUpdatesFromUris until one of them yields a
+ * feed addresses and passes each in turn to LookForUpdatesFromUri until one of them yields a
  * result. The list holds either one custom address from the current user's registry, or a
- * language-specific default followed by a generic one. LookForUpdatesFromUris downloads the feed,
+ * language-specific default followed by a generic one. LookForUpdatesFromUri downloads the feed,
  * turns every item with both a download link and a version into an UpdateInfo, and returns the
  * highest version above the installed one. Every failure is either swallowed or logged, so callers
  * only ever get an UpdateInfo or null.
@@ -73,7 +73,7 @@ namespace Lorvinor.Recorder.RecorderUI
                     {
                         // A null result or an exception from one address moves on to the next, so
                         // a missing language file falls back to the generic one.
-                        var updateInfo = LookForUpdatesFromUris(installedVersion, uri);
+                        var updateInfo = LookForUpdatesFromUri(installedVersion, uri);
 
                         if (updateInfo != null)
                         {
@@ -94,7 +94,7 @@ namespace Lorvinor.Recorder.RecorderUI
             }
         }
 
-        private static UpdateInfo LookForUpdatesFromUris(Version installedVersion, string uri)
+        private static UpdateInfo LookForUpdatesFromUri(Version installedVersion, string uri)
         {
             WebRequest request = WebRequest.Create(uri);
             var httpRequest = request as HttpWebRequest;
@@ -119,14 +119,14 @@ namespace Lorvinor.Recorder.RecorderUI
 
                 _log.InfoFormat("Update info request({0}) succeeded", uri);
 
-                SyndicationFeed insfeed;
+                SyndicationFeed feed;
                 using (XmlReader reader = XmlReader.Create(response.GetResponseStream()))
                 {
-                    insfeed = SyndicationFeed.Load(reader);
+                    feed = SyndicationFeed.Load(reader);
                 }
 
                 var list = new List<UpdateInfo>();
-                foreach (var item in insfeed.Items)
+                foreach (var item in feed.Items)
                 {
                     var info = new UpdateInfo();
 

@@ -194,16 +194,16 @@ namespace Lorvinor.Recorder.RecorderUI.Model
                     // flags, are skipped silently.
                     if (Enum.TryParse((string)pluginElement.Attribute("PluginType"), out pluginType) && (pluginType & pluginTypeFilter) != 0)
                     {
-                        IPlugin pPlugin = null;
+                        IPlugin plugin = null;
                         if (theAssembly != null)
                         {
                             // Needs a public parameterless constructor. An unknown TypeName makes
                             // GetType return null and CreateInstance throw, which aborts the
                             // remaining elements while earlier ones stay registered.
-                            pPlugin = (IPlugin)Activator.CreateInstance(theAssembly.GetType((string)pluginElement.Attribute("TypeName")));
+                            plugin = (IPlugin)Activator.CreateInstance(theAssembly.GetType((string)pluginElement.Attribute("TypeName")));
                         }
-                        if (pPlugin != null)
-                            _plugins.Add(Tuple.Create(pluginType, pPlugin));
+                        if (plugin != null)
+                            _plugins.Add(Tuple.Create(pluginType, plugin));
                     }
                 }
             }

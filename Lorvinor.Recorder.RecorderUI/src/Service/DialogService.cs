@@ -127,9 +127,9 @@ namespace Lorvinor.Recorder
             }
 
             // now open the directory selection dialog
-            VistaFolderBrowserDialog sfbd = new VistaFolderBrowserDialog {ShowNewFolderButton = true, RootFolder = Environment.SpecialFolder.Desktop, SelectedPath = currentPath};
-            if (sfbd.ShowDialog() == true) {
-                return sfbd.SelectedPath;
+            VistaFolderBrowserDialog folderBrowserDialog = new VistaFolderBrowserDialog {ShowNewFolderButton = true, RootFolder = Environment.SpecialFolder.Desktop, SelectedPath = currentPath};
+            if (folderBrowserDialog.ShowDialog() == true) {
+                return folderBrowserDialog.SelectedPath;
             }
             return null;
         }
