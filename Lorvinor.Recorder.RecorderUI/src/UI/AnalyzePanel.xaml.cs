@@ -114,7 +114,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI
             return null;
         }
 
-        private IEnumerable<Tuple<string, string>> GetCellFilters(string binding, string cellValue, IEnumerable<string> selectedEvents, LoggerEvent loggerEvent)
+        private IEnumerable<Tuple<string, string>> GetCellFilters(string binding, string cellValue, IEnumerable<string> selectedValues, LoggerEvent loggerEvent)
         {
             Func<string, string> quote = b => b;
 
@@ -133,13 +133,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 {
                     const string property = nameof(LoggerEventViewModel.Interface);
                     quote = Quote;
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -149,13 +149,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 case nameof(LoggerEventViewModel.SourceAddress):
                 {
                     const string property = nameof(Frame) + "." + nameof(LoggerEventViewModel.SourceAddress);
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -187,13 +187,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 {
                     const string property = nameof(Frame) + "." + nameof(LoggerEventViewModel.SourceName);
                     quote = Quote;
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -208,13 +208,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 {
                     const string property = nameof(Frame) + "." + nameof(LoggerEventViewModel.DestinationAddress);
                     var sep = cellValue.FirstOrDefault(b => b == '/' || b == '.');
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -245,13 +245,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 {
                     const string property = nameof(Frame) + "." + nameof(LoggerEventViewModel.DestinationName);
                     quote = Quote;
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -265,13 +265,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 case nameof(LoggerEventViewModel.HopCount):
                 {
                     const string property = nameof(Frame) + "." + nameof(LoggerEventViewModel.HopCount);
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -284,13 +284,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                 {
                     var property = nameof(Frame) + "." + nameof(LoggerEventViewModel.Apci);
                     quote = Quote;
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
@@ -315,13 +315,13 @@ namespace Lorvinor.Recorder.RecorderUI.UI
                         quote = Quote;
                     }
 
-                    var distinctSelectedEvents = selectedEvents.Distinct().OrderBy(b => b).Select(quote).ToArray();
+                    var distinctSelectedValues = selectedValues.Distinct().OrderBy(b => b).Select(quote).ToArray();
                     yield return Tuple.Create("= " + quote(cellValue), property + "=" + quote(cellValue));
                     yield return Tuple.Create("!= " + quote(cellValue), property + "!=" + quote(cellValue));
-                    if (distinctSelectedEvents.Length > 1)
+                    if (distinctSelectedValues.Length > 1)
                     {
                         yield return null;
-                        var set = string.Join(",", distinctSelectedEvents);
+                        var set = string.Join(",", distinctSelectedValues);
                         yield return Tuple.Create(Properties.Resources.QuickFilter_In + " [" + set + "]", property + ":[" + set + "]");
                         yield return Tuple.Create(Properties.Resources.QuickFilter_NotIn + " [" + set + "]", property + "!:[" + set + "]");
                     }
