@@ -264,7 +264,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI {
                         foreach (char ch in _text) {
                             hash = (hash << 5) + hash + ch;
                         }
-                        return new SolidColorBrush(_colors[((long)hash) % _colors.Length]);
+                        return new SolidColorBrush(_colors[hash % _colors.Length]);
                     }
                 }
             }
