@@ -44,7 +44,7 @@ namespace Lorvinor.Recorder.RecorderUI.UI
             MainWindowViewModel vm = new MainWindowViewModel(_serviceProvider);
             DataContext = vm;
 
-            // now restare the active tab that was used last time
+            // now restore the active tab that was used last time
             if (Properties.Settings.Default.ActivePanel != null) {
                 TabItem tab = TabControl.Items.OfType<TabItem>().FirstOrDefault(b => b.Name == Properties.Settings.Default.ActivePanel);
                 if (tab != null) {
