@@ -11,9 +11,7 @@ using System.Windows;
 using System.Windows.Media;
 using Ookii.Dialogs.Wpf;
 
-namespace Lorvinor.Recorder
-.RecorderUI
-.Service
+namespace Lorvinor.Recorder.RecorderUI.Service
 {
     using Microsoft.Win32;
     using Properties;

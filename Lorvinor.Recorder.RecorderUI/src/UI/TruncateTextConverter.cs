@@ -8,9 +8,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 
-namespace Lorvinor.Recorder
-.RecorderUI
-.UI
+namespace Lorvinor.Recorder.RecorderUI.UI
 {
     public sealed class TruncateTextConverter : IValueConverter
     {
